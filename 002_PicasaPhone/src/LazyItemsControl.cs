@@ -49,6 +49,14 @@ namespace PicasaPhone
         internal ScrollViewer ScrollViewer { get; private set; }
 
         /// <summary>
+        /// Scrolls the item to the top of the view; the ScrollViewer's offsets count items.
+        /// </summary>
+        public void ScrollIntoView(object item)
+        {
+            this.ScrollViewer.ScrollToVerticalOffset(this.Items.IndexOf(item));
+        }
+
+        /// <summary>
         /// Template for each of outer items after the item is rendered.
         /// </summary>
         public static readonly DependencyProperty LoadedItemTemplateProperty = DependencyProperty.Register(

@@ -127,6 +127,7 @@ namespace System.Windows
     public partial class DependencyObject
     {
         private readonly Dictionary<DependencyProperty, object> values = new Dictionary<DependencyProperty, object>();
+        private List<KeyValuePair<DependencyProperty, Action<object>>> listeners;
 
         /// <summary>Every element shares the one UI dispatcher.</summary>
         public Dispatcher Dispatcher
@@ -165,11 +166,38 @@ namespace System.Windows
             this.OnValueChanged(dp, oldValue, dp.GetDefaultValue());
         }
 
+        /// <summary>Calls <paramref name="changed"/> with the new value each time the property changes (bindings).</summary>
+        internal void AddValueListener(DependencyProperty dp, Action<object> changed)
+        {
+            if (this.listeners == null)
+            {
+                this.listeners = new List<KeyValuePair<DependencyProperty, Action<object>>>();
+            }
+
+            this.listeners.Add(new KeyValuePair<DependencyProperty, Action<object>>(dp, changed));
+        }
+
         private void OnValueChanged(DependencyProperty dp, object oldValue, object newValue)
         {
-            if (!object.Equals(oldValue, newValue) && dp.Metadata.PropertyChangedCallback != null)
+            if (object.Equals(oldValue, newValue))
+            {
+                return;
+            }
+
+            if (dp.Metadata.PropertyChangedCallback != null)
             {
                 dp.Metadata.PropertyChangedCallback(this, new DependencyPropertyChangedEventArgs(dp, oldValue, newValue));
+            }
+
+            if (this.listeners != null)
+            {
+                foreach (KeyValuePair<DependencyProperty, Action<object>> listener in this.listeners.ToArray())
+                {
+                    if (listener.Key == dp)
+                    {
+                        listener.Value(newValue);
+                    }
+                }
             }
         }
     }

@@ -17,7 +17,7 @@ namespace PicasaPhone.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             string state = value.ToString();
-            string key = "UploadState_" + state;
+            string key = (state == "PendingCheckExist" ? "UpdateState_" : "UploadState_") + state;
             string message = StringResources.ResourceManager.GetString(key, culture);
             if (message == null)
             {

@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Xml.Serialization;
 using CommonLibrary;
-using PicasaPhone.Helpers;
 
 namespace PicasaPhone.Storage
 {

@@ -309,7 +309,7 @@ namespace PicasaPhone.ViewModels
                 });
             });
 
-            albumListing.GetPhoto(this.Id, fileName);
+            albumListing.GetPhoto(this.Id, fileName, 104, EntryFields.None);
         }
 
         #endregion

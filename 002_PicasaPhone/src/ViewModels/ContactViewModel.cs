@@ -2,9 +2,6 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Media.Imaging;
-using Google.GData.Photos;
-using PicasaPhone.Helpers;
-using urn = Google.GData.Photos;
 using PicasaPhone.Storage;
 
 namespace PicasaPhone.ViewModels

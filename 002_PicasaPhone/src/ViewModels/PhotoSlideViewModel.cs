@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
-using Google.GData.Photos;
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.Media;

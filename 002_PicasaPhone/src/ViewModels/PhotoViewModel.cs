@@ -407,7 +407,7 @@ namespace PicasaPhone.ViewModels
 				{
 					try
 					{
-						var response = request.EndGetResponse (asyncResult);
+						var response = request.EndGetResponse (s2);
 						var stream2 = response.GetResponseStream ();
 
 						PhotoCacheManager.Instance.AddPhoto (this.albumViewModel.UserId, albumId, photoId + (original ? "o" : ""), imageVersion, stream2);

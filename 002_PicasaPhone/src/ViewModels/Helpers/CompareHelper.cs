@@ -15,17 +15,16 @@ namespace PicasaPhone.ViewModels.Helpers
         public static void Compare<T>(
             IList<T> from, IList<T> to,
             IEqualityComparer<T> comparer,
-            Action<int, T> insert,
-            Action<int, T, T> assign, 
-            Action<int> remove)
+            Action<int, T> insertIndex,
+            Action<int, T, T> replace, 
+            Action<int> removeAt)
         {
-            // The exception for a null assign reports the parameter name "replace".
             if (from == null) throw new ArgumentNullException("from");
             if (to == null) throw new ArgumentNullException("to");
             if (comparer == null) throw new ArgumentNullException("comparer");
-            if (insert == null) throw new ArgumentNullException("insert");
-            if (assign == null) throw new ArgumentNullException("replace");
-            if (remove == null) throw new ArgumentNullException("remove");
+            if (insertIndex == null) throw new ArgumentNullException("insertIndex");
+            if (replace == null) throw new ArgumentNullException("replace");
+            if (removeAt == null) throw new ArgumentNullException("removeAt");
             // Both dictionaries use the given comparer, so items count as the same whenever the
             // comparer says they are equal.
             Dictionary<T, T> moveToValues = new Dictionary<T, T>(comparer);
@@ -44,7 +43,7 @@ namespace PicasaPhone.ViewModels.Helpers
                 }
                 else
                 {
-                    remove(fromIdx);
+                    removeAt(fromIdx);
                 }
             }
             for (int toIdx = 0; toIdx < to.Count; ++toIdx)
@@ -53,13 +52,13 @@ namespace PicasaPhone.ViewModels.Helpers
                 T moveFrom;
                 if (moveToValues.TryGetValue(item, out moveFrom))
                 {
-                    // assign receives the surviving from item and the matching to item, so the
+                    // replace receives the surviving from item and the matching to item, so the
                     // caller can keep the old instance at the new index.
-                    assign(toIdx, moveFrom, item);
+                    replace(toIdx, moveFrom, item);
                 }
                 else
                 {
-                    insert(toIdx, item);
+                    insertIndex(toIdx, item);
                 }
             }
         }

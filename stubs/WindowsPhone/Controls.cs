@@ -1,0 +1,607 @@
+// Stand-in for Silverlight's System.Windows.Controls: controls, panels and content hosts holding values (phone platform stand-in).
+namespace System.Windows
+{
+    using System.Collections.ObjectModel;
+
+    public abstract class PresentationFrameworkCollection<T> : Collection<T>
+    {
+    }
+}
+
+namespace System.Windows.Controls
+{
+    using System.Collections.Generic;
+    using System.Windows.Markup;
+    using System.Windows.Media;
+
+    public enum Orientation
+    {
+        Vertical,
+        Horizontal,
+    }
+
+    public enum ScrollBarVisibility
+    {
+        Disabled,
+        Auto,
+        Hidden,
+        Visible,
+    }
+
+    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
+
+    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
+
+    public class TextChangedEventArgs : RoutedEventArgs
+    {
+    }
+
+    public class SelectionChangedEventArgs : RoutedEventArgs
+    {
+        public SelectionChangedEventArgs(System.Collections.IList removedItems, System.Collections.IList addedItems)
+        {
+            this.RemovedItems = removedItems;
+            this.AddedItems = addedItems;
+        }
+
+        public System.Collections.IList AddedItems { get; private set; }
+
+        public System.Collections.IList RemovedItems { get; private set; }
+    }
+
+    /// <summary>Children of a panel: adding links the child to the panel (and loads it when the panel is live).</summary>
+    public sealed class UIElementCollection : PresentationFrameworkCollection<UIElement>
+    {
+        private readonly UIElement owner;
+
+        internal UIElementCollection(UIElement owner)
+        {
+            this.owner = owner;
+        }
+
+        protected override void InsertItem(int index, UIElement item)
+        {
+            base.InsertItem(index, item);
+            this.owner.AddVisualChild(item);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            UIElement item = this[index];
+            base.RemoveItem(index);
+            this.owner.RemoveVisualChild(item);
+        }
+
+        protected override void SetItem(int index, UIElement item)
+        {
+            UIElement old = this[index];
+            base.SetItem(index, item);
+            this.owner.RemoveVisualChild(old);
+            this.owner.AddVisualChild(item);
+        }
+
+        protected override void ClearItems()
+        {
+            List<UIElement> old = new List<UIElement>(this);
+            base.ClearItems();
+            foreach (UIElement item in old)
+            {
+                this.owner.RemoveVisualChild(item);
+            }
+        }
+    }
+
+    /// <summary>Shows content: an element as it is, other content through a DataTemplate (whose root gets the content as DataContext).</summary>
+    internal sealed class ContentSlot
+    {
+        private readonly UIElement owner;
+        private object shownContent;
+        private DataTemplate shownTemplate;
+
+        internal ContentSlot(UIElement owner)
+        {
+            this.owner = owner;
+        }
+
+        internal UIElement Child { get; private set; }
+
+        internal void Update(object content, DataTemplate template)
+        {
+            UIElement wanted = content as UIElement;
+            if (wanted == null && content != null && template != null)
+            {
+                wanted = content == this.shownContent && template == this.shownTemplate && this.Child != null
+                    ? this.Child
+                    : template.LoadContent() as UIElement;
+                FrameworkElement root = wanted as FrameworkElement;
+                if (root != null)
+                {
+                    root.DataContext = content;
+                }
+            }
+
+            this.shownContent = content;
+            this.shownTemplate = template;
+            if (wanted != this.Child)
+            {
+                this.owner.RemoveVisualChild(this.Child);
+                this.Child = wanted;
+                this.owner.AddVisualChild(wanted);
+            }
+        }
+
+        internal IList<UIElement> AsList()
+        {
+            return this.Child == null ? new UIElement[0] : new[] { this.Child };
+        }
+    }
+
+    public partial class Control : FrameworkElement
+    {
+        private static Control focused;
+
+        public bool IsEnabled { get; set; } = true;
+
+        public Brush Foreground { get; set; }
+
+        public Brush Background { get; set; }
+
+        public Thickness Padding { get; set; }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.TemplateRoot == null ? base.VisualChildren : new UIElement[] { this.TemplateRoot }; }
+        }
+
+        public bool Focus()
+        {
+            Control old = focused;
+            focused = this;
+            if (old != this)
+            {
+                if (old != null)
+                {
+                    old.RaiseLostFocus();
+                }
+
+                this.RaiseGotFocus();
+            }
+
+            return true;
+        }
+
+        internal static Control FindTemplatedParent(UIElement element)
+        {
+            UIElement child = element;
+            for (UIElement e = element.VisualParent as UIElement; e != null; child = e, e = e.VisualParent as UIElement)
+            {
+                Control control = e as Control;
+                if (control != null && control.TemplateRoot == child)
+                {
+                    return control;
+                }
+            }
+
+            return null;
+        }
+    }
+
+    [ContentProperty("Content")]
+    public partial class ContentControl : Control
+    {
+        private object content;
+        private DataTemplate contentTemplate;
+
+        public ContentControl()
+        {
+            this.Slot = new ContentSlot(this);
+        }
+
+        public object Content
+        {
+            get
+            {
+                return this.content;
+            }
+
+            set
+            {
+                object old = this.content;
+                this.content = value;
+                this.Slot.Update(value, this.contentTemplate);
+                this.OnContentChanged(old, value);
+            }
+        }
+
+        public DataTemplate ContentTemplate
+        {
+            get
+            {
+                return this.contentTemplate;
+            }
+
+            set
+            {
+                this.contentTemplate = value;
+                this.Slot.Update(this.content, value);
+            }
+        }
+
+        internal ContentSlot Slot { get; private set; }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.TemplateRoot == null ? this.Slot.AsList() : base.VisualChildren; }
+        }
+
+        protected virtual void OnContentChanged(object oldContent, object newContent)
+        {
+        }
+    }
+
+    /// <summary>Shows its own content, or, inside a ContentControl's template, that control's content.</summary>
+    [ContentProperty("Content")]
+    public partial class ContentPresenter : FrameworkElement
+    {
+        private object content;
+        private DataTemplate contentTemplate;
+        private readonly ContentSlot slot;
+
+        public ContentPresenter()
+        {
+            this.slot = new ContentSlot(this);
+        }
+
+        public object Content
+        {
+            get
+            {
+                return this.content;
+            }
+
+            set
+            {
+                this.content = value;
+                this.slot.Update(value, this.contentTemplate);
+            }
+        }
+
+        public DataTemplate ContentTemplate
+        {
+            get
+            {
+                return this.contentTemplate;
+            }
+
+            set
+            {
+                this.contentTemplate = value;
+                this.slot.Update(this.content, value);
+            }
+        }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get
+            {
+                if (this.content == null && this.contentTemplate == null)
+                {
+                    ContentControl owner = Control.FindTemplatedParent(this) as ContentControl;
+                    if (owner != null)
+                    {
+                        return owner.Slot.AsList();
+                    }
+                }
+
+                return this.slot.AsList();
+            }
+        }
+    }
+
+    [ContentProperty("Content")]
+    public partial class UserControl : Control
+    {
+        private UIElement content;
+
+        public UIElement Content
+        {
+            get
+            {
+                return this.content;
+            }
+
+            set
+            {
+                this.RemoveVisualChild(this.content);
+                this.content = value;
+                this.AddVisualChild(value);
+            }
+        }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.content == null ? base.VisualChildren : new[] { this.content }; }
+        }
+    }
+
+    [ContentProperty("Children")]
+    public partial class Panel : FrameworkElement
+    {
+        public Panel()
+        {
+            this.Children = new UIElementCollection(this);
+        }
+
+        public UIElementCollection Children { get; private set; }
+
+        public Brush Background { get; set; }
+
+        /// <summary>The items control this panel hosts the containers of.</summary>
+        internal ItemsControl ItemsOwner { get; set; }
+
+        /// <summary>False for a panel that generates its own containers through the generator.</summary>
+        internal virtual bool IsFilledByOwner
+        {
+            get { return true; }
+        }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.Children; }
+        }
+    }
+
+    public partial class StackPanel : Panel
+    {
+        public Orientation Orientation { get; set; }
+    }
+
+    public sealed class RowDefinitionCollection : PresentationFrameworkCollection<RowDefinition>
+    {
+    }
+
+    public sealed class ColumnDefinitionCollection : PresentationFrameworkCollection<ColumnDefinition>
+    {
+    }
+
+    public sealed class RowDefinition : DependencyObject
+    {
+        public GridLength Height { get; set; } = new GridLength(1, GridUnitType.Star);
+    }
+
+    public sealed class ColumnDefinition : DependencyObject
+    {
+        public GridLength Width { get; set; } = new GridLength(1, GridUnitType.Star);
+    }
+
+    public partial class Grid : Panel
+    {
+        public static readonly DependencyProperty RowProperty =
+            DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), null);
+
+        public static readonly DependencyProperty ColumnProperty =
+            DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), null);
+
+        public Grid()
+        {
+            this.RowDefinitions = new RowDefinitionCollection();
+            this.ColumnDefinitions = new ColumnDefinitionCollection();
+        }
+
+        public RowDefinitionCollection RowDefinitions { get; private set; }
+
+        public ColumnDefinitionCollection ColumnDefinitions { get; private set; }
+
+        public static void SetRow(FrameworkElement element, int value)
+        {
+            element.SetValue(RowProperty, value);
+        }
+
+        public static void SetColumn(FrameworkElement element, int value)
+        {
+            element.SetValue(ColumnProperty, value);
+        }
+    }
+
+    public partial class Canvas : Panel
+    {
+        public static readonly DependencyProperty LeftProperty =
+            DependencyProperty.RegisterAttached("Left", typeof(double), typeof(Canvas), null);
+
+        public static readonly DependencyProperty TopProperty =
+            DependencyProperty.RegisterAttached("Top", typeof(double), typeof(Canvas), null);
+
+        public static void SetLeft(UIElement element, double length)
+        {
+            element.SetValue(LeftProperty, length);
+        }
+
+        public static void SetTop(UIElement element, double length)
+        {
+            element.SetValue(TopProperty, length);
+        }
+    }
+
+    [ContentProperty("Child")]
+    public sealed partial class Border : FrameworkElement
+    {
+        private UIElement child;
+
+        public UIElement Child
+        {
+            get
+            {
+                return this.child;
+            }
+
+            set
+            {
+                this.RemoveVisualChild(this.child);
+                this.child = value;
+                this.AddVisualChild(value);
+            }
+        }
+
+        public Brush Background { get; set; }
+
+        public Brush BorderBrush { get; set; }
+
+        public Thickness BorderThickness { get; set; }
+
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.child == null ? new UIElement[0] : new[] { this.child }; }
+        }
+    }
+
+    [ContentProperty("Text")]
+    public sealed partial class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; } = string.Empty;
+    }
+
+    public partial class TextBox : Control
+    {
+        public static readonly DependencyProperty TextProperty =
+            DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata(string.Empty, OnTextChanged));
+
+        public event TextChangedEventHandler TextChanged;
+
+        public string Text
+        {
+            get { return (string)this.GetValue(TextProperty); }
+            set { this.SetValue(TextProperty, value ?? string.Empty); }
+        }
+
+        private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            TextBox box = (TextBox)d;
+            box.TextChanged?.Invoke(box, new TextChangedEventArgs { OriginalSource = box });
+        }
+    }
+
+    public sealed partial class PasswordBox : Control
+    {
+        public static readonly DependencyProperty PasswordProperty =
+            DependencyProperty.Register("Password", typeof(string), typeof(PasswordBox), new PropertyMetadata(string.Empty, OnPasswordChanged));
+
+        public event RoutedEventHandler PasswordChanged;
+
+        public string Password
+        {
+            get { return (string)this.GetValue(PasswordProperty); }
+            set { this.SetValue(PasswordProperty, value ?? string.Empty); }
+        }
+
+        private static void OnPasswordChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            PasswordBox box = (PasswordBox)d;
+            box.PasswordChanged?.Invoke(box, new RoutedEventArgs { OriginalSource = box });
+        }
+    }
+
+    public partial class Button : System.Windows.Controls.Primitives.ButtonBase
+    {
+    }
+
+    public sealed partial class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+
+        public Stretch Stretch { get; set; } = Stretch.Uniform;
+    }
+
+    public partial class ProgressBar : System.Windows.Controls.Primitives.RangeBase
+    {
+        public bool IsIndeterminate { get; set; }
+    }
+
+    public sealed partial class ScrollViewer : ContentControl
+    {
+        public static readonly DependencyProperty VerticalOffsetProperty =
+            DependencyProperty.Register("VerticalOffset", typeof(double), typeof(ScrollViewer), null);
+
+        public static readonly DependencyProperty HorizontalOffsetProperty =
+            DependencyProperty.Register("HorizontalOffset", typeof(double), typeof(ScrollViewer), null);
+
+        public double VerticalOffset
+        {
+            get { return (double)this.GetValue(VerticalOffsetProperty); }
+        }
+
+        public double HorizontalOffset
+        {
+            get { return (double)this.GetValue(HorizontalOffsetProperty); }
+        }
+
+        /// <summary>No layout measures the content here, so extent and viewport stay 0 unless the host sets them.</summary>
+        public double ViewportWidth { get; internal set; }
+
+        public double ViewportHeight { get; internal set; }
+
+        public double ExtentWidth { get; internal set; }
+
+        public double ExtentHeight { get; internal set; }
+
+        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; } = ScrollBarVisibility.Disabled;
+
+        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; } = ScrollBarVisibility.Visible;
+
+        public void ScrollToVerticalOffset(double offset)
+        {
+            this.SetValue(VerticalOffsetProperty, Math.Max(0, Math.Min(offset, this.ExtentHeight - this.ViewportHeight)));
+        }
+
+        public void ScrollToHorizontalOffset(double offset)
+        {
+            this.SetValue(HorizontalOffsetProperty, Math.Max(0, Math.Min(offset, this.ExtentWidth - this.ViewportWidth)));
+        }
+    }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    using System.Windows.Markup;
+
+    public abstract partial class ButtonBase : ContentControl
+    {
+        public event RoutedEventHandler Click;
+    }
+
+    [ContentProperty("Child")]
+    public sealed partial class Popup : FrameworkElement
+    {
+        private UIElement child;
+
+        public UIElement Child
+        {
+            get
+            {
+                return this.child;
+            }
+
+            set
+            {
+                this.RemoveVisualChild(this.child);
+                this.child = value;
+                this.AddVisualChild(value);
+            }
+        }
+
+        public bool IsOpen { get; set; }
+
+        internal override System.Collections.Generic.IList<UIElement> VisualChildren
+        {
+            get { return this.child == null ? new UIElement[0] : new[] { this.child }; }
+        }
+    }
+
+    public abstract partial class RangeBase : Control
+    {
+        public double Minimum { get; set; }
+
+        public double Maximum { get; set; } = 1;
+
+        public double Value { get; set; }
+    }
+}

@@ -1,0 +1,686 @@
+// Stand-in for Silverlight's runtime XAML loader (Application.LoadComponent, templates, default styles).
+namespace System.Windows
+{
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.IO;
+    using System.Linq;
+    using System.Reflection;
+    using System.Windows.Controls;
+    using System.Windows.Markup;
+    using System.Xml.Linq;
+
+    internal static class XamlLoader
+    {
+        private const string PresentationNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
+        private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
+        private const BindingFlags Instance = BindingFlags.Public | BindingFlags.Instance;
+
+        private static readonly string[] PresentationNamespaces =
+        {
+            "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Media",
+            "System.Windows.Media.Animation", "System.Windows.Media.Imaging", "System.Windows.Shapes", "System.Windows.Input",
+            "System.Windows.Data", "System.Windows.Navigation", "System.Windows.Documents",
+        };
+
+        private static readonly object Unset = new object();
+        private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+        private static readonly Dictionary<Assembly, ResourceDictionary> themes = new Dictionary<Assembly, ResourceDictionary>();
+
+        internal static void LoadComponent(object component, Uri resourceLocator)
+        {
+            string path = resourceLocator.OriginalString.TrimStart('/');
+            Assembly assembly = component.GetType().Assembly;
+            int marker = path.IndexOf(";component/", StringComparison.OrdinalIgnoreCase);
+            if (marker >= 0)
+            {
+                string name = path.Substring(0, marker);
+                assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.Load(name);
+                path = path.Substring(marker + ";component/".Length);
+            }
+
+            XElement root = Read(assembly, path);
+            if (root == null)
+            {
+                throw new IOException("XAML resource not found: " + resourceLocator.OriginalString);
+            }
+
+            var context = new Context(component, assembly, new List<ResourceDictionary>());
+            Scope(component, context.Names);
+            Apply(context, component, root);
+        }
+
+        internal static DependencyObject LoadTemplate(FrameworkTemplate template)
+        {
+            var context = new Context(template.Component, template.Assembly, template.ResourceScope);
+            object root = Create(context, template.Content);
+            Scope(root, context.Names);
+            return root as DependencyObject;
+        }
+
+        internal static Style FindDefaultStyle(object key)
+        {
+            Type type = key as Type;
+            if (type == null)
+            {
+                return null;
+            }
+
+            Style style = Application.Current == null ? null : Application.Current.Resources[type] as Style;
+            if (style != null)
+            {
+                return style;
+            }
+
+            ResourceDictionary theme;
+            lock (themes)
+            {
+                if (!themes.TryGetValue(type.Assembly, out theme))
+                {
+                    XElement root = Read(type.Assembly, "Themes/Generic.xaml");
+                    if (root != null)
+                    {
+                        theme = new ResourceDictionary();
+                        Apply(new Context(null, type.Assembly, new List<ResourceDictionary>()), theme, root);
+                    }
+
+                    themes[type.Assembly] = theme;
+                }
+            }
+
+            return theme == null ? null : theme[type] as Style;
+        }
+
+        internal static object FindSetter(Style style, string property)
+        {
+            for (Style s = style; s != null; s = s.BasedOn)
+            {
+                Setter setter = s.Setters.OfType<Setter>().FirstOrDefault(x => x.Property == property);
+                if (setter != null)
+                {
+                    return setter.Value;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>Sets the style's simple setters on the control, except where the control holds a local value.</summary>
+        internal static void ApplyStyle(Control control, Style style)
+        {
+            if (style == null)
+            {
+                return;
+            }
+
+            ApplyStyle(control, style.BasedOn);
+            foreach (Setter setter in style.Setters.OfType<Setter>())
+            {
+                PropertyInfo property = setter.Property == null ? null : Property(control.GetType(), setter.Property);
+                if (property == null || !property.CanWrite || setter.Property == "Template")
+                {
+                    continue;
+                }
+
+                DependencyProperty dp = DependencyProperty.Find(control.GetType(), setter.Property);
+                object value = setter.Value is string ? Convert((string)setter.Value, property.PropertyType, null) : setter.Value;
+                if (value != Unset && (value == null || property.PropertyType.IsInstanceOfType(value)) &&
+                    (dp == null || control.ReadLocalValue(dp) == DependencyProperty.UnsetValue))
+                {
+                    property.SetValue(control, value);
+                }
+            }
+        }
+
+        private static void Scope(object root, Dictionary<string, object> names)
+        {
+            var element = root as FrameworkElement;
+            if (element != null)
+            {
+                element.OwnNameScope = names;
+            }
+        }
+
+        private static XElement Read(Assembly assembly, string path)
+        {
+            string wanted = path.Replace('\\', '/');
+            string name = assembly.GetManifestResourceNames()
+                .FirstOrDefault(n => string.Equals(n.Replace('\\', '/'), wanted, StringComparison.OrdinalIgnoreCase));
+            if (name == null)
+            {
+                return null;
+            }
+
+            using (Stream stream = assembly.GetManifestResourceStream(name))
+            {
+                return XDocument.Load(stream).Root;
+            }
+        }
+
+        /// <summary>Creates the object an element declares, or null when its type is not known or cannot be made.</summary>
+        private static object Create(Context context, XElement element)
+        {
+            Type type = ResolveType(element.Name, context.Assembly);
+            if (type == null)
+            {
+                return null;
+            }
+
+            if (typeof(FrameworkTemplate).IsAssignableFrom(type))
+            {
+                var template = (FrameworkTemplate)Activator.CreateInstance(type);
+                template.Content = element.Elements().FirstOrDefault(e => e.Name.LocalName.IndexOf('.') < 0);
+                template.Component = context.Component;
+                template.Assembly = context.Assembly;
+                template.ResourceScope = new List<ResourceDictionary>(context.Resources);
+                ApplyAttributes(context, template, element);
+                return template;
+            }
+
+            if (type.GetConstructor(Type.EmptyTypes) == null || type == typeof(string))
+            {
+                object value = Convert(element.Value.Trim(), type, element);
+                return value == Unset ? null : value;
+            }
+
+            object instance = Activator.CreateInstance(type);
+            var named = instance as FrameworkElement;
+            if (named != null)
+            {
+                named.XamlNameScope = context.Names;
+            }
+
+            Apply(context, instance, element);
+            return instance;
+        }
+
+        private static void Apply(Context context, object target, XElement element)
+        {
+            PropertyInfo resourcesProperty = Property(target.GetType(), "Resources");
+            var resources = resourcesProperty == null ? null : resourcesProperty.GetValue(target) as ResourceDictionary;
+            if (resources != null)
+            {
+                context.Resources.Add(resources);
+            }
+
+            ApplyAttributes(context, target, element);
+            foreach (XElement child in element.Elements())
+            {
+                if (child.Name.NamespaceName != PresentationNs && !child.Name.NamespaceName.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                int dot = child.Name.LocalName.IndexOf('.');
+                if (dot < 0)
+                {
+                    object value = Create(context, child);
+                    if (value != null)
+                    {
+                        AddContent(target, new[] { value }, new[] { child });
+                    }
+
+                    continue;
+                }
+
+                var values = new List<object>();
+                var elements = new List<XElement>();
+                foreach (XElement item in child.Elements())
+                {
+                    object value = Create(context, item);
+                    if (value != null)
+                    {
+                        values.Add(value);
+                        elements.Add(item);
+                    }
+                }
+
+                string propertyName = child.Name.LocalName.Substring(dot + 1);
+                Type owner = ResolveType(child.Name.Namespace + child.Name.LocalName.Substring(0, dot), context.Assembly);
+                PropertyInfo property = Property(target.GetType(), propertyName);
+                if (property != null && (owner == null || owner.IsInstanceOfType(target)))
+                {
+                    if (!child.HasElements && property.CanWrite && child.Value.Length > 0)
+                    {
+                        SetProperty(context, target, property, child.Value, child);
+                    }
+                    else
+                    {
+                        Assign(target, property, values, elements);
+                    }
+                }
+                else if (owner != null)
+                {
+                    MethodInfo getter = owner.GetMethod("Get" + propertyName, BindingFlags.Public | BindingFlags.Static);
+                    var list = getter == null ? null : getter.Invoke(null, new[] { target }) as IList;
+                    if (list != null)
+                    {
+                        values.ForEach(v => list.Add(v));
+                    }
+                    else if (values.Count == 1 && AttachedSetter(owner, propertyName, target) != null)
+                    {
+                        AttachedSetter(owner, propertyName, target).Invoke(null, new[] { target, values[0] });
+                    }
+                }
+            }
+
+            string text = string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
+            if (text.Length > 0)
+            {
+                PropertyInfo content = ContentProperty(target.GetType());
+                if (content != null && content.CanWrite && content.PropertyType.IsAssignableFrom(typeof(string)))
+                {
+                    content.SetValue(target, text);
+                }
+            }
+
+            if (resources != null)
+            {
+                context.Resources.RemoveAt(context.Resources.Count - 1);
+            }
+        }
+
+        private static void ApplyAttributes(Context context, object target, XElement element)
+        {
+            foreach (XAttribute attribute in element.Attributes())
+            {
+                string ns = attribute.Name.NamespaceName;
+                string name = attribute.Name.LocalName;
+                if (attribute.IsNamespaceDeclaration)
+                {
+                    continue;
+                }
+
+                if (ns == XamlNs || (ns.Length == 0 && name == "Name"))
+                {
+                    if (name == "Name")
+                    {
+                        context.Names[attribute.Value] = target;
+                        PropertyInfo nameProperty = Property(target.GetType(), "Name");
+                        if (nameProperty != null && nameProperty.CanWrite && nameProperty.PropertyType == typeof(string))
+                        {
+                            nameProperty.SetValue(target, attribute.Value);
+                        }
+                    }
+
+                    continue;
+                }
+
+                if (ns.Length != 0 && ns != PresentationNs && !ns.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+
+                int dot = name.IndexOf('.');
+                if (dot >= 0)
+                {
+                    XNamespace ownerNs = ns.Length == 0 ? element.GetDefaultNamespace() : attribute.Name.Namespace;
+                    Type owner = ResolveType(ownerNs + name.Substring(0, dot), context.Assembly);
+                    PropertyInfo own = owner != null && owner.IsInstanceOfType(target) ? Property(target.GetType(), name.Substring(dot + 1)) : null;
+                    if (own != null)
+                    {
+                        SetProperty(context, target, own, attribute.Value, element);
+                    }
+                    else if (owner != null)
+                    {
+                        MethodInfo setter = AttachedSetter(owner, name.Substring(dot + 1), target);
+                        object value = setter == null ? Unset : Value(context, attribute.Value, setter.GetParameters()[1].ParameterType, element);
+                        if (value != Unset)
+                        {
+                            setter.Invoke(null, new[] { target, value });
+                        }
+                    }
+
+                    continue;
+                }
+
+                EventInfo e = target.GetType().GetEvent(name, Instance);
+                if (e != null)
+                {
+                    Wire(context.Component, target, e, attribute.Value);
+                    continue;
+                }
+
+                PropertyInfo property = Property(target.GetType(), name);
+                if (property != null && property.CanWrite)
+                {
+                    SetProperty(context, target, property, attribute.Value, element);
+                }
+            }
+        }
+
+        private static void SetProperty(Context context, object target, PropertyInfo property, string text, XElement element)
+        {
+            object value = Value(context, text, property.PropertyType, element);
+            if (value != Unset)
+            {
+                property.SetValue(target, value);
+            }
+        }
+
+        private static MethodInfo AttachedSetter(Type owner, string name, object target)
+        {
+            return owner.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m =>
+                m.Name == "Set" + name && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType.IsInstanceOfType(target));
+        }
+
+        /// <summary>Converts an attribute's text; markup extensions are not evaluated, except a {StaticResource} already in scope.</summary>
+        private static object Value(Context context, string text, Type type, XElement element)
+        {
+            if (text.StartsWith("{}", StringComparison.Ordinal))
+            {
+                return Convert(text.Substring(2), type, element);
+            }
+
+            if (!text.StartsWith("{", StringComparison.Ordinal))
+            {
+                return Convert(text, type, element);
+            }
+
+            string[] parts = text.Trim('{', '}', ' ').Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 2 && parts[0] == "StaticResource")
+            {
+                object found;
+                string key = parts[1].Trim();
+                for (int i = context.Resources.Count - 1; i >= 0; i--)
+                {
+                    if (context.Resources[i].TryGetValue(key, out found))
+                    {
+                        return type.IsInstanceOfType(found) ? found : Unset;
+                    }
+                }
+
+                if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out found) && type.IsInstanceOfType(found))
+                {
+                    return found;
+                }
+            }
+
+            return Unset;
+        }
+
+        /// <summary>Converts text to the type, or answers Unset when it cannot.</summary>
+        private static object Convert(string text, Type type, XElement element, int depth = 0)
+        {
+            try
+            {
+                Type nullable = Nullable.GetUnderlyingType(type);
+                type = nullable ?? type;
+                if (type == typeof(string) || type == typeof(object))
+                {
+                    return text;
+                }
+
+                if (type.IsEnum)
+                {
+                    return Enum.Parse(type, text, true);
+                }
+
+                if (type == typeof(double) && text == "Auto")
+                {
+                    return double.NaN;
+                }
+
+                if (type.IsPrimitive || type == typeof(decimal))
+                {
+                    return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                }
+
+                if (type == typeof(Uri))
+                {
+                    return new Uri(text, UriKind.RelativeOrAbsolute);
+                }
+
+                if (type == typeof(TimeSpan))
+                {
+                    return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
+                }
+
+                if (type == typeof(Type) && element != null)
+                {
+                    int colon = text.IndexOf(':');
+                    XNamespace ns = colon < 0 ? element.GetDefaultNamespace() : element.GetNamespaceOfPrefix(text.Substring(0, colon));
+                    return ns == null ? Unset : (object)ResolveType(ns + text.Substring(colon + 1), null) ?? Unset;
+                }
+
+                return depth > 2 ? Unset : ConvertByMembers(text.Trim(), type, element, depth);
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException || e is MissingMemberException)
+            {
+                return Unset;
+            }
+        }
+
+        /// <summary>Stand-in types: named static values, colours, number lists to constructors, one-argument constructors and factories.</summary>
+        private static object ConvertByMembers(string text, Type type, XElement element, int depth)
+        {
+            PropertyInfo named = type.GetProperty(text, BindingFlags.Public | BindingFlags.Static);
+            if (named != null && type.IsAssignableFrom(named.PropertyType))
+            {
+                return named.GetValue(null);
+            }
+
+            if (type.FullName == "System.Windows.Media.Color")
+            {
+                return ParseColor(text, type);
+            }
+
+            if (type.FullName == "System.Windows.GridLength" && text.EndsWith("*", StringComparison.Ordinal))
+            {
+                Type unit = type.Assembly.GetType("System.Windows.GridUnitType");
+                double stars = text.Length == 1 ? 1 : double.Parse(text.TrimEnd('*'), CultureInfo.InvariantCulture);
+                return Activator.CreateInstance(type, stars, Enum.Parse(unit, "Star"));
+            }
+
+            if (type.IsAbstract)
+            {
+                Type concrete = new[] { "System.Windows.Media.SolidColorBrush", "System.Windows.Media.Imaging.BitmapImage" }
+                    .Select(n => typeof(XamlLoader).Assembly.GetType(n)).FirstOrDefault(t => t != null && type.IsAssignableFrom(t));
+                return concrete == null ? Unset : Convert(text, concrete, element, depth + 1);
+            }
+
+            string[] numbers = text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (numbers.Length > 1 && numbers.All(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out double _)))
+            {
+                object[] args = numbers.Select(n => (object)double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+                ConstructorInfo ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), args.Length).ToArray());
+                if (ctor == null && args.Length == 2)
+                {
+                    args = new[] { args[0], args[1], args[0], args[1] };
+                    ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), 4).ToArray());
+                }
+
+                if (ctor != null)
+                {
+                    return ctor.Invoke(args);
+                }
+            }
+
+            foreach (MethodBase method in type.GetConstructors().Cast<MethodBase>().Concat(type.GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .Where(m => m.ReturnType == type && (m.Name == "op_Implicit" || m.Name == "Parse" || m.Name.StartsWith("From", StringComparison.Ordinal)))))
+            {
+                ParameterInfo[] parameters = method.GetParameters();
+                if (parameters.Length == 0 || parameters[0].ParameterType == type || parameters[0].ParameterType == typeof(object) ||
+                    parameters.Skip(1).Any(p => !p.IsDefined(typeof(ParamArrayAttribute)) && !p.IsOptional))
+                {
+                    continue;
+                }
+
+                object first = Convert(text, parameters[0].ParameterType, element, depth + 1);
+                if (first != Unset)
+                {
+                    object[] args = parameters.Select((p, i) => i == 0 ? first : p.IsOptional ? p.DefaultValue : Array.CreateInstance(p.ParameterType.GetElementType(), 0)).ToArray();
+                    return method is ConstructorInfo ? ((ConstructorInfo)method).Invoke(args) : method.Invoke(null, args);
+                }
+            }
+
+            PropertyInfo uriSource = Property(type, "UriSource");
+            if (uriSource != null && type.GetConstructor(Type.EmptyTypes) != null)
+            {
+                object image = Activator.CreateInstance(type);
+                uriSource.SetValue(image, new Uri(text, UriKind.RelativeOrAbsolute));
+                return image;
+            }
+
+            return Unset;
+        }
+
+        private static object ParseColor(string text, Type type)
+        {
+            if (!text.StartsWith("#", StringComparison.Ordinal))
+            {
+                Type colors = type.Assembly.GetType("System.Windows.Media.Colors");
+                PropertyInfo named = colors == null ? null : colors.GetProperty(text, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
+                return named == null ? Unset : named.GetValue(null);
+            }
+
+            string hex = text.Substring(1);
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                hex = string.Concat(hex.Select(c => new string(c, 2)));
+            }
+
+            uint argb = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture) | (hex.Length == 6 ? 0xFF000000 : 0);
+            MethodInfo fromArgb = type.GetMethod("FromArgb", new[] { typeof(byte), typeof(byte), typeof(byte), typeof(byte) });
+            return fromArgb == null ? Unset : fromArgb.Invoke(null, new object[] { (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb });
+        }
+
+        private static void Wire(object component, object target, EventInfo e, string handler)
+        {
+            for (Type type = component == null ? null : component.GetType(); type != null; type = type.BaseType)
+            {
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                {
+                    Delegate d = method.Name == handler ? Delegate.CreateDelegate(e.EventHandlerType, component, method, false) : null;
+                    if (d != null)
+                    {
+                        e.AddEventHandler(target, d);
+                        return;
+                    }
+                }
+            }
+
+            if (component != null)
+            {
+                throw new InvalidOperationException("XAML: no method " + handler + " on " + component.GetType() + " fits the event " + e.Name);
+            }
+        }
+
+        /// <summary>Adds children to the [ContentProperty] of the type, or to the object itself when it is a dictionary or list.</summary>
+        private static void AddContent(object target, IList<object> values, IList<XElement> elements)
+        {
+            PropertyInfo content = ContentProperty(target.GetType());
+            if (content != null)
+            {
+                Assign(target, content, values, elements);
+            }
+            else
+            {
+                Add(target, values, elements);
+            }
+        }
+
+        private static void Assign(object target, PropertyInfo property, IList<object> values, IList<XElement> elements)
+        {
+            object current = property.CanRead ? property.GetValue(target) : null;
+            if (values.Count == 1 && property.CanWrite && property.PropertyType.IsInstanceOfType(values[0]) &&
+                !(current is ResourceDictionary && !(values[0] is ResourceDictionary)))
+            {
+                property.SetValue(target, values[0]);
+            }
+            else if (current != null)
+            {
+                Add(current, values, elements);
+            }
+        }
+
+        private static void Add(object collection, IList<object> values, IList<XElement> elements)
+        {
+            var dictionary = collection as ResourceDictionary;
+            var list = collection as IList;
+            for (int i = 0; i < values.Count; i++)
+            {
+                if (dictionary != null)
+                {
+                    XAttribute key = elements[i].Attribute(XName.Get("Key", XamlNs)) ?? elements[i].Attribute(XName.Get("Name", XamlNs));
+                    object implicitKey = values[i] is Style ? ((Style)values[i]).TargetType : null;
+                    if (key != null || implicitKey != null)
+                    {
+                        dictionary[key != null ? key.Value : implicitKey] = values[i];
+                    }
+                }
+                else if (list != null)
+                {
+                    list.Add(values[i]);
+                }
+            }
+        }
+
+        private static PropertyInfo ContentProperty(Type type)
+        {
+            var attribute = type.GetCustomAttribute<ContentPropertyAttribute>(true);
+            return attribute == null ? null : Property(type, attribute.Name);
+        }
+
+        /// <summary>The most derived public instance property of that name (a base's hidden one is passed over).</summary>
+        private static PropertyInfo Property(Type type, string name)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                PropertyInfo property = t.GetProperty(name, Instance | BindingFlags.DeclaredOnly);
+                if (property != null)
+                {
+                    return property;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>Finds the CLR type of a XAML name in the stand-in, the component's assembly and its references, then anywhere loaded.</summary>
+        private static Type ResolveType(XName name, Assembly home)
+        {
+            string ns = name.NamespaceName;
+            string[] namespaces = ns == PresentationNs ? PresentationNamespaces :
+                ns.StartsWith("clr-namespace:", StringComparison.Ordinal) ? new[] { ns.Substring("clr-namespace:".Length).Split(';')[0] } : new string[0];
+            lock (types)
+            {
+                Type type;
+                if (!types.TryGetValue(name.ToString(), out type))
+                {
+                    IEnumerable<Assembly> assemblies = new[] { typeof(XamlLoader).Assembly, home }.Where(a => a != null)
+                        .Concat(home == null ? new Assembly[0] : home.GetReferencedAssemblies().Select(Assembly.Load))
+                        .Concat(AppDomain.CurrentDomain.GetAssemblies());
+                    type = namespaces.SelectMany(n => assemblies.Select(a => a.GetType(n + "." + name.LocalName))).FirstOrDefault(t => t != null);
+                    if (type != null)
+                    {
+                        types[name.ToString()] = type;
+                    }
+                }
+
+                return type;
+            }
+        }
+
+        private sealed class Context
+        {
+            public Context(object component, Assembly assembly, List<ResourceDictionary> resources)
+            {
+                this.Component = component;
+                this.Assembly = assembly;
+                this.Resources = resources;
+                this.Names = new Dictionary<string, object>();
+            }
+
+            public object Component { get; private set; }
+
+            public Assembly Assembly { get; private set; }
+
+            /// <summary>The resource dictionaries in scope, innermost last.</summary>
+            public List<ResourceDictionary> Resources { get; private set; }
+
+            public Dictionary<string, object> Names { get; private set; }
+        }
+    }
+}

@@ -1,0 +1,374 @@
+// Stand-in for the XNA pieces the phone app uses: the dispatcher pump, the media queue, the picture library over a folder, and Guide message boxes (phone platform stand-in).
+namespace Microsoft.Xna.Framework
+{
+    public static class FrameworkDispatcher
+    {
+        public static void Update()
+        {
+        }
+    }
+}
+
+namespace Microsoft.Xna.Framework.Media
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Windows.Media.Imaging;
+    using StbImageSharp;
+
+    public sealed class MediaQueue
+    {
+    }
+
+    public static class MediaPlayer
+    {
+        private static readonly MediaQueue queue = new MediaQueue();
+
+        public static MediaQueue Queue
+        {
+            get { return queue; }
+        }
+    }
+
+    /// <summary>The phone's pictures: the PHONE_PICTURES folder (default ./Pictures); subfolders are albums, image files pictures, a token a relative path.</summary>
+    public sealed class MediaLibrary : IDisposable
+    {
+        internal const string SavedPicturesAlbum = "Saved Pictures";
+
+        public MediaLibrary()
+        {
+            this.RootFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PHONE_PICTURES") ?? "Pictures");
+        }
+
+        internal string RootFolder { get; private set; }
+
+        public PictureAlbum RootPictureAlbum
+        {
+            get { return new PictureAlbum(this, this.RootFolder, null); }
+        }
+
+        public PictureCollection Pictures
+        {
+            get
+            {
+                List<Picture> all = new List<Picture>();
+                Stack<PictureAlbum> albums = new Stack<PictureAlbum>();
+                albums.Push(this.RootPictureAlbum);
+                while (albums.Count > 0)
+                {
+                    PictureAlbum album = albums.Pop();
+                    all.AddRange(album.Pictures);
+                    foreach (PictureAlbum child in album.Albums)
+                    {
+                        albums.Push(child);
+                    }
+                }
+
+                return new PictureCollection(all);
+            }
+        }
+
+        public Picture GetPictureFromToken(string token)
+        {
+            string path = Path.GetFullPath(Path.Combine(this.RootFolder, token.Replace('/', Path.DirectorySeparatorChar)));
+            if (!path.StartsWith(this.RootFolder, StringComparison.Ordinal) || !File.Exists(path))
+            {
+                throw new InvalidOperationException("No picture for token " + token);
+            }
+
+            string folder = Path.GetDirectoryName(path);
+            return new Picture(path, new PictureAlbum(this, folder, null));
+        }
+
+        public Picture SavePicture(string name, Stream source)
+        {
+            string folder = Path.Combine(this.RootFolder, SavedPicturesAlbum);
+            Directory.CreateDirectory(folder);
+            string baseName = Path.GetFileNameWithoutExtension(name), extension = Path.GetExtension(name);
+            string path = Path.Combine(folder, name);
+            for (int i = 1; File.Exists(path); i++)
+            {
+                path = Path.Combine(folder, baseName + " (" + i + ")" + extension);
+            }
+
+            using (FileStream file = File.Create(path))
+            {
+                source.CopyTo(file);
+            }
+
+            return new Picture(path, new PictureAlbum(this, folder, this.RootPictureAlbum));
+        }
+
+        public Picture SavePicture(string name, byte[] imageBuffer)
+        {
+            using (MemoryStream stream = new MemoryStream(imageBuffer))
+            {
+                return this.SavePicture(name, stream);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+
+        internal static bool IsPicture(string path)
+        {
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            return extension == ".jpg" || extension == ".jpeg" || extension == ".png";
+        }
+    }
+
+    public sealed class PictureAlbum : IDisposable
+    {
+        private readonly MediaLibrary library;
+        private readonly string folder;
+
+        internal PictureAlbum(MediaLibrary library, string folder, PictureAlbum parent)
+        {
+            this.library = library;
+            this.folder = folder;
+            this.Parent = parent;
+        }
+
+        public string Name
+        {
+            get { return this.folder == this.library.RootFolder ? string.Empty : Path.GetFileName(this.folder); }
+        }
+
+        public PictureAlbum Parent { get; private set; }
+
+        public PictureAlbumCollection Albums
+        {
+            get
+            {
+                IEnumerable<string> folders = Directory.Exists(this.folder) ? Directory.GetDirectories(this.folder).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
+                return new PictureAlbumCollection(folders.Select(f => new PictureAlbum(this.library, f, this)).ToList());
+            }
+        }
+
+        public PictureCollection Pictures
+        {
+            get
+            {
+                IEnumerable<string> files = Directory.Exists(this.folder) ? Directory.GetFiles(this.folder).Where(MediaLibrary.IsPicture).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
+                return new PictureCollection(files.Select(f => new Picture(f, this)).ToList());
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public sealed class Picture : IDisposable
+    {
+        private const int ThumbnailSize = 200;
+        private readonly string path;
+        private ImageInfo? info;
+
+        internal Picture(string path, PictureAlbum album)
+        {
+            this.path = path;
+            this.Album = album;
+        }
+
+        public string Name
+        {
+            get { return Path.GetFileName(this.path); }
+        }
+
+        public PictureAlbum Album { get; private set; }
+
+        public DateTime Date
+        {
+            get { return File.GetLastWriteTime(this.path); }
+        }
+
+        public int Width
+        {
+            get { return this.Info.Width; }
+        }
+
+        public int Height
+        {
+            get { return this.Info.Height; }
+        }
+
+        private ImageInfo Info
+        {
+            get
+            {
+                if (this.info == null)
+                {
+                    using (Stream stream = File.OpenRead(this.path))
+                    {
+                        this.info = ImageInfo.FromStream(stream) ?? new ImageInfo();
+                    }
+                }
+
+                return this.info.Value;
+            }
+        }
+
+        public Stream GetImage()
+        {
+            return File.OpenRead(this.path);
+        }
+
+        /// <summary>The picture scaled to fit 200 by 200, as JPEG.</summary>
+        public Stream GetThumbnail()
+        {
+            BitmapImage image = new BitmapImage();
+            using (Stream stream = this.GetImage())
+            {
+                image.SetSource(stream);
+            }
+
+            double scale = Math.Min(1.0, (double)ThumbnailSize / Math.Max(image.PixelWidth, image.PixelHeight));
+            MemoryStream thumbnail = new MemoryStream();
+            new WriteableBitmap(image).SaveJpeg(thumbnail, Math.Max(1, (int)(image.PixelWidth * scale)), Math.Max(1, (int)(image.PixelHeight * scale)), 0, 85);
+            thumbnail.Position = 0;
+            return thumbnail;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public sealed class PictureCollection : IEnumerable<Picture>, IDisposable
+    {
+        private readonly List<Picture> pictures;
+
+        internal PictureCollection(List<Picture> pictures)
+        {
+            this.pictures = pictures;
+        }
+
+        public int Count
+        {
+            get { return this.pictures.Count; }
+        }
+
+        public Picture this[int index]
+        {
+            get { return this.pictures[index]; }
+        }
+
+        public IEnumerator<Picture> GetEnumerator()
+        {
+            return this.pictures.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return this.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public sealed class PictureAlbumCollection : IEnumerable<PictureAlbum>, IDisposable
+    {
+        private readonly List<PictureAlbum> albums;
+
+        internal PictureAlbumCollection(List<PictureAlbum> albums)
+        {
+            this.albums = albums;
+        }
+
+        public int Count
+        {
+            get { return this.albums.Count; }
+        }
+
+        public PictureAlbum this[int index]
+        {
+            get { return this.albums[index]; }
+        }
+
+        public IEnumerator<PictureAlbum> GetEnumerator()
+        {
+            return this.albums.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return this.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
+
+namespace Microsoft.Xna.Framework.GamerServices
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Threading;
+    using System.Windows;
+
+    public enum MessageBoxIcon
+    {
+        None,
+        Error,
+        Warning,
+        Alert,
+    }
+
+    /// <summary>Message boxes are printed and answered with the focused button, through the dispatcher.</summary>
+    public static class Guide
+    {
+        public static IAsyncResult BeginShowMessageBox(string title, string text, IEnumerable<string> buttons, int focusButton, MessageBoxIcon icon, AsyncCallback callback, object state)
+        {
+            Console.WriteLine("[Guide] {0}: {1} [{2}] -> {3}", title, text, string.Join(", ", buttons), focusButton);
+            MessageBoxResult result = new MessageBoxResult(state, focusButton);
+            if (callback != null)
+            {
+                Deployment.Current.Dispatcher.BeginInvoke(() => callback(result));
+            }
+
+            return result;
+        }
+
+        public static int? EndShowMessageBox(IAsyncResult result)
+        {
+            return ((MessageBoxResult)result).Button;
+        }
+
+        private sealed class MessageBoxResult : IAsyncResult
+        {
+            public MessageBoxResult(object state, int? button)
+            {
+                this.AsyncState = state;
+                this.Button = button;
+            }
+
+            public int? Button { get; private set; }
+
+            public object AsyncState { get; private set; }
+
+            public WaitHandle AsyncWaitHandle
+            {
+                get { return new ManualResetEvent(true); }
+            }
+
+            public bool CompletedSynchronously
+            {
+                get { return false; }
+            }
+
+            public bool IsCompleted
+            {
+                get { return true; }
+            }
+        }
+    }
+}
