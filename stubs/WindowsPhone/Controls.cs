@@ -504,6 +504,10 @@ namespace System.Windows.Controls
     {
     }
 
+    public partial class CheckBox : System.Windows.Controls.Primitives.ToggleButton
+    {
+    }
+
     public sealed partial class Image : FrameworkElement
     {
         public ImageSource Source { get; set; }
@@ -566,6 +570,11 @@ namespace System.Windows.Controls.Primitives
     public abstract partial class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
+    }
+
+    public partial class ToggleButton : ButtonBase
+    {
+        public bool? IsChecked { get; set; } = false;
     }
 
     [ContentProperty("Child")]
