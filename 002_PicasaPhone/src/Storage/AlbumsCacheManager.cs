@@ -61,7 +61,7 @@ namespace PicasaPhone.Storage
                 {
                     // GetFileNames returns bare names, so each is joined back onto the directory
                     // before deleting.
-                    foreach (string file in storage.GetFileNames(filePath + "\\*.*"))
+                    foreach (string file in storage.GetFileNames(Path.Combine(filePath, "*.*")))
                     {
                         storage.DeleteFile(Path.Combine(filePath, file));
                     }
