@@ -1,0 +1,171 @@
+// Slide view (JOBS 7) and photo edit (JOBS 9), from the start through the app's own pages.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using CommonLibrary;
+using Google.DataAPI;
+using Google.DataAPI.Photo;
+using Google.DataAPI.Photo.Atom;
+using Microsoft.Phone.Marketplace;
+using Microsoft.Phone.Shell;
+using PicasaPhone.Storage;
+using PicasaPhone.ViewModels;
+using Xunit;
+
+namespace PicasaPhone.Tests
+{
+    public class SlideViewTests
+    {
+        [Fact]
+        public void SlideViewMovesShowsCommentsCaptionsSavesSetsBackgroundAndDeletes()
+        {
+            var (albumId, ids) = Seed(3);
+            AlbumSlideViewPage page = OpenSlideView(albumId, ids[0]);
+            var selected = (PhotoSlideViewModel)page.panorama.SelectedItem;
+            Assert.Equal(ids[0], selected.Id);
+
+            // swipe to the next photo: its comments load after the idle delay
+            var next = page.panorama.ItemsSource.Cast<PhotoSlideViewModel>().First(p => p != selected && p.Id == ids[1]);
+            page.panorama.DefaultItem = next;
+            selected = (PhotoSlideViewModel)page.panorama.SelectedItem;
+            Assert.Equal(ids[1], selected.Id);
+            AppHost.Run(() => selected.IsShowingDetails && selected.Comments.Count == 1);
+            Assert.Equal("Woof", selected.Comments[0].Body);
+
+            selected.NewCommentText = "Nice one";
+            AppHost.Tap(page, "AddCommentControl_SendClicked");
+            AppHost.Run(() => selected.NewCommentText == null);
+            Assert.Equal(new[] { "Woof", "Nice one" }, Comments(albumId, ids[1]));
+
+            AppHost.Tap(page, "OnAddCaptionButtonClick");
+            CaptionDialog(d => { d.Text = "At the sea"; d.OnSaveButtonClick(null, null); });
+            AppHost.Run(() => selected.Caption == "At the sea");
+            Assert.Equal("At the sea", ServerPhoto(albumId, ids[1]).Media.Description);
+            AppHost.Tap(page, "OnEditCaptionButtonClick");
+            CaptionDialog(d => { Assert.Equal("At the sea", d.Text); d.Text = "Sea"; d.OnSaveButtonClick(null, null); });
+            AppHost.Run(() => selected.Caption == "Sea");
+            AppHost.Tap(page, "OnEditCaptionButtonClick");
+            CaptionDialog(d => d.OnDeleteButtonClick(null, null));
+            AppHost.Run(() => string.IsNullOrEmpty(selected.Caption));
+            Assert.True(string.IsNullOrEmpty(ServerPhoto(albumId, ids[1]).Media.Description));
+
+            string saved = Path.Combine(Environment.GetEnvironmentVariable("PHONE_PICTURES"), "Saved Pictures");
+            AppHost.Tap(page, "OnSaveToPhoneMenuItemClick");
+            Assert.Contains("only available in the paid version", AppHost.Output.ToString());
+            Assert.False(Directory.Exists(saved));
+            LicenseInformation.Trial = false;
+            AppHost.Tap(page, "OnSaveToPhoneMenuItemClick");
+            AppHost.Run(() => Directory.Exists(saved) && Directory.GetFiles(saved).Length == 1);
+            Assert.Equal(Jpeg(64, 48, 1), File.ReadAllBytes(Directory.GetFiles(saved).Single()));
+
+            AppHost.Tap(page, "OnSetAsBackgroundMenuItemClick");
+            var crop = (CropSelectionControl)page.cropSelectionContainer.Children.Single();
+            crop.Height = 300; // as a layout pass fills the frame over the photo (the last change raises SizeChanged with both)
+            crop.Width = 400;
+            var done = page.ApplicationBar.Buttons.Cast<ApplicationBarIconButton>().Single(b => b.Text == "done");
+            AppHost.Tap(page, "OnSetAsBackgroundDoneButtonClick", done);
+            Stream background = null;
+            AppHost.Run(() => BackgroundPhotoManager.Instance.TryGetBackground(out background));
+            var image = new BitmapImage();
+            using (background) { image.SetSource(background); }
+            Assert.Equal(new[] { 1066, 800 }, new[] { image.PixelWidth, image.PixelHeight });
+
+            AppHost.Tap(page, "OnDeleteMenuItemClick");
+            Assert.Contains("Are you sure you want to delete this photo?", AppHost.Output.ToString());
+            // the "ok" answer of that prompt
+            Exception error = new Exception();
+            ((AlbumViewModelBase)page.DataContext).DeleteImage(ids[1], e => error = e);
+            AppHost.Run(() => error == null && ((PhotoSlideViewModel)page.panorama.SelectedItem).Id != ids[1]);
+            Assert.Equal(new[] { ids[0], ids[2] }, Photos(albumId).Select(p => p.Id).OrderBy(i => i));
+        }
+
+        private static AlbumSlideViewPage OpenSlideView(string albumId, string photoId)
+        {
+            AppHost.Start();
+            AppHost.SignIn("alice", "secret");
+            var album = App.MainViewModel.CatalogViewModel.Albums.Single(a => a.Id == albumId);
+            PhoneApplicationService.Current.SetPageArgument(new AlbumSlideViewPage.Arguments { UserId = "default", AlbumData = album.AlbumData, PhotoId = photoId });
+            AppHost.App.RootFrame.Navigate(AlbumSlideViewPage.PageUri);
+            var page = AppHost.Page<AlbumSlideViewPage>();
+            AppHost.Run(() => page.panorama.SelectedItem != null);
+            return page;
+        }
+
+        private static void CaptionDialog(Action<EditCaptionDialog> act)
+        {
+            act(WpfHelpers.FindVisualChild<EditCaptionDialog>(AppHost.App.RootFrame));
+            AppHost.Pump();
+        }
+
+        /// <summary>An album of alice's with n photos of 64x48 (the second one commented by bob).</summary>
+        private static (string, string[]) Seed(int n)
+        {
+            TestService.Start();
+            var alice = Login("alice@gmail.com", "secret");
+            var catalog = new CatalogListing(alice);
+            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum("Slides", DateTime.UtcNow, null, AccessType.Public));
+            string albumId = catalog.Albums.Single().Id;
+            var ids = Enumerable.Range(0, n).Select(i =>
+            {
+                var photos = new AlbumListing(alice);
+                Assert.Null(Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Jpeg(64, 48, i)))).Error);
+                return photos.Photos.Single().Id;
+            }).ToArray();
+            var bob = new CommentListing(Login("bob@gmail.com", "pw"));
+            Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, ids[1], "Woof"));
+            return (albumId, ids);
+        }
+
+        private static AtomPhotoEntry[] Photos(string albumId)
+        {
+            var listing = new AlbumListing(Login("alice@gmail.com", "secret"));
+            Assert.Null(Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId)).Error);
+            return listing.Photos.ToArray();
+        }
+
+        private static AtomPhotoEntry ServerPhoto(string albumId, string photoId)
+        {
+            return Photos(albumId).Single(p => p.Id == photoId);
+        }
+
+        private static string[] Comments(string albumId, string photoId)
+        {
+            var listing = new CommentListing(Login("alice@gmail.com", "secret"));
+            Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId, photoId));
+            return listing.Comments.Select(c => c.Content).ToArray();
+        }
+
+        private static byte[] Jpeg(int width, int height, int shade)
+        {
+            var bitmap = new WriteableBitmap(width, height);
+            for (int i = 0; i < bitmap.Pixels.Length; i++)
+            {
+                bitmap.Pixels[i] = unchecked((int)0xFF000000) | (shade * 60 << 16) | (i % width * 3 << 8) | (i / width * 4);
+            }
+
+            var stream = new MemoryStream();
+            bitmap.SaveJpeg(stream, width, height, 0, 90);
+            return stream.ToArray();
+        }
+
+        private static LoginSession Login(string user, string password)
+        {
+            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
+            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            return done.Task.Result.Session;
+        }
+
+        private static OperationCompletedEventArgs Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
+        {
+            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
+            subscribe((s, e) => done.TrySetResult(e));
+            call();
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            return done.Task.Result;
+        }
+    }
+}
