@@ -69,9 +69,7 @@ namespace PicasaPhone.Tests
             AppHost.Tap(page, "OnSetAsBackgroundDoneButtonClick", done);
             Stream background = null;
             AppHost.Run(() => BackgroundPhotoManager.Instance.TryGetBackground(out background));
-            var image = new BitmapImage();
-            using (background) { image.SetSource(background); }
-            Assert.Equal(new[] { 1066, 800 }, new[] { image.PixelWidth, image.PixelHeight });
+            using (background) { Assert.Equal(new[] { 1066, 800 }, Size(background)); }
 
             AppHost.Tap(page, "OnDeleteMenuItemClick");
             Assert.Contains("Are you sure you want to delete this photo?", AppHost.Output.ToString());
@@ -80,6 +78,58 @@ namespace PicasaPhone.Tests
             ((AlbumViewModelBase)page.DataContext).DeleteImage(ids[1], e => error = e);
             AppHost.Run(() => error == null && ((PhotoSlideViewModel)page.panorama.SelectedItem).Id != ids[1]);
             Assert.Equal(new[] { ids[0], ids[2] }, Photos(albumId).Select(p => p.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void PhotoEditRotatesCropsThenReplacesOrSavesANewCopy()
+        {
+            var (albumId, ids) = Seed(2);
+            AlbumSlideViewPage slide = OpenSlideView(albumId, ids[0]);
+            long version = ServerPhoto(albumId, ids[0]).ImageVersion;
+
+            PhotoEditPage page = OpenEdit(slide);
+            AppHost.Tap(page, "OnRotateClockwiseMenuItemClick");
+            AppHost.Tap(page, "OnAspectRatio1_1MenuItemClick");
+            AppHost.Tap(page, "OnDoneMenuItemClick");
+            Assert.Contains("Are you sure you want to replace the original photo? [replace, save new copy] -> 0", AppHost.Output.ToString());
+            Assert.Same(slide, AppHost.Page<AlbumSlideViewPage>());
+            var replaced = ServerPhoto(albumId, ids[0]);
+            Assert.NotEqual(version, replaced.ImageVersion);
+            // rotated to 48x64, then the 1:1 frame (300x300 over the 400x300 area) keeps 36x64
+            Assert.Equal(new[] { 36UL, 64UL }, new[] { replaced.Width, replaced.Height });
+            Assert.Equal(new[] { 36, 64 }, Size(new MemoryStream(TestService.Download(replaced.Media.Content.Url))));
+            AppHost.Run(() => ((PhotoSlideViewModel)slide.panorama.SelectedItem).Width == 36);
+            Assert.Equal(new[] { 36, 64 }, new[] { ((PhotoSlideViewModel)slide.panorama.SelectedItem).Source.PixelWidth, ((PhotoSlideViewModel)slide.panorama.SelectedItem).Height });
+
+            // "save new copy": what the prompt's second answer does with the edited photo
+            page = OpenEdit(slide);
+            AppHost.Tap(page, "OnRotateCounterClockwiseMenuItemClick");
+            var edit = (PhotoEditViewModel)page.DataContext;
+            edit.Commit(page.cropSelectionControl.GetCropRegion());
+            var album = App.MainViewModel.CatalogViewModel.Albums.Single(a => a.Id == albumId);
+            string newId = null;
+            album.AddPhoto("copy.jpg", edit.PhotoStream, (e, id) => newId = id);
+            AppHost.Run(() => newId != null);
+            var copy = ServerPhoto(albumId, newId);
+            Assert.Equal(new[] { 64UL, 36UL }, new[] { copy.Width, copy.Height });
+            Assert.Equal(3, Photos(albumId).Length);
+        }
+
+        private static PhotoEditPage OpenEdit(AlbumSlideViewPage slide)
+        {
+            AppHost.Tap(slide, "OnEditPhotoMenuItemClick");
+            var page = AppHost.Page<PhotoEditPage>();
+            AppHost.Run(() => page.DataContext is PhotoEditViewModel && page.cropSelectionControl.Visibility == Visibility.Visible);
+            page.photoGrid.Height = 300; // as a layout pass sizes the photo area (the last change raises SizeChanged with both)
+            page.photoGrid.Width = 400;
+            return page;
+        }
+
+        private static int[] Size(Stream jpeg)
+        {
+            var image = new BitmapImage();
+            image.SetSource(jpeg);
+            return new[] { image.PixelWidth, image.PixelHeight };
         }
 
         private static AlbumSlideViewPage OpenSlideView(string albumId, string photoId)
