@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
+using CommonLibrary.ApplicationBar;
 using Google.DataAPI;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
@@ -115,6 +116,23 @@ namespace PicasaPhone.Tests
             Assert.Equal(3, Photos(albumId).Length);
         }
 
+        [Fact]
+        public void FriendsPhotosOfferNoEditingAndAFailedCaptionSaveIsReported()
+        {
+            var (albumId, ids) = Seed(2);
+            AlbumSlideViewPage page = OpenSlideView(albumId, ids[1], "bob", "pw", "alice");
+            var selected = (PhotoSlideViewModel)page.panorama.SelectedItem;
+            Assert.Equal(ids[1], selected.Id);
+            Assert.False(selected.CanEditCaption);
+            Assert.False(page.ApplicationBar.FindMenuItem("editPhoto").IsEnabled);
+            Assert.False(page.ApplicationBar.FindMenuItem("deletePhoto").IsEnabled);
+
+            AppHost.Tap(page, "OnAddCaptionButtonClick");
+            CaptionDialog(d => { d.Text = "Mine now"; d.OnSaveButtonClick(null, null); });
+            AppHost.Run(() => AppHost.Output.ToString().Contains("Unable to update the photo caption at this time"));
+            Assert.True(string.IsNullOrEmpty(ServerPhoto(albumId, ids[1]).Media.Description));
+        }
+
         private static PhotoEditPage OpenEdit(AlbumSlideViewPage slide)
         {
             AppHost.Tap(slide, "OnEditPhotoMenuItemClick");
@@ -132,12 +150,12 @@ namespace PicasaPhone.Tests
             return new[] { image.PixelWidth, image.PixelHeight };
         }
 
-        private static AlbumSlideViewPage OpenSlideView(string albumId, string photoId)
+        private static AlbumSlideViewPage OpenSlideView(string albumId, string photoId, string user = "alice", string password = "secret", string owner = "default")
         {
             AppHost.Start();
-            AppHost.SignIn("alice", "secret");
-            var album = App.MainViewModel.CatalogViewModel.Albums.Single(a => a.Id == albumId);
-            PhoneApplicationService.Current.SetPageArgument(new AlbumSlideViewPage.Arguments { UserId = "default", AlbumData = album.AlbumData, PhotoId = photoId });
+            AppHost.SignIn(user, password);
+            var album = owner == "default" ? App.MainViewModel.CatalogViewModel.Albums.Single(a => a.Id == albumId).AlbumData : new PicasaPhone.Data.Album { Id = albumId };
+            PhoneApplicationService.Current.SetPageArgument(new AlbumSlideViewPage.Arguments { UserId = owner, AlbumData = album, PhotoId = photoId });
             AppHost.App.RootFrame.Navigate(AlbumSlideViewPage.PageUri);
             var page = AppHost.Page<AlbumSlideViewPage>();
             AppHost.Run(() => page.panorama.SelectedItem != null);
