@@ -1,0 +1,113 @@
+// JOBS 3-5: the main page after sign-in, my albums, people.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using CommonLibrary;
+using Google.DataAPI;
+using Google.DataAPI.Photo;
+using Google.DataAPI.Photo.Atom;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Marketplace;
+using PicasaPhone.Storage;
+using PicasaPhone.ViewModels;
+using Xunit;
+
+namespace PicasaPhone.Tests
+{
+    public class BrowseTests
+    {
+        public BrowseTests()
+        {
+            TestService.Start();
+        }
+
+        [Fact]
+        public void MainPageShowsRecentPhotosCommentsAndBackgroundAndOpensThem()
+        {
+            var alice = Login("alice@gmail.com", "secret");
+            var albumId = NewAlbum(alice, "Recent", AccessType.Public);
+            var photos = new AlbumListing(alice);
+            for (int i = 0; i < 9; i++)
+            {
+                Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Jpeg(40 + i, 30))));
+            }
+
+            var bob = new CommentListing(Login("bob@gmail.com", "pw"));
+            for (int i = 0; i < 11; i++)
+            {
+                Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[i % 9].Id, "nice " + i));
+            }
+
+            AppHost.Start();
+            var page = AppHost.Page<MainPage>();
+            Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
+            AppHost.SignIn("alice@gmail.com", "secret");
+            var main = App.MainViewModel;
+
+            Assert.Equal(photos.Photos.Skip(1).Reverse().Select(p => p.Id), main.RecentPhotosViewModel.Images.Select(p => p.Id));
+            Assert.Equal(Enumerable.Range(1, 10).Reverse().Select(i => "nice " + i), main.RecentNewsViewModel.NewsItems.Select(n => n.Comment.Body));
+            AppHost.Run(() => main.RecentPhotosViewModel.Images.All(p => p.Thumbnail.Source != null) && main.RecentNewsViewModel.NewsItems.All(n => n.Thumbnail.Source != null));
+            Assert.Equal(40 + 8, main.RecentPhotosViewModel.Images[0].Thumbnail.Source.PixelWidth);
+            Assert.Equal("Recent", main.RecentNewsViewModel.NewsItems[0].Album);
+
+            page.RecentPhotosItemsControl.ItemsSource = main.RecentPhotosViewModel.Images;
+            AppHost.Tap(page, "RecentPhotoClick", ItemButton(page.RecentPhotosItemsControl, main.RecentPhotosViewModel.Images[2]));
+            var slide = AppHost.Page<AlbumSlideViewPage>();
+            AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[6].Id);
+            Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
+            BackgroundPhotoManager.Instance.UpdateBackground(new MemoryStream(Jpeg(20, 10)));
+            AppHost.App.RootFrame.PressBackKey();
+
+            page = AppHost.Page<MainPage>();
+            Assert.Equal(20, ((BitmapImage)((ImageBrush)page.mainPanorama.Background).ImageSource).PixelWidth);
+            page.RecentNewsItemsControl.ItemsSource = main.RecentNewsViewModel.NewsItems;
+            AppHost.Tap(page, "RecentNewsClick", ItemButton(page.RecentNewsItemsControl, main.RecentNewsViewModel.NewsItems[0]));
+            slide = AppHost.Page<AlbumSlideViewPage>();
+            AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[1].Id);
+        }
+
+        private static Button ItemButton(ItemsControl control, object item)
+        {
+            return WpfHelpers.GetVisualDescendents<Button>(control, true).First(b => b.DataContext == item);
+        }
+
+        internal static LoginSession Login(string user, string password)
+        {
+            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
+            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            return done.Task.Result.Session;
+        }
+
+        internal static string NewAlbum(LoginSession session, string title, AccessType access)
+        {
+            var catalog = new CatalogListing(session);
+            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum(title, DateTime.UtcNow, null, access));
+            return catalog.Albums.Single().Id;
+        }
+
+        internal static void Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
+        {
+            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
+            subscribe((s, e) => done.TrySetResult(e));
+            call();
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(done.Task.Result.Error);
+        }
+
+        /// <summary>A real JPEG of the given size, as a phone photo would be.</summary>
+        internal static byte[] Jpeg(int width, int height)
+        {
+            var bitmap = new WriteableBitmap(width, height);
+            var memory = new MemoryStream();
+            bitmap.SaveJpeg(memory, width, height, 0, 90);
+            return memory.ToArray();
+        }
+    }
+}
