@@ -72,6 +72,89 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[1].Id);
         }
 
+        [Fact]
+        public void MyAlbumsListCachedThenSyncedAndAddAlbumIsPaid()
+        {
+            var dave = Login("dave@gmail.com", "pw4");
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var coverId = NewAlbum(dave, "Cover " + tag, AccessType.Private);
+            var photos = new AlbumListing(dave);
+            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(coverId, "c.jpg", new MemoryStream(Jpeg(33, 22))));
+
+            AppHost.Start();
+            AppHost.SignIn("dave@gmail.com", "pw4");
+            AppHost.Tap(AppHost.Page<MainPage>(), "MyAlbumsButton_Click");
+            var page = AppHost.Page<CatalogPage>();
+            var catalog = App.MainViewModel.CatalogViewModel;
+            Assert.Equal("my photos", page.PageTitle.Text);
+            AppHost.Run(() => catalog.Albums.Any(a => a.Id == coverId && a.CoverThumbnail.Source != null));
+            Assert.Equal(33, catalog.Albums.Single(a => a.Id == coverId).CoverThumbnail.Source.PixelWidth);
+
+            // Added elsewhere: the next start shows the cached list first, then the synced one.
+            var laterId = NewAlbum(dave, "Later " + tag, AccessType.Public);
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("dave@gmail.com", "pw4");
+            catalog = App.MainViewModel.CatalogViewModel;
+            Assert.Equal("Cover " + tag, catalog.Albums.Single(a => a.Id == coverId).Title);
+            Assert.DoesNotContain(catalog.Albums, a => a.Id == laterId);
+            AppHost.Tap(AppHost.Page<MainPage>(), "MyAlbumsButton_Click");
+            page = AppHost.Page<CatalogPage>();
+            AppHost.Run(() => catalog.Albums.Any(a => a.Id == laterId));
+
+            AppHost.Tap(page, "AddAlbumAppbarButton_Click");
+            var properties = AppHost.Page<AlbumPropertiesPage>();
+            var form = (AlbumPropertiesPage.AlbumPropertiesViewModel)properties.DataContext;
+            form.Title = "Hiking " + tag;
+            form.Description = "Alps";
+            form.AccessType = AccessType.Public;
+            AppHost.Tap(properties, "OnTextBoxTextChanged", WpfHelpers.FindVisualChild<TextBox>(properties));
+            AppHost.Tap(properties, "ApplicationBarCheck_Click");
+            Assert.Contains("Add album is only available in the paid version", AppHost.Output.ToString());
+            Assert.Same(properties, AppHost.App.RootFrame.Content);
+
+            LicenseInformation.Trial = false;
+            AppHost.Tap(properties, "ApplicationBarCheck_Click");
+            AppHost.Page<CatalogPage>();
+            AppHost.Run(() => catalog.Albums.Any(a => a.Title == "Hiking " + tag));
+            var server = new CatalogListing(dave);
+            Await(h => server.RefreshCompleted += h, () => server.Refresh("dave"));
+            var added = server.Albums.Single(a => a.Media.Title == "Hiking " + tag);
+            Assert.Equal(new object[] { "Alps", AccessType.Public, DateTime.Today.ToUniversalTime() }, new object[] { added.Media.Description, added.Access, added.Timestamp });
+        }
+
+        [Fact]
+        public void PeopleGroupedByLetterOpenAFriendsPublicAlbums()
+        {
+            var bob = Login("bob@gmail.com", "pw");
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var open = NewAlbum(bob, "Open " + tag, AccessType.Public);
+            var hidden = NewAlbum(bob, "Hidden " + tag, AccessType.Private);
+
+            AppHost.Start();
+            AppHost.SignIn("alice@gmail.com", "secret");
+            AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click");
+            var page = AppHost.Page<FriendsPage>();
+            var people = App.MainViewModel.ContactsViewModel;
+            AppHost.Run(() => people.ContactGroups != null && people.ContactGroups.SelectMany(g => g).All(c => c.Thumbnail.Source != null));
+            Assert.Equal(new[] { "b:bob", "c:carol" }, people.ContactGroups.SelectMany(g => g.Select(c => g.Key + ":" + c.Nickname)));
+
+            page.FriendsLongListSelector.ItemsSource = people.ContactGroups;
+            page.FriendsLongListSelector.SelectedItem = people.ContactGroups[3][0];
+            Assert.Contains("View people album is only available in the paid version", AppHost.Output.ToString());
+            AppHost.Pump();
+            Assert.Same(page, AppHost.App.RootFrame.Content);
+
+            LicenseInformation.Trial = false;
+            page.FriendsLongListSelector.SelectedItem = people.ContactGroups[2][0];
+            var catalogPage = AppHost.Page<CatalogPage>();
+            Assert.Equal("bob", catalogPage.PageTitle.Text);
+            AppHost.Run(() => catalogPage.DataContext is CatalogViewModel && ((CatalogViewModel)catalogPage.DataContext).IsAlbumsLoaded);
+            var albums = ((CatalogViewModel)catalogPage.DataContext).Albums;
+            Assert.Contains(albums, a => a.Id == open && a.Title == "Open " + tag);
+            Assert.DoesNotContain(albums, a => a.Id == hidden);
+            Assert.All(albums, a => Assert.Equal("bob", a.UserId));
+        }
+
         private static Button ItemButton(ItemsControl control, object item)
         {
             return WpfHelpers.GetVisualDescendents<Button>(control, true).First(b => b.DataContext == item);
