@@ -70,6 +70,16 @@ namespace PicasaPhone.Tests
             AppHost.Tap(page, "RecentNewsClick", ItemButton(page.RecentNewsItemsControl, main.RecentNewsViewModel.NewsItems[0]));
             slide = AppHost.Page<AlbumSlideViewPage>();
             AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[1].Id);
+
+            // The next start shows the cached lists, then syncs them with what came since.
+            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "new.jpg", new MemoryStream(Jpeg(60, 30))));
+            Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[9].Id, "fresh"));
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("alice@gmail.com", "secret");
+            main = App.MainViewModel;
+            AppHost.Run(() => main.RecentNewsViewModel.NewsItems[0].Comment.Body == "fresh" && main.RecentPhotosViewModel.Images[0].Id == photos.Photos[9].Id);
+            Assert.Equal(new[] { 10, 8 }, new[] { main.RecentNewsViewModel.NewsItems.Count, main.RecentPhotosViewModel.Images.Count });
+            AppHost.Run(() => main.RecentNewsViewModel.NewsItems[0].Thumbnail.Source?.PixelWidth == 60 && main.RecentPhotosViewModel.Images[0].Thumbnail.Source != null);
         }
 
         [Fact]
@@ -101,6 +111,13 @@ namespace PicasaPhone.Tests
             page = AppHost.Page<CatalogPage>();
             AppHost.Run(() => catalog.Albums.Any(a => a.Id == laterId));
 
+            // Back from the form drops the new album.
+            AppHost.Tap(page, "AddAlbumAppbarButton_Click");
+            ((AlbumPropertiesPage.AlbumPropertiesViewModel)AppHost.Page<AlbumPropertiesPage>().DataContext).Title = "Nope " + tag;
+            AppHost.App.RootFrame.PressBackKey();
+            page = AppHost.Page<CatalogPage>();
+            AppHost.Pump();
+
             AppHost.Tap(page, "AddAlbumAppbarButton_Click");
             var properties = AppHost.Page<AlbumPropertiesPage>();
             var form = (AlbumPropertiesPage.AlbumPropertiesViewModel)properties.DataContext;
@@ -118,6 +135,7 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => catalog.Albums.Any(a => a.Title == "Hiking " + tag));
             var server = new CatalogListing(dave);
             Await(h => server.RefreshCompleted += h, () => server.Refresh("dave"));
+            Assert.DoesNotContain(server.Albums, a => a.Media.Title == "Nope " + tag);
             var added = server.Albums.Single(a => a.Media.Title == "Hiking " + tag);
             Assert.Equal(new object[] { "Alps", AccessType.Public, DateTime.Today.ToUniversalTime() }, new object[] { added.Media.Description, added.Access, added.Timestamp });
         }
