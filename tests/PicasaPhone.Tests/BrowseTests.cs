@@ -1,0 +1,214 @@
+// JOBS 3-5: the main page after sign-in, my albums, people.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using CommonLibrary;
+using Google.DataAPI;
+using Google.DataAPI.Photo;
+using Google.DataAPI.Photo.Atom;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Marketplace;
+using PicasaPhone.Storage;
+using PicasaPhone.ViewModels;
+using Xunit;
+
+namespace PicasaPhone.Tests
+{
+    public class BrowseTests
+    {
+        public BrowseTests()
+        {
+            TestService.Start();
+        }
+
+        [Fact]
+        public void MainPageShowsRecentPhotosCommentsAndBackgroundAndOpensThem()
+        {
+            var alice = Login("alice@gmail.com", "secret");
+            var albumId = NewAlbum(alice, "Recent", AccessType.Public);
+            var photos = new AlbumListing(alice);
+            for (int i = 0; i < 9; i++)
+            {
+                Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Jpeg(40 + i, 30))));
+            }
+
+            var bob = new CommentListing(Login("bob@gmail.com", "pw"));
+            for (int i = 0; i < 11; i++)
+            {
+                Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[i % 9].Id, "nice " + i));
+            }
+
+            AppHost.Start();
+            var page = AppHost.Page<MainPage>();
+            Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
+            AppHost.SignIn("alice@gmail.com", "secret");
+            var main = App.MainViewModel;
+
+            Assert.Equal(photos.Photos.Skip(1).Reverse().Select(p => p.Id), main.RecentPhotosViewModel.Images.Select(p => p.Id));
+            Assert.Equal(Enumerable.Range(1, 10).Reverse().Select(i => "nice " + i), main.RecentNewsViewModel.NewsItems.Select(n => n.Comment.Body));
+            AppHost.Run(() => main.RecentPhotosViewModel.Images.All(p => p.Thumbnail.Source != null) && main.RecentNewsViewModel.NewsItems.All(n => n.Thumbnail.Source != null));
+            Assert.Equal(40 + 8, main.RecentPhotosViewModel.Images[0].Thumbnail.Source.PixelWidth);
+            Assert.Equal("Recent", main.RecentNewsViewModel.NewsItems[0].Album);
+
+            page.RecentPhotosItemsControl.ItemsSource = main.RecentPhotosViewModel.Images;
+            AppHost.Tap(page, "RecentPhotoClick", ItemButton(page.RecentPhotosItemsControl, main.RecentPhotosViewModel.Images[2]));
+            var slide = AppHost.Page<AlbumSlideViewPage>();
+            AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[6].Id);
+            Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
+            BackgroundPhotoManager.Instance.UpdateBackground(new MemoryStream(Jpeg(20, 10)));
+            AppHost.App.RootFrame.PressBackKey();
+
+            page = AppHost.Page<MainPage>();
+            Assert.Equal(20, ((BitmapImage)((ImageBrush)page.mainPanorama.Background).ImageSource).PixelWidth);
+            page.RecentNewsItemsControl.ItemsSource = main.RecentNewsViewModel.NewsItems;
+            AppHost.Tap(page, "RecentNewsClick", ItemButton(page.RecentNewsItemsControl, main.RecentNewsViewModel.NewsItems[0]));
+            slide = AppHost.Page<AlbumSlideViewPage>();
+            AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[1].Id);
+
+            // The next start shows the cached lists, then syncs them with what came since.
+            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "new.jpg", new MemoryStream(Jpeg(60, 30))));
+            Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[9].Id, "fresh"));
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("alice@gmail.com", "secret");
+            main = App.MainViewModel;
+            AppHost.Run(() => main.RecentNewsViewModel.NewsItems[0].Comment.Body == "fresh" && main.RecentPhotosViewModel.Images[0].Id == photos.Photos[9].Id);
+            Assert.Equal(new[] { 10, 8 }, new[] { main.RecentNewsViewModel.NewsItems.Count, main.RecentPhotosViewModel.Images.Count });
+            AppHost.Run(() => main.RecentNewsViewModel.NewsItems[0].Thumbnail.Source?.PixelWidth == 60 && main.RecentPhotosViewModel.Images[0].Thumbnail.Source != null);
+        }
+
+        [Fact]
+        public void MyAlbumsListCachedThenSyncedAndAddAlbumIsPaid()
+        {
+            var dave = Login("dave@gmail.com", "pw4");
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var coverId = NewAlbum(dave, "Cover " + tag, AccessType.Private);
+            var photos = new AlbumListing(dave);
+            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(coverId, "c.jpg", new MemoryStream(Jpeg(33, 22))));
+
+            AppHost.Start();
+            AppHost.SignIn("dave@gmail.com", "pw4");
+            AppHost.Tap(AppHost.Page<MainPage>(), "MyAlbumsButton_Click");
+            var page = AppHost.Page<CatalogPage>();
+            var catalog = App.MainViewModel.CatalogViewModel;
+            Assert.Equal("my photos", page.PageTitle.Text);
+            AppHost.Run(() => catalog.Albums.Any(a => a.Id == coverId && a.CoverThumbnail.Source != null));
+            Assert.Equal(33, catalog.Albums.Single(a => a.Id == coverId).CoverThumbnail.Source.PixelWidth);
+
+            // Added elsewhere: the next start shows the cached list first, then the synced one.
+            var laterId = NewAlbum(dave, "Later " + tag, AccessType.Public);
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("dave@gmail.com", "pw4");
+            catalog = App.MainViewModel.CatalogViewModel;
+            Assert.Equal("Cover " + tag, catalog.Albums.Single(a => a.Id == coverId).Title);
+            Assert.DoesNotContain(catalog.Albums, a => a.Id == laterId);
+            AppHost.Tap(AppHost.Page<MainPage>(), "MyAlbumsButton_Click");
+            page = AppHost.Page<CatalogPage>();
+            AppHost.Run(() => catalog.Albums.Any(a => a.Id == laterId));
+
+            // Back from the form drops the new album.
+            AppHost.Tap(page, "AddAlbumAppbarButton_Click");
+            ((AlbumPropertiesPage.AlbumPropertiesViewModel)AppHost.Page<AlbumPropertiesPage>().DataContext).Title = "Nope " + tag;
+            AppHost.App.RootFrame.PressBackKey();
+            page = AppHost.Page<CatalogPage>();
+            AppHost.Pump();
+
+            AppHost.Tap(page, "AddAlbumAppbarButton_Click");
+            var properties = AppHost.Page<AlbumPropertiesPage>();
+            var form = (AlbumPropertiesPage.AlbumPropertiesViewModel)properties.DataContext;
+            form.Title = "Hiking " + tag;
+            form.Description = "Alps";
+            form.AccessType = AccessType.Public;
+            AppHost.Tap(properties, "OnTextBoxTextChanged", WpfHelpers.FindVisualChild<TextBox>(properties));
+            AppHost.Tap(properties, "ApplicationBarCheck_Click");
+            Assert.Contains("Add album is only available in the paid version", AppHost.Output.ToString());
+            Assert.Same(properties, AppHost.App.RootFrame.Content);
+
+            LicenseInformation.Trial = false;
+            AppHost.Tap(properties, "ApplicationBarCheck_Click");
+            AppHost.Page<CatalogPage>();
+            AppHost.Run(() => catalog.Albums.Any(a => a.Title == "Hiking " + tag));
+            var server = new CatalogListing(dave);
+            Await(h => server.RefreshCompleted += h, () => server.Refresh("dave"));
+            Assert.DoesNotContain(server.Albums, a => a.Media.Title == "Nope " + tag);
+            var added = server.Albums.Single(a => a.Media.Title == "Hiking " + tag);
+            Assert.Equal(new object[] { "Alps", AccessType.Public, DateTime.Today.ToUniversalTime() }, new object[] { added.Media.Description, added.Access, added.Timestamp });
+        }
+
+        [Fact]
+        public void PeopleGroupedByLetterOpenAFriendsPublicAlbums()
+        {
+            var bob = Login("bob@gmail.com", "pw");
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            var open = NewAlbum(bob, "Open " + tag, AccessType.Public);
+            var hidden = NewAlbum(bob, "Hidden " + tag, AccessType.Private);
+
+            AppHost.Start();
+            AppHost.SignIn("alice@gmail.com", "secret");
+            AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click");
+            var page = AppHost.Page<FriendsPage>();
+            var people = App.MainViewModel.ContactsViewModel;
+            AppHost.Run(() => people.ContactGroups != null && people.ContactGroups.SelectMany(g => g).All(c => c.Thumbnail.Source != null));
+            Assert.Equal(new[] { "b:bob", "c:carol" }, people.ContactGroups.SelectMany(g => g.Select(c => g.Key + ":" + c.Nickname)));
+
+            page.FriendsLongListSelector.ItemsSource = people.ContactGroups;
+            page.FriendsLongListSelector.SelectedItem = people.ContactGroups[3][0];
+            Assert.Contains("View people album is only available in the paid version", AppHost.Output.ToString());
+            AppHost.Pump();
+            Assert.Same(page, AppHost.App.RootFrame.Content);
+
+            LicenseInformation.Trial = false;
+            page.FriendsLongListSelector.SelectedItem = people.ContactGroups[2][0];
+            var catalogPage = AppHost.Page<CatalogPage>();
+            Assert.Equal("bob", catalogPage.PageTitle.Text);
+            AppHost.Run(() => catalogPage.DataContext is CatalogViewModel && ((CatalogViewModel)catalogPage.DataContext).IsAlbumsLoaded);
+            var albums = ((CatalogViewModel)catalogPage.DataContext).Albums;
+            Assert.Contains(albums, a => a.Id == open && a.Title == "Open " + tag);
+            Assert.DoesNotContain(albums, a => a.Id == hidden);
+            Assert.All(albums, a => Assert.Equal("bob", a.UserId));
+        }
+
+        private static Button ItemButton(ItemsControl control, object item)
+        {
+            return WpfHelpers.GetVisualDescendents<Button>(control, true).First(b => b.DataContext == item);
+        }
+
+        internal static LoginSession Login(string user, string password)
+        {
+            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
+            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            return done.Task.Result.Session;
+        }
+
+        internal static string NewAlbum(LoginSession session, string title, AccessType access)
+        {
+            var catalog = new CatalogListing(session);
+            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum(title, DateTime.UtcNow, null, access));
+            return catalog.Albums.Single().Id;
+        }
+
+        internal static void Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
+        {
+            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
+            subscribe((s, e) => done.TrySetResult(e));
+            call();
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(done.Task.Result.Error);
+        }
+
+        /// <summary>A real JPEG of the given size, as a phone photo would be.</summary>
+        internal static byte[] Jpeg(int width, int height)
+        {
+            var bitmap = new WriteableBitmap(width, height);
+            var memory = new MemoryStream();
+            bitmap.SaveJpeg(memory, width, height, 0, 90);
+            return memory.ToArray();
+        }
+    }
+}
