@@ -411,9 +411,9 @@ namespace PicasaPhone
                     {
                         // In landscape the strip becomes a 115-pixel column on the right; in
                         // portrait it is a 115-pixel row along the bottom.
-                        stripPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
-                        Grid.SetRow(photoStripListBox, 1);
-                        Grid.SetColumn(photoStripListBox, 0);
+                        stripPanel.Orientation = System.Windows.Controls.Orientation.Vertical;
+                        Grid.SetRow(photoStripListBox, 0);
+                        Grid.SetColumn(photoStripListBox, 1);
                         stripPanelScroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
                         stripPanelScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Visible;
 
@@ -423,9 +423,9 @@ namespace PicasaPhone
                     break;
                 default:
                     {
-                        stripPanel.Orientation = System.Windows.Controls.Orientation.Vertical;
-                        Grid.SetRow(photoStripListBox, 0);
-                        Grid.SetColumn(photoStripListBox, 1);
+                        stripPanel.Orientation = System.Windows.Controls.Orientation.Horizontal;
+                        Grid.SetRow(photoStripListBox, 1);
+                        Grid.SetColumn(photoStripListBox, 0);
                         stripPanelScroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Visible;
                         stripPanelScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
 
@@ -907,7 +907,7 @@ namespace PicasaPhone
 
                 // Only a drag across the strip's scroll direction lifts a photo out onto the map;
                 // a drag along it is left to scroll the strip.
-                if (e.Direction == dragOrientation) // cross orientation drag
+                if (e.Direction != dragOrientation) // cross orientation drag
                 {
                     Grid photoStripContainer = (Grid)sender;
                     ListBoxItem photoStripItem = photoStripContainer.FindVisualParent<ListBoxItem>();

@@ -63,6 +63,7 @@ namespace PicasaPhone
             // The designer has no phone application service or visual parent page, so loading is
             // skipped there.
             if (DesignerProperties.IsInDesignTool) return;
+            this.unloaded = false;
             // The control depends on its hosting MainPage for thumbnail fetching and navigation,
             // so being hosted elsewhere is an error.
             this.mainPage = this.FindVisualParent<MainPage>();

@@ -139,7 +139,27 @@ namespace Microsoft.Phone.Controls.Maps
 
         public CredentialsProvider CredentialsProvider { get; set; }
 
-        public MapMode Mode { get; set; }
+        private MapMode mode;
+
+        /// <summary>A new mode takes over the view of the one it replaces, as on the phone.</summary>
+        public MapMode Mode
+        {
+            get
+            {
+                return this.mode;
+            }
+
+            set
+            {
+                if (this.mode != null && value != null)
+                {
+                    value.ViewportSize = this.mode.ViewportSize;
+                    value.SetView(this.mode.Center, this.mode.ZoomLevel, this.mode.Heading, this.mode.Pitch, false);
+                }
+
+                this.mode = value;
+            }
+        }
 
         internal override IList<UIElement> VisualChildren
         {
