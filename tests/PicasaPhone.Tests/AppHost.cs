@@ -34,6 +34,13 @@ namespace PicasaPhone.Tests
             Output = new StringWriter();
             Console.SetOut(Output);
             LicenseInformation.Trial = true;
+            // A new process: the storage singletons are made anew, as the view model is.
+            foreach (Type type in typeof(App).Assembly.GetTypes())
+            {
+                FieldInfo instance = type.Namespace == "PicasaPhone.Storage" ? type.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static) : null;
+                instance?.SetValue(null, null);
+            }
+
             App.GenerateNewMainViewModel();
             App = new App();
             PhoneApplicationService.Current.RaiseLaunching();

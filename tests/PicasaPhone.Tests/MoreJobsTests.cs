@@ -222,10 +222,9 @@ namespace PicasaPhone.Tests
             Assert.Equal(80, catalog.SizeTotal);
         }
 
-        /// <summary>AppHost.Start with a fresh process's photo cache (its singleton made its folders in the store), optionally on a prepared pictures folder.</summary>
+        /// <summary>AppHost.Start, optionally on a prepared pictures folder.</summary>
         private static void Start(string query = "", string pictures = null, bool cleanStore = true)
         {
-            typeof(PhotoCacheManager).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             AppHost.Start(query, cleanStore);
             if (pictures != null)
             {
