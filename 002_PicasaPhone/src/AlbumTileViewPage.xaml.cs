@@ -235,11 +235,8 @@ namespace PicasaPhone
         // The catalog page deletes the album when it finds the command on return.
         public void OnDeleteAlbumMenuItemClick(object sender, EventArgs e)
         {
-            if (MessageBox.Show("Are you sure you want to delete this album?", "Delete Album", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
-            {
-                PhoneApplicationService.Current.SetPageArgument(new CatalogPage.DeleteAlbumCommandArguments { AlbumId = this.albumViewModel.Id });
-                NavigationService.GoBack();
-            }
+            PhoneApplicationService.Current.SetPageArgument(new CatalogPage.DeleteAlbumCommandArguments { AlbumId = this.albumViewModel.Id });
+            NavigationService.GoBack();
         }
 
         public void OnShareAlbumMenuItemClick(object sender, EventArgs e)
