@@ -366,10 +366,11 @@ namespace PicasaPhone.ViewModels
             {
                 // Total equals uploads done so far plus the remaining non-failed ones. Example: at
                 // index 3 with 5 items left and 1 failed, total = 3 + 5 - 1 - 1 = 6. The -1 avoids
-                // counting the current item twice.
+                // counting the current item twice; once uploaded, the current item has left the list.
+                int current = (e.Action == NotifyCollectionChangedAction.Remove && ((PhotoUploadViewModel)e.OldItems[0]).UploadState == PhotoUploadState.Uploading) ? 0 : 1;
                 OnUploadSessionProgressChanged(
                     uploadContext.CurrentUploadIndex,
-                    uploadContext.CurrentUploadIndex + this.photoUploads.Count - this.FailedUploadCount - 1);
+                    uploadContext.CurrentUploadIndex + this.photoUploads.Count - this.FailedUploadCount - current);
             }
         }
         private void OnUploadSessionProgressChanged(int current, int total)

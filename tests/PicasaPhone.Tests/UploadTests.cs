@@ -1,0 +1,94 @@
+// Uploads from the phone's library (JOBS 11) and the upload status page and banner (JOBS 12).
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Controls;
+using CommonLibrary;
+using Google.DataAPI;
+using Microsoft.Phone.Marketplace;
+using Microsoft.Phone.Shell;
+using PicasaPhone.Data;
+using PicasaPhone.ViewModels;
+using Xunit;
+
+namespace PicasaPhone.Tests
+{
+    public class UploadTests
+    {
+        [Fact]
+        public void PickedPhonePicturesAreUploadedToTheAlbumWithTheBanner()
+        {
+            var (alice, albumId, title) = Setup("Picked");
+            Pictures("Trip", "a.jpg", "b.jpg", "c.jpg");
+            AlbumTileViewPage page = AlbumTests.OpenAlbum(title);
+
+            Pick(page, "Trip", "a.jpg", "c.jpg");
+            Assert.Same(page, AppHost.Page<AlbumTileViewPage>());
+            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 2 && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(new[] { "a.jpg", "c.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+            Assert.Equal("Uploading 2 of 2", WpfHelpers.FindVisualChild<TextBlock>(AppHost.App.RootFrame, "UploadingText").Text);
+        }
+
+        [Fact]
+        public void InterruptedUploadSurvivesRestartAndIsNotSentTwice()
+        {
+            var (alice, albumId, title) = Setup("Interrupted");
+            Pictures("Roll", "a.jpg");
+            AlbumTileViewPage page = AlbumTests.OpenAlbum(title);
+            Pick(page, "Roll", "a.jpg");
+            AppHost.Run(() => App.MainViewModel.PhotoUploadScheduler.IsUploading);
+            PhoneApplicationService.Current.RaiseDeactivated();
+            Assert.Equal(PhotoUploadState.PendingCheckExist, App.MainViewModel.PhotoUploadScheduler.PhotoUploads.Single().UploadState);
+            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 1);
+
+            // The next run resumes the queue: the service already has the file, so it is skipped.
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("alice", "secret");
+            AppHost.Run(() => !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            PhoneApplicationService.Current.RaiseClosing();
+            Assert.Equal(new[] { "a.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+
+            // The history survives too: the library shows the picture as uploaded.
+            AppHost.Start(cleanStore: false);
+            AppHost.SignIn("alice", "secret");
+            var picture = new MediaAlbumListingViewModel("Roll", new Microsoft.Xna.Framework.Media.MediaLibrary().RootPictureAlbum.Albums.Single(a => a.Name == "Roll"));
+            picture.LoadData();
+            Assert.Equal(System.Windows.Visibility.Visible, ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility);
+        }
+
+        private static (LoginSession, string, string) Setup(string name)
+        {
+            var alice = AlbumTests.Session("alice@gmail.com", "secret");
+            string title = name + " " + Guid.NewGuid().ToString("N");
+            string albumId = AlbumTests.NewAlbum(alice, title);
+            AppHost.Start();
+            AppHost.SignIn("alice", "secret");
+            LicenseInformation.Trial = false;
+            return (alice, albumId, title);
+        }
+
+        private static void Pictures(string folder, params string[] names)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("PHONE_PICTURES"), folder)).FullName;
+            foreach (string name in names)
+            {
+                File.WriteAllBytes(Path.Combine(dir, name), AlbumTests.Jpeg());
+            }
+        }
+
+        /// <summary>Album page → phone albums → one album's pictures: picks some and presses done.</summary>
+        private static void Pick(AlbumTileViewPage page, string folder, params string[] names)
+        {
+            AppHost.Tap(page, "OnUploadButtonClick");
+            MediaBrowserPage browser = AppHost.Page<MediaBrowserPage>();
+            var folderItem = ((MediaBrowserViewModel)browser.DataContext).RootAlbumListing.Items.OfType<MediaBrowserAlbumItem>().Single(i => i.Caption == folder);
+            AppHost.Tap(browser, "MediaAlbumListingControl_AlbumClicked", null, new MediaAlbumClickedEventArgs { Item = folderItem });
+            MediaAlbumBrowserPage pictures = AppHost.Page<MediaAlbumBrowserPage>();
+            foreach (MediaBrowserPhotoItem item in ((MediaAlbumListingViewModel)pictures.DataContext).Items.OfType<MediaBrowserPhotoItem>())
+            {
+                item.IsSelected = names.Contains(Path.GetFileName(item.Path));
+            }
+            pictures.ApplicationBarDone_Click(null, EventArgs.Empty);
+        }
+    }
+}
