@@ -56,6 +56,42 @@ namespace PicasaPhone.Tests
             Assert.Equal(System.Windows.Visibility.Visible, ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility);
         }
 
+        [Fact]
+        public void StatusPageShowsFailedUploadsAndRemovesReuploadsAndCancelsThem()
+        {
+            var (alice, albumId, title) = Setup("Status");
+            string dir = Pictures("Status", "x.jpg", "y.jpg", "z.jpg", "w.jpg", "v.jpg");
+            AlbumTileViewPage page = AlbumTests.OpenAlbum(title);
+            string[] gone = { "y.jpg", "z.jpg", "w.jpg", "v.jpg" };
+            Pick(page, "Status", () => Array.ForEach(gone, n => File.Delete(Path.Combine(dir, n))), "x.jpg", "y.jpg", "z.jpg", "w.jpg", "v.jpg");
+            PhotoUploadScheduler scheduler = App.MainViewModel.PhotoUploadScheduler;
+            AppHost.Run(() => scheduler.UploadsCount == 4 && !scheduler.IsUploading);
+
+            AppHost.App.RootFrame.GoBack();
+            AppHost.Page<CatalogPage>();
+            AppHost.App.RootFrame.GoBack();
+            AppHost.Tap(AppHost.Page<MainPage>(), "UploadStatusButton_Click", null, new System.Windows.RoutedEventArgs());
+            PhotoUploadStatusPage status = AppHost.Page<PhotoUploadStatusPage>();
+            status.PhotoUploadListBox.ItemsSource = ((PhotoUploadStatusViewModel)status.DataContext).PhotoUploadScheduler.PhotoUploads;
+            AppHost.Pump();
+            Assert.Equal(gone.Select(n => n + " Failed").OrderBy(n => n), scheduler.PhotoUploads.Select(u => Path.GetFileName(u.PhotoUploadData.Path) + " " + u.UploadState).OrderBy(n => n));
+            Func<string, Button> button = name => WpfHelpers.FindVisualChild<Button>(status.PhotoUploadListBox.ItemContainerGenerator.ContainerFromItem(
+                scheduler.PhotoUploads.Single(u => u.PhotoUploadData.Path.EndsWith(name))));
+
+            // Re-upload one, remove one, re-upload all failed, cancel what is left.
+            Pictures("Status", "y.jpg", "z.jpg");
+            AppHost.Tap(status, "ReuploadButton_Click", button("y.jpg"), new System.Windows.RoutedEventArgs());
+            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 2 && !scheduler.IsUploading);
+            AppHost.Tap(status, "RemoveButton_Click", button("w.jpg"), new System.Windows.RoutedEventArgs());
+            Assert.Equal(new[] { "v.jpg", "z.jpg" }, scheduler.PhotoUploads.Select(u => Path.GetFileName(u.PhotoUploadData.Path)).OrderBy(n => n));
+            AppHost.Tap(status, "ApplicationBarReuploadAllFailedMenuItem_Click");
+            AppHost.Run(() => scheduler.UploadsCount == 1 && !scheduler.IsUploading);
+            Assert.Equal(PhotoUploadState.Failed, scheduler.PhotoUploads.Single().UploadState);
+            AppHost.Tap(status, "ApplicationBarCancelAllMenuItem_Click");
+            Assert.Empty(scheduler.PhotoUploads);
+            Assert.Equal(new[] { "x.jpg", "y.jpg", "z.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+        }
+
         private static (LoginSession, string, string) Setup(string name)
         {
             var alice = AlbumTests.Session("alice@gmail.com", "secret");
@@ -67,17 +103,23 @@ namespace PicasaPhone.Tests
             return (alice, albumId, title);
         }
 
-        private static void Pictures(string folder, params string[] names)
+        private static string Pictures(string folder, params string[] names)
         {
             string dir = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("PHONE_PICTURES"), folder)).FullName;
             foreach (string name in names)
             {
                 File.WriteAllBytes(Path.Combine(dir, name), AlbumTests.Jpeg());
             }
+            return dir;
         }
 
         /// <summary>Album page → phone albums → one album's pictures: picks some and presses done.</summary>
         private static void Pick(AlbumTileViewPage page, string folder, params string[] names)
+        {
+            Pick(page, folder, () => { }, names);
+        }
+
+        private static void Pick(AlbumTileViewPage page, string folder, Action beforeDone, params string[] names)
         {
             AppHost.Tap(page, "OnUploadButtonClick");
             MediaBrowserPage browser = AppHost.Page<MediaBrowserPage>();
@@ -88,6 +130,7 @@ namespace PicasaPhone.Tests
             {
                 item.IsSelected = names.Contains(Path.GetFileName(item.Path));
             }
+            beforeDone();
             pictures.ApplicationBarDone_Click(null, EventArgs.Empty);
         }
     }
