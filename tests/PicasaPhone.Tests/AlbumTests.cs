@@ -11,6 +11,7 @@ using Google.DataAPI;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
 using CommonLibrary;
+using CommonLibrary.ApplicationBar;
 using Microsoft.Phone.Marketplace;
 using PicasaPhone.ViewModels;
 using Xunit;
@@ -74,11 +75,34 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => ((CatalogViewModel)catalog.DataContext).Albums.All(a => a.Id != albumId));
         }
 
-        internal static AlbumTileViewPage OpenAlbum(string title)
+        [Fact]
+        public void FriendsAlbumOffersNoUploadEditOrDelete()
         {
-            MainPage main = AppHost.Page<MainPage>();
-            AppHost.Tap(main, "MyAlbumsButton_Click", null, new RoutedEventArgs());
-            CatalogPage catalog = AppHost.Page<CatalogPage>();
+            string title = "Bob's " + Guid.NewGuid().ToString("N");
+            NewAlbum(Session("bob@gmail.com", "pw"), title);
+            AppHost.Start();
+            AppHost.SignIn("alice", "secret");
+            LicenseInformation.Trial = false;
+            AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click", null, new RoutedEventArgs());
+            FriendsPage friends = AppHost.Page<FriendsPage>();
+            AppHost.Run(() => ((ContactsViewModel)friends.DataContext).ContactGroups.SelectMany(g => g).Any(c => c.Title == "bob"));
+            friends.FriendsLongListSelector.SelectedItem = ((ContactsViewModel)friends.DataContext).ContactGroups.SelectMany(g => g).First(c => c.Title == "bob");
+            AppHost.Tap(friends, "FriendsLongListSelector_SelectionChanged", null, new SelectionChangedEventArgs(new object[0], new object[0]));
+
+            AlbumTileViewPage page = OpenAlbum(title, AppHost.Page<CatalogPage>());
+            Assert.False(((Microsoft.Phone.Shell.ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).IsEnabled);
+            Assert.False(page.ApplicationBar.FindMenuItem("editAlbum").IsEnabled);
+            Assert.False(page.ApplicationBar.FindMenuItem("deleteAlbum").IsEnabled);
+        }
+
+        internal static AlbumTileViewPage OpenAlbum(string title, CatalogPage catalog = null)
+        {
+            if (catalog == null)
+            {
+                AppHost.Tap(AppHost.Page<MainPage>(), "MyAlbumsButton_Click", null, new RoutedEventArgs());
+                catalog = AppHost.Page<CatalogPage>();
+            }
+
             AppHost.Run(() => catalog.DataContext is CatalogViewModel c && c.Albums.Any(a => a.Title == title));
             var albums = ((CatalogViewModel)catalog.DataContext).Albums;
             catalog.AlbumsItemsControl.ItemsSource = albums;
