@@ -53,7 +53,8 @@ namespace PicasaPhone.Tests
             AppHost.SignIn("alice", "secret");
             var picture = new MediaAlbumListingViewModel("Roll", new Microsoft.Xna.Framework.Media.MediaLibrary().RootPictureAlbum.Albums.Single(a => a.Name == "Roll"));
             picture.LoadData();
-            Assert.Equal(System.Windows.Visibility.Visible, ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility);
+            AppHost.Run(() => ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility == System.Windows.Visibility.Visible && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(new[] { "a.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
         }
 
         [Fact]
