@@ -422,8 +422,9 @@ namespace System.Windows.Controls
         }
     }
 
+    /// <summary>An element with one child (the stand-in's common base of Border and Popup).</summary>
     [ContentProperty("Child")]
-    public sealed partial class Border : FrameworkElement
+    public abstract partial class SingleChildElement : FrameworkElement
     {
         private UIElement child;
 
@@ -442,16 +443,19 @@ namespace System.Windows.Controls
             }
         }
 
+        internal override IList<UIElement> VisualChildren
+        {
+            get { return this.child == null ? new UIElement[0] : new[] { this.child }; }
+        }
+    }
+
+    public sealed partial class Border : SingleChildElement
+    {
         public Brush Background { get; set; }
 
         public Brush BorderBrush { get; set; }
 
         public Thickness BorderThickness { get; set; }
-
-        internal override IList<UIElement> VisualChildren
-        {
-            get { return this.child == null ? new UIElement[0] : new[] { this.child }; }
-        }
     }
 
     [ContentProperty("Text")]
@@ -577,32 +581,9 @@ namespace System.Windows.Controls.Primitives
         public bool? IsChecked { get; set; } = false;
     }
 
-    [ContentProperty("Child")]
-    public sealed partial class Popup : FrameworkElement
+    public sealed partial class Popup : SingleChildElement
     {
-        private UIElement child;
-
-        public UIElement Child
-        {
-            get
-            {
-                return this.child;
-            }
-
-            set
-            {
-                this.RemoveVisualChild(this.child);
-                this.child = value;
-                this.AddVisualChild(value);
-            }
-        }
-
         public bool IsOpen { get; set; }
-
-        internal override System.Collections.Generic.IList<UIElement> VisualChildren
-        {
-            get { return this.child == null ? new UIElement[0] : new[] { this.child }; }
-        }
     }
 
     public abstract partial class RangeBase : Control

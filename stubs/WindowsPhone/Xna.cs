@@ -239,28 +239,28 @@ namespace Microsoft.Xna.Framework.Media
         }
     }
 
-    public sealed class PictureCollection : IEnumerable<Picture>, IDisposable
+    public class MediaCollection<T> : IEnumerable<T>, IDisposable
     {
-        private readonly List<Picture> pictures;
+        private readonly List<T> items;
 
-        internal PictureCollection(List<Picture> pictures)
+        internal MediaCollection(List<T> items)
         {
-            this.pictures = pictures;
+            this.items = items;
         }
 
         public int Count
         {
-            get { return this.pictures.Count; }
+            get { return this.items.Count; }
         }
 
-        public Picture this[int index]
+        public T this[int index]
         {
-            get { return this.pictures[index]; }
+            get { return this.items[index]; }
         }
 
-        public IEnumerator<Picture> GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
-            return this.pictures.GetEnumerator();
+            return this.items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -273,36 +273,16 @@ namespace Microsoft.Xna.Framework.Media
         }
     }
 
-    public sealed class PictureAlbumCollection : IEnumerable<PictureAlbum>, IDisposable
+    public sealed class PictureCollection : MediaCollection<Picture>
     {
-        private readonly List<PictureAlbum> albums;
-
-        internal PictureAlbumCollection(List<PictureAlbum> albums)
+        internal PictureCollection(List<Picture> pictures) : base(pictures)
         {
-            this.albums = albums;
         }
+    }
 
-        public int Count
-        {
-            get { return this.albums.Count; }
-        }
-
-        public PictureAlbum this[int index]
-        {
-            get { return this.albums[index]; }
-        }
-
-        public IEnumerator<PictureAlbum> GetEnumerator()
-        {
-            return this.albums.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.GetEnumerator();
-        }
-
-        public void Dispose()
+    public sealed class PictureAlbumCollection : MediaCollection<PictureAlbum>
+    {
+        internal PictureAlbumCollection(List<PictureAlbum> albums) : base(albums)
         {
         }
     }

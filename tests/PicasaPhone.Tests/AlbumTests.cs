@@ -1,15 +1,9 @@
 // The album page (JOBS 6): tiles, slide view, map, upload, edit, delete and share, from the catalog.
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Imaging;
-using Google.DataAPI;
-using Google.DataAPI.Photo;
-using Google.DataAPI.Photo.Atom;
 using CommonLibrary;
 using CommonLibrary.ApplicationBar;
 using Microsoft.Phone.Marketplace;
@@ -23,11 +17,11 @@ namespace PicasaPhone.Tests
         [Fact]
         public void AlbumPageShowsTilesOpensSlideAndMapEditsSharesAndDeletes()
         {
-            var alice = Session("alice@gmail.com", "secret");
+            var alice = Seed.Session("alice@gmail.com", "secret");
             string title = "Tiles " + Guid.NewGuid().ToString("N");
-            string albumId = NewAlbum(alice, title);
-            AddPhoto(alice, albumId, "one.jpg");
-            AddPhoto(alice, albumId, "two.jpg");
+            string albumId = Seed.NewAlbum(alice, title);
+            Seed.AddPhoto(alice, albumId, "one.jpg");
+            Seed.AddPhoto(alice, albumId, "two.jpg");
 
             AppHost.Start();
             AppHost.SignIn("alice", "secret");
@@ -66,12 +60,12 @@ namespace PicasaPhone.Tests
             args.Description = "new words";
             AppHost.Tap(properties, "ApplicationBarCheck_Click");
             page = AppHost.Page<AlbumTileViewPage>();
-            AppHost.Run(() => ServerAlbums(alice).Any(a => a.Id == albumId && a.Media.Title == title + " edited" && a.Media.Description == "new words"));
+            AppHost.Run(() => Seed.ServerAlbums(alice).Any(a => a.Id == albumId && a.Media.Title == title + " edited" && a.Media.Description == "new words"));
 
             // Delete: back on the catalog, gone from the list and the server.
             AppHost.Tap(page, "OnDeleteAlbumMenuItemClick");
             CatalogPage catalog = AppHost.Page<CatalogPage>();
-            AppHost.Run(() => ServerAlbums(alice).All(a => a.Id != albumId));
+            AppHost.Run(() => Seed.ServerAlbums(alice).All(a => a.Id != albumId));
             AppHost.Run(() => ((CatalogViewModel)catalog.DataContext).Albums.All(a => a.Id != albumId));
         }
 
@@ -79,7 +73,7 @@ namespace PicasaPhone.Tests
         public void FriendsAlbumOffersNoUploadEditOrDelete()
         {
             string title = "Bob's " + Guid.NewGuid().ToString("N");
-            NewAlbum(Session("bob@gmail.com", "pw"), title);
+            Seed.NewAlbum(Seed.Session("bob@gmail.com", "pw"), title);
             AppHost.Start();
             AppHost.SignIn("alice", "secret");
             LicenseInformation.Trial = false;
@@ -110,58 +104,6 @@ namespace PicasaPhone.Tests
             var container = (ContentPresenter)catalog.AlbumsItemsControl.ItemContainerGenerator.ContainerFromItem(albums.First(a => a.Title == title));
             AppHost.Tap(catalog, "OnThumbnailGridManipulationCompleted", CommonLibrary.WpfHelpers.FindVisualChild<Grid>(container), new ManipulationCompletedEventArgs());
             return AppHost.Page<AlbumTileViewPage>();
-        }
-
-        internal static LoginSession Session(string user, string password)
-        {
-            TestService.Start();
-            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(20000));
-            return done.Task.Result.Session;
-        }
-
-        internal static string NewAlbum(LoginSession session, string title)
-        {
-            var catalog = new CatalogListing(session);
-            Assert.Null(Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum(title, DateTime.UtcNow, null, AccessType.Public)).Error);
-            return catalog.Albums.Single().Id;
-        }
-
-        internal static void AddPhoto(LoginSession session, string albumId, string name)
-        {
-            var listing = new AlbumListing(session);
-            Assert.Null(Await(h => listing.AddPhotoCompleted += h, () => listing.AddPhoto(albumId, name, new MemoryStream(Jpeg()))).Error);
-        }
-
-        internal static System.Collections.Generic.List<Google.DataAPI.Photo.Atom.AtomAlbumEntry> ServerAlbums(LoginSession session)
-        {
-            var listing = new CatalogListing(session);
-            Await(h => listing.RefreshCompleted += h, () => listing.Refresh(session.UserID));
-            return listing.Albums;
-        }
-
-        internal static System.Collections.Generic.List<string> ServerPhotos(LoginSession session, string albumId)
-        {
-            var listing = new AlbumListing(session);
-            Await(h => listing.RefreshCompleted += h, () => listing.Refresh(session.UserID, albumId));
-            return listing.Photos.Select(p => p.Media.Title).OrderBy(t => t).ToList();
-        }
-
-        internal static byte[] Jpeg()
-        {
-            var memory = new MemoryStream();
-            new WriteableBitmap(8, 8).SaveJpeg(memory, 8, 8, 0, 90);
-            return memory.ToArray();
-        }
-
-        private static OperationCompletedEventArgs Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
-        {
-            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
-            subscribe((s, e) => done.TrySetResult(e));
-            call();
-            Assert.True(done.Task.Wait(20000));
-            return done.Task.Result;
         }
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Reflection;
-using System.Threading;
 using System.Windows;
 using Microsoft.Phone.Marketplace;
 using Microsoft.Phone.Shell;

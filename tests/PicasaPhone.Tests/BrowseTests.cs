@@ -1,18 +1,13 @@
 // JOBS 3-5: the main page after sign-in, my albums, people.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
-using Google.DataAPI;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
-using Microsoft.Phone.Controls;
 using Microsoft.Phone.Marketplace;
 using PicasaPhone.Storage;
 using PicasaPhone.ViewModels;
@@ -30,18 +25,18 @@ namespace PicasaPhone.Tests
         [Fact]
         public void MainPageShowsRecentPhotosCommentsAndBackgroundAndOpensThem()
         {
-            var alice = Login("alice@gmail.com", "secret");
-            var albumId = NewAlbum(alice, "Recent", AccessType.Public);
+            var alice = Seed.Session("alice@gmail.com", "secret");
+            var albumId = Seed.NewAlbum(alice, "Recent", AccessType.Public);
             var photos = new AlbumListing(alice);
             for (int i = 0; i < 9; i++)
             {
-                Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Jpeg(40 + i, 30))));
+                Assert.Null(Seed.Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Seed.Jpeg(40 + i, 30)))).Error);
             }
 
-            var bob = new CommentListing(Login("bob@gmail.com", "pw"));
+            var bob = new CommentListing(Seed.Session("bob@gmail.com", "pw"));
             for (int i = 0; i < 11; i++)
             {
-                Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[i % 9].Id, "nice " + i));
+                Assert.Null(Seed.Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[i % 9].Id, "nice " + i)).Error);
             }
 
             AppHost.Start();
@@ -61,7 +56,7 @@ namespace PicasaPhone.Tests
             var slide = AppHost.Page<AlbumSlideViewPage>();
             AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[6].Id);
             Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
-            BackgroundPhotoManager.Instance.UpdateBackground(new MemoryStream(Jpeg(20, 10)));
+            BackgroundPhotoManager.Instance.UpdateBackground(new MemoryStream(Seed.Jpeg(20, 10)));
             AppHost.App.RootFrame.PressBackKey();
 
             page = AppHost.Page<MainPage>();
@@ -72,8 +67,8 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[1].Id);
 
             // The next start shows the cached lists, then syncs them with what came since.
-            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "new.jpg", new MemoryStream(Jpeg(60, 30))));
-            Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[9].Id, "fresh"));
+            Assert.Null(Seed.Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "new.jpg", new MemoryStream(Seed.Jpeg(60, 30)))).Error);
+            Assert.Null(Seed.Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, photos.Photos[9].Id, "fresh")).Error);
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("alice@gmail.com", "secret");
             main = App.MainViewModel;
@@ -85,11 +80,10 @@ namespace PicasaPhone.Tests
         [Fact]
         public void MyAlbumsListCachedThenSyncedAndAddAlbumIsPaid()
         {
-            var dave = Login("dave@gmail.com", "pw4");
+            var dave = Seed.Session("dave@gmail.com", "pw4");
             var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
-            var coverId = NewAlbum(dave, "Cover " + tag, AccessType.Private);
-            var photos = new AlbumListing(dave);
-            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(coverId, "c.jpg", new MemoryStream(Jpeg(33, 22))));
+            var coverId = Seed.NewAlbum(dave, "Cover " + tag, AccessType.Private);
+            Seed.AddPhoto(dave, coverId, "c.jpg", Seed.Jpeg(33, 22));
 
             AppHost.Start();
             AppHost.SignIn("dave@gmail.com", "pw4");
@@ -101,7 +95,7 @@ namespace PicasaPhone.Tests
             Assert.Equal(33, catalog.Albums.Single(a => a.Id == coverId).CoverThumbnail.Source.PixelWidth);
 
             // Added elsewhere: the next start shows the cached list first, then the synced one.
-            var laterId = NewAlbum(dave, "Later " + tag, AccessType.Public);
+            var laterId = Seed.NewAlbum(dave, "Later " + tag, AccessType.Public);
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("dave@gmail.com", "pw4");
             catalog = App.MainViewModel.CatalogViewModel;
@@ -134,7 +128,7 @@ namespace PicasaPhone.Tests
             AppHost.Page<CatalogPage>();
             AppHost.Run(() => catalog.Albums.Any(a => a.Title == "Hiking " + tag));
             var server = new CatalogListing(dave);
-            Await(h => server.RefreshCompleted += h, () => server.Refresh("dave"));
+            Assert.Null(Seed.Await(h => server.RefreshCompleted += h, () => server.Refresh("dave")).Error);
             Assert.DoesNotContain(server.Albums, a => a.Media.Title == "Nope " + tag);
             var added = server.Albums.Single(a => a.Media.Title == "Hiking " + tag);
             Assert.Equal(new object[] { "Alps", AccessType.Public, DateTime.Today.ToUniversalTime() }, new object[] { added.Media.Description, added.Access, added.Timestamp });
@@ -143,10 +137,10 @@ namespace PicasaPhone.Tests
         [Fact]
         public void PeopleGroupedByLetterOpenAFriendsPublicAlbums()
         {
-            var bob = Login("bob@gmail.com", "pw");
+            var bob = Seed.Session("bob@gmail.com", "pw");
             var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
-            var open = NewAlbum(bob, "Open " + tag, AccessType.Public);
-            var hidden = NewAlbum(bob, "Hidden " + tag, AccessType.Private);
+            var open = Seed.NewAlbum(bob, "Open " + tag, AccessType.Public);
+            var hidden = Seed.NewAlbum(bob, "Hidden " + tag, AccessType.Private);
 
             AppHost.Start();
             AppHost.SignIn("alice@gmail.com", "secret");
@@ -176,39 +170,6 @@ namespace PicasaPhone.Tests
         private static Button ItemButton(ItemsControl control, object item)
         {
             return WpfHelpers.GetVisualDescendents<Button>(control, true).First(b => b.DataContext == item);
-        }
-
-        internal static LoginSession Login(string user, string password)
-        {
-            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            return done.Task.Result.Session;
-        }
-
-        internal static string NewAlbum(LoginSession session, string title, AccessType access)
-        {
-            var catalog = new CatalogListing(session);
-            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum(title, DateTime.UtcNow, null, access));
-            return catalog.Albums.Single().Id;
-        }
-
-        internal static void Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
-        {
-            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
-            subscribe((s, e) => done.TrySetResult(e));
-            call();
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            Assert.Null(done.Task.Result.Error);
-        }
-
-        /// <summary>A real JPEG of the given size, as a phone photo would be.</summary>
-        internal static byte[] Jpeg(int width, int height)
-        {
-            var bitmap = new WriteableBitmap(width, height);
-            var memory = new MemoryStream();
-            bitmap.SaveJpeg(memory, width, height, 0, 90);
-            return memory.ToArray();
         }
     }
 }

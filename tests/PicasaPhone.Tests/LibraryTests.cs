@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Threading.Tasks;
 using System.Windows;
 using Google.DataAPI;
 using Google.DataAPI.Photo;
@@ -14,8 +13,6 @@ namespace PicasaPhone.Tests
 {
     public class LibraryTests
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
-
         public LibraryTests()
         {
             TestService.Start();
@@ -24,11 +21,11 @@ namespace PicasaPhone.Tests
         [Fact]
         public void SignInGivesSessionOrBadAuthentication()
         {
-            var wrong = Login("dave@gmail.com", "nope");
+            var wrong = Seed.Login("dave@gmail.com", "nope");
             Assert.Null(wrong.Session);
             Assert.Equal(AccountAuthorizationErrorCode.BadAuthentication, wrong.Error.ErrorCode);
 
-            var right = Login("dave@gmail.com", "pw4");
+            var right = Seed.Login("dave@gmail.com", "pw4");
             Assert.Null(right.Error);
             Assert.Equal("dave", right.Session.UserID);
             Assert.False(string.IsNullOrEmpty(right.Session.Auth));
@@ -39,54 +36,54 @@ namespace PicasaPhone.Tests
         {
             for (int i = 0; i < 3; i++)
             {
-                Assert.Equal(AccountAuthorizationErrorCode.BadAuthentication, Login("carol@gmail.com", "bad").Error.ErrorCode);
+                Assert.Equal(AccountAuthorizationErrorCode.BadAuthentication, Seed.Login("carol@gmail.com", "bad").Error.ErrorCode);
             }
 
-            var challenge = Assert.IsType<AccountAuthorizationCaptchaException>(Login("carol@gmail.com", "pw3").Error);
+            var challenge = Assert.IsType<AccountAuthorizationCaptchaException>(Seed.Login("carol@gmail.com", "pw3").Error);
             Assert.Equal("https://www.google.com/accounts/Captcha?ctoken=" + challenge.CaptchaToken, challenge.CaptchaUrl.AbsoluteUri);
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(TestService.Download(challenge.CaptchaUrl.AbsoluteUri), 0, 2));
-            Assert.IsType<AccountAuthorizationCaptchaException>(Login("carol@gmail.com", "pw3", challenge.CaptchaToken, "wrong").Error);
+            Assert.IsType<AccountAuthorizationCaptchaException>(Seed.Login("carol@gmail.com", "pw3", challenge.CaptchaToken, "wrong").Error);
 
             var answer = TestService.Accounts.CaptchaAnswer(challenge.CaptchaToken);
-            Assert.Equal("carol", Login("carol@gmail.com", "pw3", challenge.CaptchaToken, answer).Session.UserID);
-            Assert.NotNull(Login("carol@gmail.com", "pw3").Session);
+            Assert.Equal("carol", Seed.Login("carol@gmail.com", "pw3", challenge.CaptchaToken, answer).Session.UserID);
+            Assert.NotNull(Seed.Login("carol@gmail.com", "pw3").Session);
         }
 
         [Fact]
         public void CatalogAddsEditsGetsListsAndDeletesAlbums()
         {
-            var catalog = new CatalogListing(Alice());
+            var catalog = new CatalogListing(Seed.Session());
             var date = new DateTime(2011, 5, 1, 10, 0, 0, DateTimeKind.Utc);
-            Assert.Null(Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum("Holidays", date, "Sea", AccessType.Public)).Error);
+            Assert.Null(Seed.Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum("Holidays", date, "Sea", AccessType.Public)).Error);
             var added = catalog.Albums.Last();
             Assert.Equal(new[] { "Holidays", "Sea", "alice" }, new[] { added.Media.Title, added.Media.Description, added.User });
             Assert.Equal(date, added.Timestamp);
             Assert.Equal(AccessType.Public, added.Access);
             Assert.Equal(0u, added.NumPhotos);
 
-            Assert.Null(Await(h => catalog.EditAlbumCompleted += h, () => catalog.EditAlbum(added.Id, "Trip", date, "Hills", AccessType.Private)).Error);
+            Assert.Null(Seed.Await(h => catalog.EditAlbumCompleted += h, () => catalog.EditAlbum(added.Id, "Trip", date, "Hills", AccessType.Private)).Error);
             Assert.Equal(AccessType.Private, catalog.Albums.Last().Access);
-            Assert.Null(Await(h => catalog.GetAlbumCompleted += h, () => catalog.GetAlbum(added.Id)).Error);
+            Assert.Null(Seed.Await(h => catalog.GetAlbumCompleted += h, () => catalog.GetAlbum(added.Id)).Error);
             Assert.Equal(new[] { "Trip", "Hills" }, new[] { catalog.Albums.Last().Media.Title, catalog.Albums.Last().Media.Description });
             Assert.False(string.IsNullOrEmpty(catalog.Albums.Last().AlternateUrl));
 
-            var listing = new CatalogListing(Alice());
-            Assert.Null(Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice")).Error);
+            var listing = new CatalogListing(Seed.Session());
+            Assert.Null(Seed.Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice")).Error);
             Assert.Equal("Trip", listing.Albums.Single(a => a.Id == added.Id).Media.Title);
 
-            Assert.Null(Await(h => catalog.DeleteAlbumCompleted += h, () => catalog.DeleteAlbum(added.Id)).Error);
-            var after = new CatalogListing(Alice());
-            Await(h => after.RefreshCompleted += h, () => after.Refresh("alice"));
+            Assert.Null(Seed.Await(h => catalog.DeleteAlbumCompleted += h, () => catalog.DeleteAlbum(added.Id)).Error);
+            var after = new CatalogListing(Seed.Session());
+            Seed.Await(h => after.RefreshCompleted += h, () => after.Refresh("alice"));
             Assert.DoesNotContain(after.Albums, a => a.Id == added.Id);
         }
 
         [Fact]
         public void AlbumUploadsFindsEditsReplacesAndDeletesPhotos()
         {
-            var albumId = NewAlbum(Alice());
-            var photos = new AlbumListing(Alice());
-            var bytes = Jpeg(640, 480);
-            Assert.Null(Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "beach.jpg", new MemoryStream(bytes))).Error);
+            var albumId = Seed.NewAlbum(Seed.Session());
+            var photos = new AlbumListing(Seed.Session());
+            var bytes = JpegHeader(640, 480);
+            Assert.Null(Seed.Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "beach.jpg", new MemoryStream(bytes))).Error);
             var photo = photos.Photos.Last();
             Assert.Equal(new object[] { "beach.jpg", albumId, 640UL, 480UL, (ulong)bytes.Length },
                 new object[] { photo.Media.Title, photo.AlbumId, photo.Width, photo.Height, photo.Size });
@@ -95,70 +92,70 @@ namespace PicasaPhone.Tests
             Assert.Equal(bytes, TestService.Download(url.Insert(url.LastIndexOf('/') + 1, "d/")));
             Assert.Equal(bytes, TestService.Download(photo.Media.Thumbnail.Url));
 
-            var refreshed = new AlbumListing(Alice());
-            Assert.Null(Await(h => refreshed.RefreshCompleted += h, () => refreshed.Refresh("alice", albumId)).Error);
+            var refreshed = new AlbumListing(Seed.Session());
+            Assert.Null(Seed.Await(h => refreshed.RefreshCompleted += h, () => refreshed.Refresh("alice", albumId)).Error);
             Assert.Equal(photo.Id, refreshed.Photos.Single().Id);
 
-            var byId = new AlbumListing(Alice());
-            Await(h => byId.GetPhotoCompleted += h, () => byId.GetPhoto(photo.Id, 104, EntryFields.Entry));
+            var byId = new AlbumListing(Seed.Session());
+            Seed.Await(h => byId.GetPhotoCompleted += h, () => byId.GetPhoto(photo.Id, 104, EntryFields.Entry));
             Assert.Equal(albumId, byId.Photos.Single().AlbumId);
-            var byName = new AlbumListing(Alice());
-            Await(h => byName.GetPhotoCompleted += h, () => byName.GetPhoto(albumId, "beach.jpg", 104, EntryFields.None));
-            Await(h => byName.GetPhotoCompleted += h, () => byName.GetPhoto(albumId, "other.jpg", 104, EntryFields.None));
+            var byName = new AlbumListing(Seed.Session());
+            Seed.Await(h => byName.GetPhotoCompleted += h, () => byName.GetPhoto(albumId, "beach.jpg", 104, EntryFields.None));
+            Seed.Await(h => byName.GetPhotoCompleted += h, () => byName.GetPhoto(albumId, "other.jpg", 104, EntryFields.None));
             Assert.Equal(photo.Id, byName.Photos.Single().Id);
 
-            Assert.Null(Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, "At the sea", new Point(12.5, 41.9))).Error);
+            Assert.Null(Seed.Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, "At the sea", new Point(12.5, 41.9))).Error);
             Assert.Equal("At the sea", photos.Photos.Last().Media.Description);
             Assert.Equal(new Point(12.5, 41.9), photos.Photos.Last().GeoLocation);
-            Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, null, Values.NullGeoLocaiton));
+            Seed.Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, null, Values.NullGeoLocaiton));
             Assert.Null(photos.Photos.Last().GeoLocation);
             Assert.Equal("At the sea", photos.Photos.Last().Media.Description);
 
-            Assert.Null(Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, new MemoryStream(Jpeg(800, 600)))).Error);
+            Assert.Null(Seed.Await(h => photos.EditPhotoCompleted += h, () => photos.EditPhoto(albumId, photo.Id, new MemoryStream(JpegHeader(800, 600)))).Error);
             Assert.NotEqual(photo.ImageVersion, photos.Photos.Last().ImageVersion);
             Assert.Equal(800UL, photos.Photos.Last().Width);
 
-            var recent = new AlbumListing(Alice());
-            Assert.Null(Await(h => recent.GetRecentPhotosCompleted += h, () => recent.GetRecentPhotos(1)).Error);
+            var recent = new AlbumListing(Seed.Session());
+            Assert.Null(Seed.Await(h => recent.GetRecentPhotosCompleted += h, () => recent.GetRecentPhotos(1)).Error);
             Assert.Equal(photo.Id, recent.Photos.Single().Id);
 
-            Assert.Null(Await(h => photos.DeletePhotoCompleted += h, () => photos.DeletePhoto(photo.Id)).Error);
-            var empty = new AlbumListing(Alice());
-            Await(h => empty.RefreshCompleted += h, () => empty.Refresh("alice", albumId));
+            Assert.Null(Seed.Await(h => photos.DeletePhotoCompleted += h, () => photos.DeletePhoto(photo.Id)).Error);
+            var empty = new AlbumListing(Seed.Session());
+            Seed.Await(h => empty.RefreshCompleted += h, () => empty.Refresh("alice", albumId));
             Assert.Empty(empty.Photos);
         }
 
         [Fact]
         public void CommentsAreAddedListedAndRecent()
         {
-            var albumId = NewAlbum(Alice());
-            var photos = new AlbumListing(Alice());
-            Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "dog.jpg", new MemoryStream(Jpeg(100, 100))));
+            var albumId = Seed.NewAlbum(Seed.Session());
+            var photos = new AlbumListing(Seed.Session());
+            Seed.Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "dog.jpg", new MemoryStream(JpegHeader(100, 100))));
             var photoId = photos.Photos.Single().Id;
 
-            var mine = new CommentListing(Alice());
-            Assert.Null(Await(h => mine.AddCommentCompleted += h, () => mine.AddComment("alice", albumId, photoId, "Good dog")).Error);
+            var mine = new CommentListing(Seed.Session());
+            Assert.Null(Seed.Await(h => mine.AddCommentCompleted += h, () => mine.AddComment("alice", albumId, photoId, "Good dog")).Error);
             Assert.Equal(new[] { "alice", "Good dog", photoId }, new[] { mine.Comments[0].AuthorTitle, mine.Comments[0].Content, mine.Comments[0].PhotoId });
             Assert.True(DateTime.UtcNow - mine.Comments[0].Published < TimeSpan.FromMinutes(1));
-            var friend = new CommentListing(Login("bob@gmail.com", "pw").Session);
-            Assert.Null(Await(h => friend.AddCommentCompleted += h, () => friend.AddComment("alice", albumId, photoId, "Woof")).Error);
+            var friend = new CommentListing(Seed.Session("bob@gmail.com", "pw"));
+            Assert.Null(Seed.Await(h => friend.AddCommentCompleted += h, () => friend.AddComment("alice", albumId, photoId, "Woof")).Error);
 
-            var listed = new CommentListing(Alice());
-            Assert.Null(Await(h => listed.RefreshCompleted += h, () => listed.Refresh("alice", albumId, photoId)).Error);
+            var listed = new CommentListing(Seed.Session());
+            Assert.Null(Seed.Await(h => listed.RefreshCompleted += h, () => listed.Refresh("alice", albumId, photoId)).Error);
             Assert.Equal(new[] { "alice:Good dog", "bob:Woof" }, listed.Comments.Select(c => c.AuthorTitle + ":" + c.Content));
-            Await(h => photos.GetPhotoCompleted += h, () => photos.GetPhoto(photoId, 104, EntryFields.None));
+            Seed.Await(h => photos.GetPhotoCompleted += h, () => photos.GetPhoto(photoId, 104, EntryFields.None));
             Assert.Equal(2u, photos.Photos.Last().CommentCount);
 
-            var recent = new CommentListing(Alice());
-            Assert.Null(Await(h => recent.GetRecentCommentsCompleted += h, () => recent.GetRecentComments(1)).Error);
+            var recent = new CommentListing(Seed.Session());
+            Assert.Null(Seed.Await(h => recent.GetRecentCommentsCompleted += h, () => recent.GetRecentComments(1)).Error);
             Assert.Equal("Woof", recent.Comments.Single().Content);
         }
 
         [Fact]
         public void ContactsListTheUsersFriends()
         {
-            var contacts = new ContactListing(Alice());
-            Assert.Null(Await(h => contacts.RefreshCompleted += h, () => contacts.Refresh()).Error);
+            var contacts = new ContactListing(Seed.Session());
+            Assert.Null(Seed.Await(h => contacts.RefreshCompleted += h, () => contacts.Refresh()).Error);
             Assert.Equal(new[] { "bob", "carol" }, contacts.Contacts.Select(c => c.Title));
             Assert.Equal("bob", contacts.Contacts[0].Nickname);
             Assert.NotEmpty(TestService.Download(contacts.Contacts[0].Thumbnail));
@@ -167,43 +164,14 @@ namespace PicasaPhone.Tests
         [Fact]
         public void UnknownAlbumReportsNotFound()
         {
-            var photos = new AlbumListing(Alice());
-            var error = Await(h => photos.RefreshCompleted += h, () => photos.Refresh("alice", "424242")).Error;
+            var photos = new AlbumListing(Seed.Session());
+            var error = Seed.Await(h => photos.RefreshCompleted += h, () => photos.Refresh("alice", "424242")).Error;
             Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Assert.IsType<WebException>(error).Response).StatusCode);
             Assert.Empty(photos.Photos);
         }
 
-        private static AccountAuthorization.LoginResult Login(string user, string password, string token = null, string captcha = null)
-        {
-            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, token, captcha, r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(Timeout));
-            return done.Task.Result;
-        }
-
-        private static LoginSession Alice()
-        {
-            return Login("alice@gmail.com", "secret").Session;
-        }
-
-        private static string NewAlbum(LoginSession session)
-        {
-            var catalog = new CatalogListing(session);
-            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum("Album", DateTime.UtcNow, null, AccessType.Public));
-            return catalog.Albums.Single().Id;
-        }
-
-        private static OperationCompletedEventArgs Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
-        {
-            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
-            subscribe((s, e) => done.TrySetResult(e));
-            call();
-            Assert.True(done.Task.Wait(Timeout));
-            return done.Task.Result;
-        }
-
         /// <summary>A JPEG header with its SOF0 size, which is all the service reads.</summary>
-        private static byte[] Jpeg(int width, int height)
+        private static byte[] JpegHeader(int width, int height)
         {
             return new byte[]
             {

@@ -2,15 +2,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
 using Google.DataAPI;
 using Google.DataAPI.Photo;
-using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Controls.Maps;
 using Microsoft.Phone.Marketplace;
@@ -24,15 +21,19 @@ namespace PicasaPhone.Tests
 {
     public class MoreJobsTests
     {
+        /// <summary>The colour of the photos these tests upload.</summary>
+        private const uint Blue = 0xFF3080C0;
+
         [Fact]
         public void MapViewPinsOpensEditsLocationsTogglesAerialAndResets()
         {
-            LoginSession session = Session();
-            string albumId = NewAlbum(session, "Map trip");
-            string[] ids = { AddPhoto(session, albumId, "a.jpg"), AddPhoto(session, albumId, "b.jpg"), AddPhoto(session, albumId, "c.jpg") };
+            LoginSession session = Seed.Session();
+            string albumId = Seed.NewAlbum(session, "Map trip");
+            byte[] jpeg = Seed.Jpeg(64, 48, color: Blue);
+            string[] ids = { Seed.AddPhoto(session, albumId, "a.jpg", jpeg), Seed.AddPhoto(session, albumId, "b.jpg", jpeg), Seed.AddPhoto(session, albumId, "c.jpg", jpeg) };
             var listing = new AlbumListing(session);
-            Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[0], null, new Point(12.5, 41.9)));
-            Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[1], null, new Point(12.6, 41.8)));
+            Seed.Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[0], null, new Point(12.5, 41.9)));
+            Seed.Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[1], null, new Point(12.6, 41.8)));
             Start();
             AppHost.SignIn("alice@gmail.com", "secret");
             AppHost.Run(() => App.MainViewModel.CatalogViewModel.Albums.Any(x => x.Id == albumId));
@@ -94,7 +95,7 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => page.UpdateProgressText.Text == "Done...");
 
             var server = new AlbumListing(session);
-            Await(h => server.RefreshCompleted += h, () => server.Refresh("alice", albumId));
+            Seed.Await(h => server.RefreshCompleted += h, () => server.Refresh("alice", albumId));
             Point? a = server.Photos.Single(p => p.Id == ids[0]).GeoLocation, cc = server.Photos.Single(p => p.Id == ids[2]).GeoLocation;
             Assert.Equal(movedTo.Longitude, a.Value.X, 6);
             Assert.Equal(41.9, a.Value.Y, 6);
@@ -109,7 +110,7 @@ namespace PicasaPhone.Tests
         {
             string pictures = Directory.CreateTempSubdirectory("pictures").FullName;
             Directory.CreateDirectory(Path.Combine(pictures, "Camera Roll"));
-            File.WriteAllBytes(Path.Combine(pictures, "Camera Roll", "sea.jpg"), Jpeg(64, 48));
+            File.WriteAllBytes(Path.Combine(pictures, "Camera Roll", "sea.jpg"), Seed.Jpeg(64, 48, color: Blue));
             Start("?Action=ShareContent&FileId=Camera%20Roll/sea.jpg", pictures);
             AppHost.SignIn("alice@gmail.com", "secret");
             LoginSession session = App.MainViewModel.LoginSession;
@@ -144,10 +145,10 @@ namespace PicasaPhone.Tests
             AppHost.Run(() =>
             {
                 photos = new AlbumListing(session);
-                Await(h => photos.RefreshCompleted += h, () => photos.Refresh("alice", albumId));
+                Seed.Await(h => photos.RefreshCompleted += h, () => photos.Refresh("alice", albumId));
                 return photos.Photos.Count > 0;
             });
-            Assert.Equal(Jpeg(64, 48), TestService.Download(photos.Photos.Single().Media.Content.Url));
+            Assert.Equal(Seed.Jpeg(64, 48, color: Blue), TestService.Download(photos.Photos.Single().Media.Content.Url));
             Assert.Null(PhotoUploadSelectAlbumControl.SharePhotoId);
         }
 
@@ -185,10 +186,10 @@ namespace PicasaPhone.Tests
             Start();
             AppHost.SignIn("alice@gmail.com", "secret");
             LoginSession session = App.MainViewModel.LoginSession;
-            string albumId = NewAlbum(session, "Cached");
-            string photoId = AddPhoto(session, albumId, "t.jpg");
+            string albumId = Seed.NewAlbum(session, "Cached");
+            string photoId = Seed.AddPhoto(session, albumId, "t.jpg", Seed.Jpeg(64, 48, color: Blue));
             var listing = new AlbumListing(session);
-            Await(h => listing.GetPhotoCompleted += h, () => listing.GetPhoto(photoId, 104, EntryFields.None));
+            Seed.Await(h => listing.GetPhotoCompleted += h, () => listing.GetPhoto(photoId, 104, EntryFields.None));
             var thumbnail = Thumbnail.FromYahooMediaThumbnail(listing.Photos.Single().Media.Thumbnail);
 
             var first = new ThumbnailViewModel("default", albumId, thumbnail);
@@ -231,14 +232,6 @@ namespace PicasaPhone.Tests
             }
         }
 
-        private static LoginSession Session()
-        {
-            var done = new TaskCompletionSource<LoginSession>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login("alice@gmail.com", "secret", null, null, r => done.TrySetResult(r.Session));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            return done.Task.Result;
-        }
-
         private static System.Collections.Generic.IEnumerable<FrameworkElement> Pins(Map map)
         {
             return ((MapLayer)map.Children[0]).Children.Cast<FrameworkElement>();
@@ -247,42 +240,6 @@ namespace PicasaPhone.Tests
         private static Point Offset(Point p, double x, double y)
         {
             return new Point(p.X + x, p.Y + y);
-        }
-
-        private static string NewAlbum(LoginSession session, string title)
-        {
-            var catalog = new CatalogListing(session);
-            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum(title, DateTime.UtcNow, null, AccessType.Public));
-            return catalog.Albums.Last().Id;
-        }
-
-        private static string AddPhoto(LoginSession session, string albumId, string name)
-        {
-            var photos = new AlbumListing(session);
-            Assert.Null(Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, name, new MemoryStream(Jpeg(64, 48)))).Error);
-            return photos.Photos.Last().Id;
-        }
-
-        private static byte[] Jpeg(int width, int height)
-        {
-            var bitmap = new WriteableBitmap(width, height);
-            for (int i = 0; i < bitmap.Pixels.Length; i++)
-            {
-                bitmap.Pixels[i] = unchecked((int)0xFF3080C0);
-            }
-
-            var stream = new MemoryStream();
-            bitmap.SaveJpeg(stream, width, height, 0, 90);
-            return stream.ToArray();
-        }
-
-        private static OperationCompletedEventArgs Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
-        {
-            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
-            subscribe((s, e) => done.TrySetResult(e));
-            call();
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            return done.Task.Result;
         }
     }
 }

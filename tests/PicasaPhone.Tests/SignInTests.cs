@@ -1,14 +1,8 @@
 // JOBS 2 (sign in, captcha, saved password, sign out, change of user) and 14 (caches flushed on Deactivated/Closing).
-using System;
-using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
-using System.Windows.Media.Imaging;
 using Google.DataAPI;
-using Google.DataAPI.Photo;
-using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Shell;
 using PicasaPhone.ViewModels;
 using Xunit;
@@ -93,9 +87,7 @@ namespace PicasaPhone.Tests
         [Fact]
         public void DeactivatedAndClosingFlushTheCachesAndSaveTheUploadSession()
         {
-            var jpeg = new MemoryStream();
-            new WriteableBitmap(16, 16).SaveJpeg(jpeg, 16, 16, 0, 90);
-            AddAlbum("carol@gmail.com", "pw3", jpeg.ToArray());
+            AddAlbum("carol@gmail.com", "pw3", Seed.Jpeg(16, 16));
             foreach (bool closing in new[] { false, true })
             {
                 AppHost.Start();
@@ -113,22 +105,11 @@ namespace PicasaPhone.Tests
         /// <summary>Adds an album (with one photo when bytes are given) for the user through the library, as another device would.</summary>
         private static string AddAlbum(string user, string password, byte[] photo)
         {
-            TestService.Start();
-            var signedIn = new TaskCompletionSource<LoginSession>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => signedIn.TrySetResult(r.Session));
-            var catalog = new CatalogListing(signedIn.Task.Result);
-            var added = new TaskCompletionSource<bool>();
-            catalog.AddAlbumCompleted += (s, e) => added.TrySetResult(e.Error == null);
-            catalog.AddNewAlbum("Album", DateTime.UtcNow, null, AccessType.Public);
-            Assert.True(added.Task.Result);
-            string id = catalog.Albums.Single().Id;
+            LoginSession session = Seed.Session(user, password);
+            string id = Seed.NewAlbum(session);
             if (photo != null)
             {
-                var listing = new AlbumListing(signedIn.Task.Result);
-                var uploaded = new TaskCompletionSource<bool>();
-                listing.AddPhotoCompleted += (s, e) => uploaded.TrySetResult(e.Error == null);
-                listing.AddPhoto(id, "a.jpg", new MemoryStream(photo));
-                Assert.True(uploaded.Task.Result);
+                Seed.AddPhoto(session, id, "a.jpg", photo);
             }
 
             return id;

@@ -2,12 +2,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
 using CommonLibrary.ApplicationBar;
-using Google.DataAPI;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Marketplace;
@@ -23,7 +21,7 @@ namespace PicasaPhone.Tests
         [Fact]
         public void SlideViewMovesShowsCommentsCaptionsSavesSetsBackgroundAndDeletes()
         {
-            var (albumId, ids) = Seed(3);
+            var (albumId, ids) = SeedSlides(3);
             AlbumSlideViewPage page = OpenSlideView(albumId, ids[0]);
             var selected = (PhotoSlideViewModel)page.panorama.SelectedItem;
             Assert.Equal(ids[0], selected.Id);
@@ -60,7 +58,7 @@ namespace PicasaPhone.Tests
             LicenseInformation.Trial = false;
             AppHost.Tap(page, "OnSaveToPhoneMenuItemClick");
             AppHost.Run(() => Directory.Exists(saved) && Directory.GetFiles(saved).Length == 1);
-            Assert.Equal(Jpeg(64, 48, 1), File.ReadAllBytes(Directory.GetFiles(saved).Single()));
+            Assert.Equal(Seed.Jpeg(64, 48, 1), File.ReadAllBytes(Directory.GetFiles(saved).Single()));
 
             AppHost.Tap(page, "OnSetAsBackgroundMenuItemClick");
             var crop = (CropSelectionControl)page.cropSelectionContainer.Children.Single();
@@ -84,7 +82,7 @@ namespace PicasaPhone.Tests
         [Fact]
         public void PhotoEditRotatesCropsThenReplacesOrSavesANewCopy()
         {
-            var (albumId, ids) = Seed(2);
+            var (albumId, ids) = SeedSlides(2);
             AlbumSlideViewPage slide = OpenSlideView(albumId, ids[0]);
             long version = ServerPhoto(albumId, ids[0]).ImageVersion;
 
@@ -119,7 +117,7 @@ namespace PicasaPhone.Tests
         [Fact]
         public void FriendsPhotosOfferNoEditingAndAFailedCaptionSaveIsReported()
         {
-            var (albumId, ids) = Seed(2);
+            var (albumId, ids) = SeedSlides(2);
             AlbumSlideViewPage page = OpenSlideView(albumId, ids[1], "bob", "pw", "alice");
             var selected = (PhotoSlideViewModel)page.panorama.SelectedItem;
             Assert.Equal(ids[1], selected.Id);
@@ -169,28 +167,20 @@ namespace PicasaPhone.Tests
         }
 
         /// <summary>An album of alice's with n photos of 64x48 (the second one commented by bob).</summary>
-        private static (string, string[]) Seed(int n)
+        private static (string, string[]) SeedSlides(int n)
         {
-            TestService.Start();
-            var alice = Login("alice@gmail.com", "secret");
-            var catalog = new CatalogListing(alice);
-            Await(h => catalog.AddAlbumCompleted += h, () => catalog.AddNewAlbum("Slides", DateTime.UtcNow, null, AccessType.Public));
-            string albumId = catalog.Albums.Single().Id;
-            var ids = Enumerable.Range(0, n).Select(i =>
-            {
-                var photos = new AlbumListing(alice);
-                Assert.Null(Await(h => photos.AddPhotoCompleted += h, () => photos.AddPhoto(albumId, "p" + i + ".jpg", new MemoryStream(Jpeg(64, 48, i)))).Error);
-                return photos.Photos.Single().Id;
-            }).ToArray();
-            var bob = new CommentListing(Login("bob@gmail.com", "pw"));
-            Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, ids[1], "Woof"));
+            var alice = Seed.Session();
+            string albumId = Seed.NewAlbum(alice, "Slides");
+            var ids = Enumerable.Range(0, n).Select(i => Seed.AddPhoto(alice, albumId, "p" + i + ".jpg", Seed.Jpeg(64, 48, i))).ToArray();
+            var bob = new CommentListing(Seed.Session("bob@gmail.com", "pw"));
+            Seed.Await(h => bob.AddCommentCompleted += h, () => bob.AddComment("alice", albumId, ids[1], "Woof"));
             return (albumId, ids);
         }
 
         private static AtomPhotoEntry[] Photos(string albumId)
         {
-            var listing = new AlbumListing(Login("alice@gmail.com", "secret"));
-            Assert.Null(Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId)).Error);
+            var listing = new AlbumListing(Seed.Session());
+            Assert.Null(Seed.Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId)).Error);
             return listing.Photos.ToArray();
         }
 
@@ -201,39 +191,9 @@ namespace PicasaPhone.Tests
 
         private static string[] Comments(string albumId, string photoId)
         {
-            var listing = new CommentListing(Login("alice@gmail.com", "secret"));
-            Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId, photoId));
+            var listing = new CommentListing(Seed.Session());
+            Seed.Await(h => listing.RefreshCompleted += h, () => listing.Refresh("alice", albumId, photoId));
             return listing.Comments.Select(c => c.Content).ToArray();
-        }
-
-        private static byte[] Jpeg(int width, int height, int shade)
-        {
-            var bitmap = new WriteableBitmap(width, height);
-            for (int i = 0; i < bitmap.Pixels.Length; i++)
-            {
-                bitmap.Pixels[i] = unchecked((int)0xFF000000) | (shade * 60 << 16) | (i % width * 3 << 8) | (i / width * 4);
-            }
-
-            var stream = new MemoryStream();
-            bitmap.SaveJpeg(stream, width, height, 0, 90);
-            return stream.ToArray();
-        }
-
-        private static LoginSession Login(string user, string password)
-        {
-            var done = new TaskCompletionSource<AccountAuthorization.LoginResult>();
-            AccountAuthorization.GetPicassaAccountAuthorization("tests").Login(user, password, null, null, r => done.TrySetResult(r));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            return done.Task.Result.Session;
-        }
-
-        private static OperationCompletedEventArgs Await(Action<EventHandler<OperationCompletedEventArgs>> subscribe, Action call)
-        {
-            var done = new TaskCompletionSource<OperationCompletedEventArgs>();
-            subscribe((s, e) => done.TrySetResult(e));
-            call();
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(20)));
-            return done.Task.Result;
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Windows;
-using CommonLibrary;
-using Microsoft.Phone.Shell;
 using PicasaPhone.Data;
 using PicasaPhone.Storage;
 using Xunit;

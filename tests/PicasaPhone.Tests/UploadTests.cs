@@ -24,8 +24,8 @@ namespace PicasaPhone.Tests
 
             Pick(page, "Trip", "a.jpg", "c.jpg");
             Assert.Same(page, AppHost.Page<AlbumTileViewPage>());
-            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 2 && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
-            Assert.Equal(new[] { "a.jpg", "c.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+            AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 2 && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(new[] { "a.jpg", "c.jpg" }, Seed.ServerPhotos(alice, albumId));
             Assert.Equal("Uploading 2 of 2", WpfHelpers.FindVisualChild<TextBlock>(AppHost.App.RootFrame, "UploadingText").Text);
         }
 
@@ -39,14 +39,14 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => App.MainViewModel.PhotoUploadScheduler.IsUploading);
             PhoneApplicationService.Current.RaiseDeactivated();
             Assert.Equal(PhotoUploadState.PendingCheckExist, App.MainViewModel.PhotoUploadScheduler.PhotoUploads.Single().UploadState);
-            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 1);
+            AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 1);
 
             // The next run resumes the queue: the service already has the file, so it is skipped.
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("alice", "secret");
             AppHost.Run(() => !App.MainViewModel.PhotoUploadScheduler.HasUploads);
             PhoneApplicationService.Current.RaiseClosing();
-            Assert.Equal(new[] { "a.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+            Assert.Equal(new[] { "a.jpg" }, Seed.ServerPhotos(alice, albumId));
 
             // The history survives too: the library shows the picture as uploaded.
             AppHost.Start(cleanStore: false);
@@ -54,7 +54,7 @@ namespace PicasaPhone.Tests
             var picture = new MediaAlbumListingViewModel("Roll", new Microsoft.Xna.Framework.Media.MediaLibrary().RootPictureAlbum.Albums.Single(a => a.Name == "Roll"));
             picture.LoadData();
             AppHost.Run(() => ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility == System.Windows.Visibility.Visible && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
-            Assert.Equal(new[] { "a.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+            Assert.Equal(new[] { "a.jpg" }, Seed.ServerPhotos(alice, albumId));
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace PicasaPhone.Tests
             // Re-upload one, remove one, re-upload all failed, cancel what is left.
             Pictures("Status", "y.jpg", "z.jpg");
             AppHost.Tap(status, "ReuploadButton_Click", button("y.jpg"), new System.Windows.RoutedEventArgs());
-            AppHost.Run(() => AlbumTests.ServerPhotos(alice, albumId).Count == 2 && !scheduler.IsUploading);
+            AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 2 && !scheduler.IsUploading);
             AppHost.Tap(status, "RemoveButton_Click", button("w.jpg"), new System.Windows.RoutedEventArgs());
             Assert.Equal(new[] { "v.jpg", "z.jpg" }, scheduler.PhotoUploads.Select(u => Path.GetFileName(u.PhotoUploadData.Path)).OrderBy(n => n));
             AppHost.Tap(status, "ApplicationBarReuploadAllFailedMenuItem_Click");
@@ -90,14 +90,14 @@ namespace PicasaPhone.Tests
             Assert.Equal(PhotoUploadState.Failed, scheduler.PhotoUploads.Single().UploadState);
             AppHost.Tap(status, "ApplicationBarCancelAllMenuItem_Click");
             Assert.Empty(scheduler.PhotoUploads);
-            Assert.Equal(new[] { "x.jpg", "y.jpg", "z.jpg" }, AlbumTests.ServerPhotos(alice, albumId));
+            Assert.Equal(new[] { "x.jpg", "y.jpg", "z.jpg" }, Seed.ServerPhotos(alice, albumId));
         }
 
         private static (LoginSession, string, string) Setup(string name)
         {
-            var alice = AlbumTests.Session("alice@gmail.com", "secret");
+            var alice = Seed.Session("alice@gmail.com", "secret");
             string title = name + " " + Guid.NewGuid().ToString("N");
-            string albumId = AlbumTests.NewAlbum(alice, title);
+            string albumId = Seed.NewAlbum(alice, title);
             AppHost.Start();
             AppHost.SignIn("alice", "secret");
             LicenseInformation.Trial = false;
@@ -109,7 +109,7 @@ namespace PicasaPhone.Tests
             string dir = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("PHONE_PICTURES"), folder)).FullName;
             foreach (string name in names)
             {
-                File.WriteAllBytes(Path.Combine(dir, name), AlbumTests.Jpeg());
+                File.WriteAllBytes(Path.Combine(dir, name), Seed.Jpeg());
             }
             return dir;
         }
