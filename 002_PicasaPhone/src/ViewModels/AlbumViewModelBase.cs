@@ -243,12 +243,12 @@ namespace PicasaPhone.ViewModels
                         // Merges the fresh list into Images in place so bound views get per-item
                         // change notices instead of a full reset.
                         CompareHelper.Compare(Images, newPhotos, new PhotoEqualityComparer(),
-                            insertIndex: (insertIndex, insertItem) =>
+                            insert: (insertIndex, insertItem) =>
                             {
                                 Images.Insert(insertIndex, insertItem);
                                 catalogUpdated = true;
                             },
-                            replace: (replaceIndex, originalItem, newItem) =>
+                            assign: (replaceIndex, originalItem, newItem) =>
                             {
                                 if (originalItem.Updated != newItem.Updated)
                                 {
@@ -277,7 +277,7 @@ namespace PicasaPhone.ViewModels
                                     }
                                 }
                             },
-                            removeAt: removeIndex =>
+                            remove: removeIndex =>
                             {
                                 // Cached image files are removed before the item leaves the list,
                                 // while it can still be reached by index.

@@ -15,16 +15,17 @@ namespace PicasaPhone.ViewModels.Helpers
         public static void Compare<T>(
             IList<T> from, IList<T> to,
             IEqualityComparer<T> comparer,
-            Action<int, T> insertIndex,
-            Action<int, T, T> replace, 
-            Action<int> removeAt)
+            Action<int, T> insert,
+            Action<int, T, T> assign, 
+            Action<int> remove)
         {
+            // The exception for a null assign reports the parameter name "replace".
             if (from == null) throw new ArgumentNullException("from");
             if (to == null) throw new ArgumentNullException("to");
             if (comparer == null) throw new ArgumentNullException("comparer");
-            if (insertIndex == null) throw new ArgumentNullException("insertIndex");
-            if (replace == null) throw new ArgumentNullException("replace");
-            if (removeAt == null) throw new ArgumentNullException("removeAt");
+            if (insert == null) throw new ArgumentNullException("insert");
+            if (assign == null) throw new ArgumentNullException("replace");
+            if (remove == null) throw new ArgumentNullException("remove");
             // Both dictionaries use the given comparer, so items count as the same whenever the
             // comparer says they are equal.
             Dictionary<T, T> moveToValues = new Dictionary<T, T>(comparer);
@@ -43,7 +44,7 @@ namespace PicasaPhone.ViewModels.Helpers
                 }
                 else
                 {
-                    removeAt(fromIdx);
+                    remove(fromIdx);
                 }
             }
             for (int toIdx = 0; toIdx < to.Count; ++toIdx)
@@ -52,13 +53,13 @@ namespace PicasaPhone.ViewModels.Helpers
                 T moveFrom;
                 if (moveToValues.TryGetValue(item, out moveFrom))
                 {
-                    // replace receives the surviving from item and the matching to item, so the
+                    // assign receives the surviving from item and the matching to item, so the
                     // caller can keep the old instance at the new index.
-                    replace(toIdx, moveFrom, item);
+                    assign(toIdx, moveFrom, item);
                 }
                 else
                 {
-                    insertIndex(toIdx, item);
+                    insert(toIdx, item);
                 }
             }
         }
