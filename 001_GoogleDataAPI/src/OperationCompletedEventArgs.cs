@@ -33,9 +33,6 @@ namespace Google.DataAPI.Photo
         /// instead.
         /// </summary>
         All = 0,
-        /// <summary>
-        /// No field filter: the same request as All.
-        /// </summary>
         None = 0,
         /// <summary>
         /// The other values are single bits and may be combined, for example Id | Thumbnail gives
@@ -44,9 +41,6 @@ namespace Google.DataAPI.Photo
         Id = 1,
         AlbumId = 2,
         Thumbnail = 4,
-        /// <summary>
-        /// What a list entry needs: its id, its album's id and its thumbnail.
-        /// </summary>
         Entry = Id | AlbumId | Thumbnail,
     }
 }

@@ -201,7 +201,6 @@ namespace PicasaPhone
                 return;
             }
 
-            MediaBrowserPage.ResetSelectedPhotos();
             NavigationService.SafeNavigate(MediaBrowserPage.PageUri);
         }
 

@@ -79,17 +79,17 @@ namespace PicasaPhone
 
         public EditCaptionButton DialogResult { get; private set; }
 
-        public void OnSaveButtonClick(object sender, RoutedEventArgs e)
+        private void OnSaveButtonClick(object sender, RoutedEventArgs e)
         {
             this.CloseWith(EditCaptionButton.Save);
         }
 
-        public void OnDeleteButtonClick(object sender, RoutedEventArgs e)
+        private void OnDeleteButtonClick(object sender, RoutedEventArgs e)
         {
             this.CloseWith(EditCaptionButton.Delete);
         }
 
-        public void OnCancelButtonClick(object sender, RoutedEventArgs e)
+        private void OnCancelButtonClick(object sender, RoutedEventArgs e)
         {
             this.CloseWith(EditCaptionButton.Cancel);
         }

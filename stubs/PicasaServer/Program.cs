@@ -29,7 +29,6 @@ namespace PicasaServer
             var builder = WebApplication.CreateBuilder(args);
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             builder.Services.AddSingleton(accounts);
-            builder.Services.AddSingleton(store);
             var app = builder.Build();
             app.MapPost("/accounts/ClientLogin", async (HttpRequest request) => accounts.Login(await request.ReadFormAsync()));
             app.MapGet("/accounts/Captcha", (string ctoken) => accounts.Captcha(ctoken));

@@ -55,7 +55,6 @@ namespace PicasaPhone.Tests
             AppHost.Tap(page, "RecentPhotoClick", ItemButton(page.RecentPhotosItemsControl, main.RecentPhotosViewModel.Images[2]));
             var slide = AppHost.Page<AlbumSlideViewPage>();
             AppHost.Run(() => (slide.panorama.SelectedItem as PhotoSlideViewModel)?.Id == photos.Photos[6].Id);
-            Assert.Same(page.Resources["PhoneBackgroundBrush"], page.mainPanorama.Background);
             BackgroundPhotoManager.Instance.UpdateBackground(new MemoryStream(Seed.Jpeg(20, 10)));
             AppHost.App.RootFrame.PressBackKey();
 

@@ -1,7 +1,6 @@
 // JOBS 2 (sign in, captcha, saved password, sign out, change of user) and 14 (caches flushed on Deactivated/Closing).
 using System.IO.IsolatedStorage;
 using System.Linq;
-using System.Reflection;
 using Google.DataAPI;
 using Microsoft.Phone.Shell;
 using PicasaPhone.ViewModels;
@@ -49,7 +48,7 @@ namespace PicasaPhone.Tests
 
             Assert.True(login.CaptchaRequired);
             Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(TestService.Download(login.CaptchaImage.UriSource.AbsoluteUri), 0, 2));
-            string token = (string)typeof(LoginViewModel).GetField("captchaToken", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(login);
+            string token = System.Uri.UnescapeDataString(login.CaptchaImage.UriSource.Query.Substring("?ctoken=".Length));
             login.Captcha = TestService.Accounts.CaptchaAnswer(token);
             login.Message = null;
             AppHost.SignIn("dave@gmail.com", "pw4");

@@ -40,14 +40,14 @@ namespace PicasaPhone.Tests
             Assert.Equal(new[] { "Woof", "Nice one" }, Comments(albumId, ids[1]));
 
             AppHost.Tap(page, "OnAddCaptionButtonClick");
-            CaptionDialog(d => { d.Text = "At the sea"; d.OnSaveButtonClick(null, null); });
+            CaptionDialog(d => { d.Text = "At the sea"; AppHost.Tap(d, "OnSaveButtonClick"); });
             AppHost.Run(() => selected.Caption == "At the sea");
             Assert.Equal("At the sea", ServerPhoto(albumId, ids[1]).Media.Description);
             AppHost.Tap(page, "OnEditCaptionButtonClick");
-            CaptionDialog(d => { Assert.Equal("At the sea", d.Text); d.Text = "Sea"; d.OnSaveButtonClick(null, null); });
+            CaptionDialog(d => { Assert.Equal("At the sea", d.Text); d.Text = "Sea"; AppHost.Tap(d, "OnSaveButtonClick"); });
             AppHost.Run(() => selected.Caption == "Sea");
             AppHost.Tap(page, "OnEditCaptionButtonClick");
-            CaptionDialog(d => d.OnDeleteButtonClick(null, null));
+            CaptionDialog(d => AppHost.Tap(d, "OnDeleteButtonClick"));
             AppHost.Run(() => string.IsNullOrEmpty(selected.Caption));
             Assert.True(string.IsNullOrEmpty(ServerPhoto(albumId, ids[1]).Media.Description));
 
@@ -126,7 +126,7 @@ namespace PicasaPhone.Tests
             Assert.False(page.ApplicationBar.FindMenuItem("deletePhoto").IsEnabled);
 
             AppHost.Tap(page, "OnAddCaptionButtonClick");
-            CaptionDialog(d => { d.Text = "Mine now"; d.OnSaveButtonClick(null, null); });
+            CaptionDialog(d => { d.Text = "Mine now"; AppHost.Tap(d, "OnSaveButtonClick"); });
             AppHost.Run(() => AppHost.Output.ToString().Contains("Unable to update the photo caption at this time"));
             Assert.True(string.IsNullOrEmpty(ServerPhoto(albumId, ids[1]).Media.Description));
         }

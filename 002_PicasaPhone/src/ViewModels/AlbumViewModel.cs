@@ -309,7 +309,7 @@ namespace PicasaPhone.ViewModels
                 });
             });
 
-            albumListing.GetPhoto(this.Id, fileName, 104, EntryFields.None);
+            albumListing.GetPhoto(this.Id, fileName, 0, EntryFields.None);
         }
 
         #endregion

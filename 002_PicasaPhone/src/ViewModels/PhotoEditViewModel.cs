@@ -38,7 +38,6 @@ namespace PicasaPhone.ViewModels
                 }
 
                 this.Bitmap = decoded;
-                this.OnPropertyChanged("PhotoStream");
             }
         }
 
@@ -106,7 +105,6 @@ namespace PicasaPhone.ViewModels
 
             this.photoStream = stream;
             this.Bitmap = cropped;
-            this.OnPropertyChanged("PhotoStream");
         }
 
         public void Dispose()
