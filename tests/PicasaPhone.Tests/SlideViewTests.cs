@@ -96,7 +96,12 @@ namespace PicasaPhone.Tests
             Assert.NotEqual(version, replaced.ImageVersion);
             // rotated to 48x64, then the 1:1 frame (300x300 over the 400x300 area) keeps 36x64
             Assert.Equal(new[] { 36UL, 64UL }, new[] { replaced.Width, replaced.Height });
-            Assert.Equal(new[] { 36, 64 }, Size(new MemoryStream(TestService.Download(replaced.Media.Content.Url))));
+            var download = new BitmapImage();
+            download.SetSource(new MemoryStream(TestService.Download(replaced.Media.Content.Url)));
+            Assert.Equal(new[] { 36, 64 }, new[] { download.PixelWidth, download.PixelHeight });
+            // turned clockwise, the photo's bottom-left (blue high, green low) is now at the top left
+            int corner = new WriteableBitmap(download).Pixels[0];
+            Assert.True((corner & 0xFF) > ((corner >> 8) & 0xFF) + 80);
             AppHost.Run(() => ((PhotoSlideViewModel)slide.panorama.SelectedItem).Width == 36);
             Assert.Equal(new[] { 36, 64 }, new[] { ((PhotoSlideViewModel)slide.panorama.SelectedItem).Source.PixelWidth, ((PhotoSlideViewModel)slide.panorama.SelectedItem).Height });
 
