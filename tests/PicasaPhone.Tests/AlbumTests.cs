@@ -69,26 +69,6 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => ((CatalogViewModel)catalog.DataContext).Albums.All(a => a.Id != albumId));
         }
 
-        [Fact]
-        public void FriendsAlbumOffersNoUploadEditOrDelete()
-        {
-            string title = "Bob's " + Guid.NewGuid().ToString("N");
-            Seed.NewAlbum(Seed.Session("bob@gmail.com", "pw"), title);
-            AppHost.Start();
-            AppHost.SignIn("alice", "secret");
-            LicenseInformation.Trial = false;
-            AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click", null, new RoutedEventArgs());
-            FriendsPage friends = AppHost.Page<FriendsPage>();
-            AppHost.Run(() => ((ContactsViewModel)friends.DataContext).ContactGroups.SelectMany(g => g).Any(c => c.Title == "bob"));
-            friends.FriendsLongListSelector.SelectedItem = ((ContactsViewModel)friends.DataContext).ContactGroups.SelectMany(g => g).First(c => c.Title == "bob");
-            AppHost.Tap(friends, "FriendsLongListSelector_SelectionChanged", null, new SelectionChangedEventArgs(new object[0], new object[0]));
-
-            AlbumTileViewPage page = OpenAlbum(title, AppHost.Page<CatalogPage>());
-            Assert.False(((Microsoft.Phone.Shell.ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).IsEnabled);
-            Assert.False(page.ApplicationBar.FindMenuItem("editAlbum").IsEnabled);
-            Assert.False(page.ApplicationBar.FindMenuItem("deleteAlbum").IsEnabled);
-        }
-
         internal static AlbumTileViewPage OpenAlbum(string title, CatalogPage catalog = null)
         {
             if (catalog == null)

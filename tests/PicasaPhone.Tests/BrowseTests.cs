@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommonLibrary;
+using CommonLibrary.ApplicationBar;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Marketplace;
@@ -134,7 +135,7 @@ namespace PicasaPhone.Tests
         }
 
         [Fact]
-        public void PeopleGroupedByLetterOpenAFriendsPublicAlbums()
+        public void PeopleGroupedByLetterOpenAFriendsPublicAlbumsReadOnly()
         {
             var bob = Seed.Session("bob@gmail.com", "pw");
             var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -164,6 +165,12 @@ namespace PicasaPhone.Tests
             Assert.Contains(albums, a => a.Id == open && a.Title == "Open " + tag);
             Assert.DoesNotContain(albums, a => a.Id == hidden);
             Assert.All(albums, a => Assert.Equal("bob", a.UserId));
+
+            // a friend's album offers no upload, edit or delete
+            AlbumTileViewPage tiles = AlbumTests.OpenAlbum("Open " + tag, catalogPage);
+            Assert.False(((Microsoft.Phone.Shell.ApplicationBarIconButton)tiles.ApplicationBar.Buttons[0]).IsEnabled);
+            Assert.False(tiles.ApplicationBar.FindMenuItem("editAlbum").IsEnabled);
+            Assert.False(tiles.ApplicationBar.FindMenuItem("deleteAlbum").IsEnabled);
         }
 
         private static Button ItemButton(ItemsControl control, object item)
