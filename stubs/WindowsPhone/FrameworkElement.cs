@@ -16,11 +16,6 @@ namespace System.Windows
             DependencyProperty.Register("Opacity", typeof(double), typeof(UIElement), new PropertyMetadata(1.0));
 
         private static readonly UIElement[] NoChildren = new UIElement[0];
-        private Size lastMeasure;
-        private bool measured;
-        private bool measureQueued;
-        private Rect lastArrange;
-        private bool arranged;
 
         public event EventHandler<ManipulationDeltaEventArgs> ManipulationDelta;
 
@@ -52,61 +47,32 @@ namespace System.Windows
 
         public bool IsHitTestVisible { get; set; } = true;
 
-        internal Size RenderSize { get; private set; }
-
         /// <summary>The element this one was added to (panel, content, border, template, items host).</summary>
         internal DependencyObject VisualParent { get; set; }
 
         /// <summary>True while the element is in the tree under the root frame (between Loaded and Unloaded).</summary>
         internal bool IsInLiveTree { get; private set; }
 
-        internal bool IsArranged
-        {
-            get { return this.arranged; }
-        }
-
         internal virtual IList<UIElement> VisualChildren
         {
             get { return NoChildren; }
         }
 
+        /// <summary>No layout pass runs here: measuring and arranging do nothing.</summary>
         public void Measure(Size availableSize)
         {
-            this.lastMeasure = availableSize;
-            this.measured = true;
-            this.MeasureCore(availableSize);
         }
 
         public void Arrange(Rect finalRect)
         {
-            this.lastArrange = finalRect;
-            this.arranged = true;
-            Size old = this.RenderSize;
-            this.RenderSize = this.ArrangeCore(new Size(finalRect.Width, finalRect.Height));
-            this.OnRenderSizeChanged(old);
         }
 
-        /// <summary>No layout pass runs here: an element measured before is measured and arranged again with its last sizes.</summary>
         public void InvalidateMeasure()
         {
-            if (this.measured && !this.measureQueued)
-            {
-                this.measureQueued = true;
-                this.Dispatcher.BeginInvoke(() =>
-                {
-                    this.measureQueued = false;
-                    this.Measure(this.lastMeasure);
-                    this.InvalidateArrange();
-                });
-            }
         }
 
         public void InvalidateArrange()
         {
-            if (this.arranged)
-            {
-                this.Arrange(this.lastArrange);
-            }
         }
 
         public void UpdateLayout()
@@ -125,20 +91,6 @@ namespace System.Windows
             }
 
             return group;
-        }
-
-        internal virtual Size MeasureCore(Size availableSize)
-        {
-            return new Size();
-        }
-
-        internal virtual Size ArrangeCore(Size finalSize)
-        {
-            return finalSize;
-        }
-
-        internal virtual void OnRenderSizeChanged(Size oldSize)
-        {
         }
 
         internal void RaiseGotFocus()
@@ -279,15 +231,15 @@ namespace System.Windows
             set { this.SetValue(HeightProperty, value); }
         }
 
-        /// <summary>Without a layout pass, the arranged size, or else the size the element was given.</summary>
+        /// <summary>Without a layout pass, the size the element was given (0 if none).</summary>
         public double ActualWidth
         {
-            get { return this.IsArranged ? this.RenderSize.Width : double.IsNaN(this.Width) ? 0 : this.Width; }
+            get { return double.IsNaN(this.Width) ? 0 : this.Width; }
         }
 
         public double ActualHeight
         {
-            get { return this.IsArranged ? this.RenderSize.Height : double.IsNaN(this.Height) ? 0 : this.Height; }
+            get { return double.IsNaN(this.Height) ? 0 : this.Height; }
         }
 
         public Thickness Margin { get; set; }
@@ -346,16 +298,6 @@ namespace System.Windows
             return expression;
         }
 
-        internal override Size MeasureCore(Size availableSize)
-        {
-            return this.MeasureOverride(availableSize);
-        }
-
-        internal override Size ArrangeCore(Size finalSize)
-        {
-            return this.ArrangeOverride(finalSize);
-        }
-
         protected virtual Size MeasureOverride(Size availableSize)
         {
             return new Size();
@@ -364,11 +306,6 @@ namespace System.Windows
         protected virtual Size ArrangeOverride(Size finalSize)
         {
             return finalSize;
-        }
-
-        internal override void OnRenderSizeChanged(Size oldSize)
-        {
-            this.RaiseSizeChanged(oldSize, this.RenderSize);
         }
 
         internal void RaiseLoaded()
@@ -384,21 +321,12 @@ namespace System.Windows
         private static void OnSizePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             FrameworkElement element = (FrameworkElement)d;
-            if (element.IsArranged)
-            {
-                return;
-            }
-
             double oldValue = double.IsNaN((double)e.OldValue) ? 0 : (double)e.OldValue;
             Size old = e.Property == WidthProperty ? new Size(oldValue, element.ActualHeight) : new Size(element.ActualWidth, oldValue);
-            element.RaiseSizeChanged(old, new Size(element.ActualWidth, element.ActualHeight));
-        }
-
-        private void RaiseSizeChanged(Size oldSize, Size newSize)
-        {
-            if (oldSize != newSize)
+            Size now = new Size(element.ActualWidth, element.ActualHeight);
+            if (old != now)
             {
-                this.SizeChanged?.Invoke(this, new SizeChangedEventArgs(oldSize, newSize));
+                element.SizeChanged?.Invoke(element, new SizeChangedEventArgs(old, now));
             }
         }
     }
