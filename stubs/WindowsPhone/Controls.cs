@@ -339,12 +339,6 @@ namespace System.Windows.Controls
         /// <summary>The items control this panel hosts the containers of.</summary>
         internal ItemsControl ItemsOwner { get; set; }
 
-        /// <summary>False for a panel that generates its own containers through the generator.</summary>
-        internal virtual bool IsFilledByOwner
-        {
-            get { return true; }
-        }
-
         internal override IList<UIElement> VisualChildren
         {
             get { return this.Children; }

@@ -90,14 +90,17 @@ namespace System.Windows.Controls
                 {
                     this.itemsHost = (this.ItemsPanel == null ? null : this.ItemsPanel.Instantiate() as Panel) ?? this.CreateDefaultItemsHost();
                     this.itemsHost.ItemsOwner = this;
-                    if (this.itemsHost.IsFilledByOwner)
-                    {
-                        this.FillHost();
-                    }
+                    this.FillHost();
                 }
 
                 return this.itemsHost;
             }
+        }
+
+        /// <summary>The item containers made so far, in item order (none before the items host exists).</summary>
+        internal IList<UIElement> Containers
+        {
+            get { return this.itemsHost == null ? new UIElement[0] : (IList<UIElement>)this.itemsHost.Children; }
         }
 
         internal override IList<UIElement> VisualChildren
@@ -114,21 +117,6 @@ namespace System.Windows.Controls
         internal virtual Panel CreateDefaultItemsHost()
         {
             return new StackPanel();
-        }
-
-        internal DependencyObject CreateContainer(object item)
-        {
-            return this.IsItemItsOwnContainerOverride(item) ? (DependencyObject)item : this.GetContainerForItemOverride();
-        }
-
-        internal void PrepareContainer(DependencyObject container, object item)
-        {
-            this.PrepareContainerForItemOverride(container, item);
-        }
-
-        internal void ClearContainer(DependencyObject container, object item)
-        {
-            this.ClearContainerForItemOverride(container, item);
         }
 
         protected virtual DependencyObject GetContainerForItemOverride()
@@ -164,10 +152,6 @@ namespace System.Windows.Controls
             }
         }
 
-        protected virtual void ClearContainerForItemOverride(DependencyObject element, object item)
-        {
-        }
-
         protected virtual void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
         }
@@ -177,14 +161,7 @@ namespace System.Windows.Controls
         {
             if (this.itemsHost != null)
             {
-                if (this.itemsHost.IsFilledByOwner)
-                {
-                    this.UpdateHost(e);
-                }
-                else
-                {
-                    this.ItemContainerGenerator.OnItemsChanged(e, (VirtualizingPanel)this.itemsHost);
-                }
+                this.UpdateHost(e);
             }
 
             this.OnItemsChanged(e);
@@ -260,24 +237,22 @@ namespace System.Windows.Controls
 
         private void FillHost()
         {
-            this.ItemContainerGenerator.RemoveAll();
             this.itemsHost.Children.Clear();
-            for (int i = 0; i < this.Items.Count; i++)
+            foreach (object item in this.Items)
             {
-                this.itemsHost.Children.Add((UIElement)this.ItemContainerGenerator.Realize(i));
+                this.itemsHost.Children.Add(this.Realize(item));
             }
         }
 
+        /// <summary>Every panel holds a container for each item, in item order.</summary>
         private void UpdateHost(NotifyCollectionChangedEventArgs e)
         {
-            ItemContainerGenerator generator = this.ItemContainerGenerator;
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    generator.Shift(e.NewStartingIndex, e.NewItems.Count);
                     for (int i = 0; i < e.NewItems.Count; i++)
                     {
-                        this.itemsHost.Children.Insert(e.NewStartingIndex + i, (UIElement)generator.Realize(e.NewStartingIndex + i));
+                        this.itemsHost.Children.Insert(e.NewStartingIndex + i, this.Realize(e.NewItems[i]));
                     }
 
                     break;
@@ -285,19 +260,23 @@ namespace System.Windows.Controls
                     for (int i = 0; i < e.OldItems.Count; i++)
                     {
                         this.itemsHost.Children.RemoveAt(e.OldStartingIndex);
-                        generator.Unrealize(e.OldStartingIndex, e.OldItems[i]);
-                        generator.Shift(e.OldStartingIndex + 1, -1);
                     }
 
                     break;
                 case NotifyCollectionChangedAction.Replace:
-                    generator.Unrealize(e.NewStartingIndex, e.OldItems[0]);
-                    this.itemsHost.Children[e.NewStartingIndex] = (UIElement)generator.Realize(e.NewStartingIndex);
+                    this.itemsHost.Children[e.NewStartingIndex] = this.Realize(e.NewItems[0]);
                     break;
                 default:
                     this.FillHost();
                     break;
             }
+        }
+
+        private UIElement Realize(object item)
+        {
+            DependencyObject container = this.IsItemItsOwnContainerOverride(item) ? (DependencyObject)item : this.GetContainerForItemOverride();
+            this.PrepareContainerForItemOverride(container, item);
+            return (UIElement)container;
         }
     }
 
@@ -329,12 +308,11 @@ namespace System.Windows.Controls
         void Remove(GeneratorPosition position, int count);
     }
 
-    /// <summary>Keeps the realized containers by item index; an items panel either holds them all or realizes them itself.</summary>
+    /// <summary>Answers from the containers its items control holds, one for each item; a panel generates none of its own.</summary>
     public sealed class ItemContainerGenerator : IItemContainerGenerator
     {
         private readonly ItemsControl owner;
-        private readonly List<Realized> realized = new List<Realized>();
-        private int generating = -1;
+        private int next;
 
         internal ItemContainerGenerator(ItemsControl owner)
         {
@@ -343,255 +321,55 @@ namespace System.Windows.Controls
 
         public DependencyObject ContainerFromIndex(int index)
         {
-            int k = this.Find(index);
-            return k < 0 ? null : this.realized[k].Container;
+            IList<UIElement> containers = this.owner.Containers;
+            return index >= 0 && index < containers.Count ? containers[index] : null;
         }
 
         public DependencyObject ContainerFromItem(object item)
         {
-            foreach (Realized r in this.realized)
-            {
-                if (r.Container != null && object.Equals(r.Item, item))
-                {
-                    return r.Container;
-                }
-            }
-
-            return null;
+            return this.ContainerFromIndex(this.owner.Items.IndexOf(item));
         }
 
         public int IndexFromContainer(DependencyObject container)
         {
-            foreach (Realized r in this.realized)
-            {
-                if (r.Container != null && r.Container == container)
-                {
-                    return r.Index;
-                }
-            }
-
-            return -1;
+            UIElement element = container as UIElement;
+            return element == null ? -1 : this.owner.Containers.IndexOf(element);
         }
 
         public object ItemFromContainer(DependencyObject container)
         {
             int index = this.IndexFromContainer(container);
-            return index < 0 ? DependencyProperty.UnsetValue : this.realized[this.Find(index)].Item;
+            return index < 0 ? DependencyProperty.UnsetValue : this.owner.Items[index];
         }
 
         public GeneratorPosition GeneratorPositionFromIndex(int itemIndex)
         {
-            int k = -1;
-            while (k + 1 < this.realized.Count && this.realized[k + 1].Index <= itemIndex)
-            {
-                k++;
-            }
-
-            return k < 0 ? new GeneratorPosition(-1, itemIndex + 1) : new GeneratorPosition(k, itemIndex - this.realized[k].Index);
+            return new GeneratorPosition(itemIndex, 0);
         }
 
         public int IndexFromGeneratorPosition(GeneratorPosition position)
         {
-            if (position.Index < 0)
-            {
-                return position.Offset - 1;
-            }
-
-            return position.Index < this.realized.Count ? this.realized[position.Index].Index + position.Offset : -1;
+            return position.Index + position.Offset;
         }
 
         public IDisposable StartAt(GeneratorPosition position, GeneratorDirection direction, bool allowStartAtRealizedItem)
         {
-            int index = this.IndexFromGeneratorPosition(position);
-            if (!allowStartAtRealizedItem && position.Offset == 0 && this.ContainerFromIndex(index) != null)
-            {
-                index++;
-            }
-
-            this.generating = index;
-            return new Batch(this);
+            this.next = this.IndexFromGeneratorPosition(position);
+            return null;
         }
 
         public DependencyObject GenerateNext(out bool isNewlyRealized)
         {
-            int index = this.generating++;
             isNewlyRealized = false;
-            if (index < 0 || index >= this.owner.Items.Count)
-            {
-                return null;
-            }
-
-            DependencyObject container = this.ContainerFromIndex(index);
-            if (container == null)
-            {
-                container = this.Realize(index, false);
-                isNewlyRealized = true;
-            }
-
-            return container;
+            return this.ContainerFromIndex(this.next++);
         }
 
         public void PrepareItemContainer(DependencyObject container)
         {
-            int index = this.IndexFromContainer(container);
-            this.owner.PrepareContainer(container, this.realized[this.Find(index)].Item);
         }
 
         public void Remove(GeneratorPosition position, int count)
         {
-            for (int i = 0; i < count && position.Index < this.realized.Count; i++)
-            {
-                Realized r = this.realized[position.Index];
-                this.realized.RemoveAt(position.Index);
-                if (r.Container != null)
-                {
-                    this.owner.ClearContainer(r.Container, r.Item);
-                }
-            }
-        }
-
-        internal void RemoveAll()
-        {
-            while (this.realized.Count > 0)
-            {
-                this.Remove(new GeneratorPosition(0, 0), 1);
-            }
-        }
-
-        internal DependencyObject Realize(int index)
-        {
-            return this.Realize(index, true);
-        }
-
-        internal void Unrealize(int index, object item)
-        {
-            int k = this.Find(index);
-            if (k >= 0)
-            {
-                this.Remove(new GeneratorPosition(k, 0), 1);
-            }
-        }
-
-        internal void Shift(int from, int by)
-        {
-            foreach (Realized r in this.realized)
-            {
-                if (r.Index >= from)
-                {
-                    r.Index += by;
-                }
-            }
-        }
-
-        /// <summary>For a panel that realizes containers itself: keeps the realized ones in step and tells the panel.</summary>
-        internal void OnItemsChanged(NotifyCollectionChangedEventArgs e, VirtualizingPanel panel)
-        {
-            switch (e.Action)
-            {
-                case NotifyCollectionChangedAction.Add:
-                    GeneratorPosition added = this.GeneratorPositionFromIndex(e.NewStartingIndex);
-                    this.Shift(e.NewStartingIndex, e.NewItems.Count);
-                    panel.RaiseItemsChanged(this, new ItemsChangedEventArgs(e.Action, added, e.NewItems.Count, 0));
-                    break;
-                case NotifyCollectionChangedAction.Remove:
-                    GeneratorPosition removed = this.GeneratorPositionFromIndex(e.OldStartingIndex);
-                    int uiCount = 0;
-                    for (int i = 0; i < e.OldItems.Count; i++)
-                    {
-                        int k = this.Find(e.OldStartingIndex);
-                        if (k >= 0)
-                        {
-                            this.Remove(new GeneratorPosition(k, 0), 1);
-                            uiCount++;
-                        }
-
-                        this.Shift(e.OldStartingIndex + 1, -1);
-                    }
-
-                    panel.RaiseItemsChanged(this, new ItemsChangedEventArgs(e.Action, removed, e.OldItems.Count, uiCount));
-                    break;
-                case NotifyCollectionChangedAction.Replace:
-                    int replaced = this.Find(e.NewStartingIndex);
-                    if (replaced >= 0)
-                    {
-                        Realized r = this.realized[replaced];
-                        this.owner.ClearContainer(r.Container, r.Item);
-                        r.Container = null;
-                        r.Item = e.NewItems[0];
-                    }
-
-                    panel.RaiseItemsChanged(this, new ItemsChangedEventArgs(e.Action, new GeneratorPosition(replaced, 0), 1, replaced >= 0 ? 1 : 0));
-                    break;
-                default:
-                    this.RemoveAll();
-                    panel.ClearInternalChildren();
-                    panel.RaiseItemsChanged(this, new ItemsChangedEventArgs(NotifyCollectionChangedAction.Reset, new GeneratorPosition(-1, 0), 0, 0));
-                    break;
-            }
-        }
-
-        private DependencyObject Realize(int index, bool prepare)
-        {
-            object item = this.owner.Items[index];
-            DependencyObject container = this.owner.CreateContainer(item);
-            int k = this.Find(index);
-            if (k >= 0)
-            {
-                this.realized[k].Container = container;
-                this.realized[k].Item = item;
-            }
-            else
-            {
-                int at = 0;
-                while (at < this.realized.Count && this.realized[at].Index < index)
-                {
-                    at++;
-                }
-
-                this.realized.Insert(at, new Realized { Index = index, Item = item, Container = container });
-            }
-
-            if (prepare)
-            {
-                this.owner.PrepareContainer(container, item);
-            }
-
-            return container;
-        }
-
-        private int Find(int index)
-        {
-            for (int k = 0; k < this.realized.Count; k++)
-            {
-                if (this.realized[k].Index == index)
-                {
-                    return k;
-                }
-            }
-
-            return -1;
-        }
-
-        private sealed class Realized
-        {
-            public int Index;
-            public object Item;
-            public DependencyObject Container;
-        }
-
-        private sealed class Batch : IDisposable
-        {
-            private readonly ItemContainerGenerator generator;
-
-            public Batch(ItemContainerGenerator generator)
-            {
-                this.generator = generator;
-            }
-
-            public void Dispose()
-            {
-                this.generator.generating = -1;
-            }
         }
     }
 
@@ -600,21 +378,6 @@ namespace System.Windows.Controls
         public IItemContainerGenerator ItemContainerGenerator
         {
             get { return this.ItemsOwner == null ? null : this.ItemsOwner.ItemContainerGenerator; }
-        }
-
-        internal override bool IsFilledByOwner
-        {
-            get { return false; }
-        }
-
-        internal void RaiseItemsChanged(object sender, ItemsChangedEventArgs args)
-        {
-            this.OnItemsChanged(sender, args);
-        }
-
-        internal void ClearInternalChildren()
-        {
-            this.Children.Clear();
         }
 
         protected void AddInternalChild(UIElement child)
@@ -640,15 +403,9 @@ namespace System.Windows.Controls
         }
     }
 
-    /// <summary>Realizes no containers of its own: its items control puts them all in it.</summary>
     public partial class VirtualizingStackPanel : VirtualizingPanel
     {
         public Orientation Orientation { get; set; }
-
-        internal override bool IsFilledByOwner
-        {
-            get { return true; }
-        }
     }
 
     public partial class ListBox : Selector
@@ -698,21 +455,16 @@ namespace System.Windows.Controls.Primitives
         public int Offset { get; set; }
     }
 
+    /// <summary>No panel is told of item changes here (its items control fills it): only the members the app reads.</summary>
     public class ItemsChangedEventArgs : EventArgs
     {
-        internal ItemsChangedEventArgs(NotifyCollectionChangedAction action, GeneratorPosition position, int itemCount, int itemUICount)
+        internal ItemsChangedEventArgs()
         {
-            this.Action = action;
-            this.Position = position;
-            this.ItemCount = itemCount;
-            this.ItemUICount = itemUICount;
         }
 
         public NotifyCollectionChangedAction Action { get; private set; }
 
         public GeneratorPosition Position { get; private set; }
-
-        public int ItemCount { get; private set; }
 
         public int ItemUICount { get; private set; }
     }
