@@ -67,12 +67,6 @@ namespace System.Windows
                 return null;
             }
 
-            Style style = Application.Current == null ? null : Application.Current.Resources[type] as Style;
-            if (style != null)
-            {
-                return style;
-            }
-
             ResourceDictionary theme;
             lock (themes)
             {
@@ -90,47 +84,6 @@ namespace System.Windows
             }
 
             return theme == null ? null : theme[type] as Style;
-        }
-
-        internal static object FindSetter(Style style, string property)
-        {
-            for (Style s = style; s != null; s = s.BasedOn)
-            {
-                Setter setter = s.Setters.OfType<Setter>().FirstOrDefault(x => x.Property == property);
-                if (setter != null)
-                {
-                    return setter.Value;
-                }
-            }
-
-            return null;
-        }
-
-        /// <summary>Sets the style's simple setters on the control, except where the control holds a local value.</summary>
-        internal static void ApplyStyle(Control control, Style style)
-        {
-            if (style == null)
-            {
-                return;
-            }
-
-            ApplyStyle(control, style.BasedOn);
-            foreach (Setter setter in style.Setters.OfType<Setter>())
-            {
-                PropertyInfo property = setter.Property == null ? null : Property(control.GetType(), setter.Property);
-                if (property == null || !property.CanWrite || setter.Property == "Template")
-                {
-                    continue;
-                }
-
-                DependencyProperty dp = DependencyProperty.Find(control.GetType(), setter.Property);
-                object value = setter.Value is string ? Convert((string)setter.Value, property.PropertyType, null) : setter.Value;
-                if (value != Unset && (value == null || property.PropertyType.IsInstanceOfType(value)) &&
-                    (dp == null || control.ReadLocalValue(dp) == DependencyProperty.UnsetValue))
-                {
-                    property.SetValue(control, value);
-                }
-            }
         }
 
         private static void Scope(object root, Dictionary<string, object> names)

@@ -60,13 +60,6 @@ namespace System.Windows
     {
         private readonly Dictionary<object, object> items = new Dictionary<object, object>();
 
-        public ResourceDictionary()
-        {
-            this.MergedDictionaries = new List<ResourceDictionary>();
-        }
-
-        public IList<ResourceDictionary> MergedDictionaries { get; private set; }
-
         public int Count
         {
             get { return this.items.Count; }
@@ -114,20 +107,7 @@ namespace System.Windows
 
         internal bool TryGetValue(object key, out object value)
         {
-            if (this.items.TryGetValue(key, out value))
-            {
-                return true;
-            }
-
-            for (int i = this.MergedDictionaries.Count - 1; i >= 0; i--)
-            {
-                if (this.MergedDictionaries[i].TryGetValue(key, out value))
-                {
-                    return true;
-                }
-            }
-
-            return false;
+            return this.items.TryGetValue(key, out value);
         }
     }
 
@@ -169,8 +149,6 @@ namespace System.Windows
         public Type TargetType { get; set; }
 
         public IList<SetterBase> Setters { get; private set; }
-
-        public Style BasedOn { get; set; }
     }
 
     /// <summary>Keeps the template's XAML and instantiates it on demand.</summary>
@@ -227,6 +205,8 @@ namespace System.Windows
 
 namespace System.Windows.Controls
 {
+    using System.Linq;
+
     public partial class Control
     {
         private ControlTemplate appliedTemplate;
@@ -240,15 +220,12 @@ namespace System.Windows.Controls
         /// <summary>Instantiates the template (own, else the style's, else the default style's) once, then calls OnApplyTemplate.</summary>
         public bool ApplyTemplate()
         {
-            Style defaultStyle = XamlLoader.FindDefaultStyle(this.DefaultStyleKey);
-            var template = this.Template ?? (XamlLoader.FindSetter(this.Style, "Template") ?? XamlLoader.FindSetter(defaultStyle, "Template")) as ControlTemplate;
+            ControlTemplate template = this.Template ?? TemplateOf(this.Style) ?? TemplateOf(XamlLoader.FindDefaultStyle(this.DefaultStyleKey));
             if (template == null || template == this.appliedTemplate)
             {
                 return false;
             }
 
-            XamlLoader.ApplyStyle(this, defaultStyle);
-            XamlLoader.ApplyStyle(this, this.Style);
             this.appliedTemplate = template;
             this.TemplateRoot = template.Instantiate() as FrameworkElement;
             if (this.TemplateRoot != null)
@@ -267,6 +244,13 @@ namespace System.Windows.Controls
         protected DependencyObject GetTemplateChild(string childName)
         {
             return this.TemplateRoot == null ? null : this.TemplateRoot.FindName(childName) as DependencyObject;
+        }
+
+        /// <summary>A style's Template setter: the one setter applied here (no other property is styled).</summary>
+        private static ControlTemplate TemplateOf(Style style)
+        {
+            Setter setter = style == null ? null : style.Setters.OfType<Setter>().FirstOrDefault(s => s.Property == "Template");
+            return setter == null ? null : setter.Value as ControlTemplate;
         }
     }
 }
