@@ -46,14 +46,14 @@ namespace System.Windows
                 throw new IOException("XAML resource not found: " + resourceLocator.OriginalString);
             }
 
-            var context = new Context(component, assembly, new List<ResourceDictionary>());
+            var context = new Context(component, assembly);
             Scope(component, context.Names);
             Apply(context, component, root);
         }
 
         internal static DependencyObject LoadTemplate(FrameworkTemplate template)
         {
-            var context = new Context(template.Component, template.Assembly, template.ResourceScope);
+            var context = new Context(template.Component, template.Assembly);
             object root = Create(context, template.Content);
             Scope(root, context.Names);
             return root as DependencyObject;
@@ -76,7 +76,7 @@ namespace System.Windows
                     if (root != null)
                     {
                         theme = new ResourceDictionary();
-                        Apply(new Context(null, type.Assembly, new List<ResourceDictionary>()), theme, root);
+                        Apply(new Context(null, type.Assembly), theme, root);
                     }
 
                     themes[type.Assembly] = theme;
@@ -126,7 +126,6 @@ namespace System.Windows
                 template.Content = element.Elements().FirstOrDefault(e => e.Name.LocalName.IndexOf('.') < 0);
                 template.Component = context.Component;
                 template.Assembly = context.Assembly;
-                template.ResourceScope = new List<ResourceDictionary>(context.Resources);
                 ApplyAttributes(context, template, element);
                 return template;
             }
@@ -150,13 +149,6 @@ namespace System.Windows
 
         private static void Apply(Context context, object target, XElement element)
         {
-            PropertyInfo resourcesProperty = Property(target.GetType(), "Resources");
-            var resources = resourcesProperty == null ? null : resourcesProperty.GetValue(target) as ResourceDictionary;
-            if (resources != null)
-            {
-                context.Resources.Add(resources);
-            }
-
             ApplyAttributes(context, target, element);
             foreach (XElement child in element.Elements())
             {
@@ -196,7 +188,7 @@ namespace System.Windows
                 {
                     if (!child.HasElements && property.CanWrite && child.Value.Length > 0)
                     {
-                        SetProperty(context, target, property, child.Value, child);
+                        SetProperty(target, property, child.Value, child);
                     }
                     else
                     {
@@ -226,11 +218,6 @@ namespace System.Windows
                 {
                     content.SetValue(target, text);
                 }
-            }
-
-            if (resources != null)
-            {
-                context.Resources.RemoveAt(context.Resources.Count - 1);
             }
         }
 
@@ -273,12 +260,12 @@ namespace System.Windows
                     PropertyInfo own = owner != null && owner.IsInstanceOfType(target) ? Property(target.GetType(), name.Substring(dot + 1)) : null;
                     if (own != null)
                     {
-                        SetProperty(context, target, own, attribute.Value, element);
+                        SetProperty(target, own, attribute.Value, element);
                     }
                     else if (owner != null)
                     {
                         MethodInfo setter = AttachedSetter(owner, name.Substring(dot + 1), target);
-                        object value = setter == null ? Unset : Value(context, attribute.Value, setter.GetParameters()[1].ParameterType, element);
+                        object value = setter == null ? Unset : Value(attribute.Value, setter.GetParameters()[1].ParameterType, element);
                         if (value != Unset)
                         {
                             setter.Invoke(null, new[] { target, value });
@@ -298,14 +285,14 @@ namespace System.Windows
                 PropertyInfo property = Property(target.GetType(), name);
                 if (property != null && property.CanWrite)
                 {
-                    SetProperty(context, target, property, attribute.Value, element);
+                    SetProperty(target, property, attribute.Value, element);
                 }
             }
         }
 
-        private static void SetProperty(Context context, object target, PropertyInfo property, string text, XElement element)
+        private static void SetProperty(object target, PropertyInfo property, string text, XElement element)
         {
-            object value = Value(context, text, property.PropertyType, element);
+            object value = Value(text, property.PropertyType, element);
             if (value != Unset)
             {
                 property.SetValue(target, value);
@@ -318,39 +305,15 @@ namespace System.Windows
                 m.Name == "Set" + name && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType.IsInstanceOfType(target));
         }
 
-        /// <summary>Converts an attribute's text; markup extensions are not evaluated, except a {StaticResource} already in scope.</summary>
-        private static object Value(Context context, string text, Type type, XElement element)
+        /// <summary>Converts an attribute's text; markup extensions ({Binding}, {StaticResource}...) are not evaluated.</summary>
+        private static object Value(string text, Type type, XElement element)
         {
             if (text.StartsWith("{}", StringComparison.Ordinal))
             {
                 return Convert(text.Substring(2), type, element);
             }
 
-            if (!text.StartsWith("{", StringComparison.Ordinal))
-            {
-                return Convert(text, type, element);
-            }
-
-            string[] parts = text.Trim('{', '}', ' ').Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 2 && parts[0] == "StaticResource")
-            {
-                object found;
-                string key = parts[1].Trim();
-                for (int i = context.Resources.Count - 1; i >= 0; i--)
-                {
-                    if (context.Resources[i].TryGetValue(key, out found))
-                    {
-                        return type.IsInstanceOfType(found) ? found : Unset;
-                    }
-                }
-
-                if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out found) && type.IsInstanceOfType(found))
-                {
-                    return found;
-                }
-            }
-
-            return Unset;
+            return text.StartsWith("{", StringComparison.Ordinal) ? Unset : Convert(text, type, element);
         }
 
         /// <summary>Converts text to the type, or answers Unset when it cannot.</summary>
@@ -618,20 +581,16 @@ namespace System.Windows
 
         private sealed class Context
         {
-            public Context(object component, Assembly assembly, List<ResourceDictionary> resources)
+            public Context(object component, Assembly assembly)
             {
                 this.Component = component;
                 this.Assembly = assembly;
-                this.Resources = resources;
                 this.Names = new Dictionary<string, object>();
             }
 
             public object Component { get; private set; }
 
             public Assembly Assembly { get; private set; }
-
-            /// <summary>The resource dictionaries in scope, innermost last.</summary>
-            public List<ResourceDictionary> Resources { get; private set; }
 
             public Dictionary<string, object> Names { get; private set; }
         }

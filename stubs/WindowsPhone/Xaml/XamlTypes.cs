@@ -161,8 +161,6 @@ namespace System.Windows
 
         internal Assembly Assembly { get; set; }
 
-        internal List<ResourceDictionary> ResourceScope { get; set; }
-
         internal DependencyObject Instantiate()
         {
             return this.Content == null ? null : XamlLoader.LoadTemplate(this);
