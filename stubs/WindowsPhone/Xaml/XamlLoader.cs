@@ -9,6 +9,8 @@ namespace System.Windows
     using System.Reflection;
     using System.Windows.Controls;
     using System.Windows.Markup;
+    using System.Windows.Media;
+    using System.Windows.Media.Animation;
     using System.Xml.Linq;
 
     internal static class XamlLoader
@@ -316,13 +318,12 @@ namespace System.Windows
             return text.StartsWith("{", StringComparison.Ordinal) ? Unset : Convert(text, type, element);
         }
 
-        /// <summary>Converts text to the type, or answers Unset when it cannot.</summary>
-        private static object Convert(string text, Type type, XElement element, int depth = 0)
+        /// <summary>Converts text to one of the types the views set from text, or answers Unset when it cannot.</summary>
+        private static object Convert(string text, Type type, XElement element)
         {
             try
             {
-                Type nullable = Nullable.GetUnderlyingType(type);
-                type = nullable ?? type;
+                type = Nullable.GetUnderlyingType(type) ?? type;
                 if (type == typeof(string) || type == typeof(object))
                 {
                     return text;
@@ -338,7 +339,7 @@ namespace System.Windows
                     return double.NaN;
                 }
 
-                if (type.IsPrimitive || type == typeof(decimal))
+                if (type.IsPrimitive)
                 {
                     return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
                 }
@@ -353,113 +354,63 @@ namespace System.Windows
                     return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
                 }
 
-                if (type == typeof(Type) && element != null)
+                if (type == typeof(KeyTime))
+                {
+                    return KeyTime.FromTimeSpan(TimeSpan.Parse(text, CultureInfo.InvariantCulture));
+                }
+
+                if (type == typeof(PropertyPath))
+                {
+                    return new PropertyPath(text);
+                }
+
+                if (type == typeof(Type))
                 {
                     int colon = text.IndexOf(':');
                     XNamespace ns = colon < 0 ? element.GetDefaultNamespace() : element.GetNamespaceOfPrefix(text.Substring(0, colon));
                     return ns == null ? Unset : (object)ResolveType(ns + text.Substring(colon + 1), null) ?? Unset;
                 }
 
-                return depth > 2 ? Unset : ConvertByMembers(text.Trim(), type, element, depth);
+                if (type == typeof(Thickness))
+                {
+                    double[] n = Numbers(text);
+                    return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
+                }
+
+                if (type == typeof(Point))
+                {
+                    double[] n = Numbers(text);
+                    return new Point(n[0], n[1]);
+                }
+
+                if (type == typeof(GridLength))
+                {
+                    return text == "Auto" ? GridLength.Auto :
+                        text.EndsWith("*", StringComparison.Ordinal) ? new GridLength(text.Length == 1 ? 1 : Numbers(text.TrimEnd('*'))[0], GridUnitType.Star) :
+                        new GridLength(Numbers(text)[0]);
+                }
+
+                if (type == typeof(Brush) && text == "Transparent")
+                {
+                    return new SolidColorBrush(Color.FromArgb(0, 255, 255, 255));
+                }
+
+                if (type == typeof(Brush) && text == "Black")
+                {
+                    return new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
+                }
+
+                return Unset;
             }
-            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException || e is MissingMemberException)
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException || e is IndexOutOfRangeException)
             {
                 return Unset;
             }
         }
 
-        /// <summary>Stand-in types: named static values, colours, number lists to constructors, one-argument constructors and factories.</summary>
-        private static object ConvertByMembers(string text, Type type, XElement element, int depth)
+        private static double[] Numbers(string text)
         {
-            PropertyInfo named = type.GetProperty(text, BindingFlags.Public | BindingFlags.Static);
-            if (named != null && type.IsAssignableFrom(named.PropertyType))
-            {
-                return named.GetValue(null);
-            }
-
-            if (type.FullName == "System.Windows.Media.Color")
-            {
-                return ParseColor(text, type);
-            }
-
-            if (type.FullName == "System.Windows.GridLength" && text.EndsWith("*", StringComparison.Ordinal))
-            {
-                Type unit = type.Assembly.GetType("System.Windows.GridUnitType");
-                double stars = text.Length == 1 ? 1 : double.Parse(text.TrimEnd('*'), CultureInfo.InvariantCulture);
-                return Activator.CreateInstance(type, stars, Enum.Parse(unit, "Star"));
-            }
-
-            if (type.IsAbstract)
-            {
-                Type concrete = new[] { "System.Windows.Media.SolidColorBrush", "System.Windows.Media.Imaging.BitmapImage" }
-                    .Select(n => typeof(XamlLoader).Assembly.GetType(n)).FirstOrDefault(t => t != null && type.IsAssignableFrom(t));
-                return concrete == null ? Unset : Convert(text, concrete, element, depth + 1);
-            }
-
-            string[] numbers = text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (numbers.Length > 1 && numbers.All(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out double _)))
-            {
-                object[] args = numbers.Select(n => (object)double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
-                ConstructorInfo ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), args.Length).ToArray());
-                if (ctor == null && args.Length == 2)
-                {
-                    args = new[] { args[0], args[1], args[0], args[1] };
-                    ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), 4).ToArray());
-                }
-
-                if (ctor != null)
-                {
-                    return ctor.Invoke(args);
-                }
-            }
-
-            foreach (MethodBase method in type.GetConstructors().Cast<MethodBase>().Concat(type.GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .Where(m => m.ReturnType == type && (m.Name == "op_Implicit" || m.Name == "Parse" || m.Name.StartsWith("From", StringComparison.Ordinal)))))
-            {
-                ParameterInfo[] parameters = method.GetParameters();
-                if (parameters.Length == 0 || parameters[0].ParameterType == type || parameters[0].ParameterType == typeof(object) ||
-                    parameters.Skip(1).Any(p => !p.IsDefined(typeof(ParamArrayAttribute)) && !p.IsOptional))
-                {
-                    continue;
-                }
-
-                object first = Convert(text, parameters[0].ParameterType, element, depth + 1);
-                if (first != Unset)
-                {
-                    object[] args = parameters.Select((p, i) => i == 0 ? first : p.IsOptional ? p.DefaultValue : Array.CreateInstance(p.ParameterType.GetElementType(), 0)).ToArray();
-                    return method is ConstructorInfo ? ((ConstructorInfo)method).Invoke(args) : method.Invoke(null, args);
-                }
-            }
-
-            PropertyInfo uriSource = Property(type, "UriSource");
-            if (uriSource != null && type.GetConstructor(Type.EmptyTypes) != null)
-            {
-                object image = Activator.CreateInstance(type);
-                uriSource.SetValue(image, new Uri(text, UriKind.RelativeOrAbsolute));
-                return image;
-            }
-
-            return Unset;
-        }
-
-        private static object ParseColor(string text, Type type)
-        {
-            if (!text.StartsWith("#", StringComparison.Ordinal))
-            {
-                Type colors = type.Assembly.GetType("System.Windows.Media.Colors");
-                PropertyInfo named = colors == null ? null : colors.GetProperty(text, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-                return named == null ? Unset : named.GetValue(null);
-            }
-
-            string hex = text.Substring(1);
-            if (hex.Length == 3 || hex.Length == 4)
-            {
-                hex = string.Concat(hex.Select(c => new string(c, 2)));
-            }
-
-            uint argb = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture) | (hex.Length == 6 ? 0xFF000000 : 0);
-            MethodInfo fromArgb = type.GetMethod("FromArgb", new[] { typeof(byte), typeof(byte), typeof(byte), typeof(byte) });
-            return fromArgb == null ? Unset : fromArgb.Invoke(null, new object[] { (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb });
+            return text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
         }
 
         private static void Wire(object component, object target, EventInfo e, string handler)
