@@ -13,16 +13,8 @@ namespace XamlBuild
     [Generator(LanguageNames.CSharp)]
     public sealed class XamlGenerator : IIncrementalGenerator
     {
-        private const string PresentationNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
+        private const string XamlNs = XamlNames.XamlNs;
         private const string CompatibilityNs = "http://schemas.openxmlformats.org/markup-compatibility/2006";
-
-        private static readonly string[] PresentationNamespaces =
-        {
-            "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Media",
-            "System.Windows.Media.Animation", "System.Windows.Media.Imaging", "System.Windows.Shapes", "System.Windows.Input",
-            "System.Windows.Data", "System.Windows.Navigation", "System.Windows.Documents",
-        };
 
         private static readonly DiagnosticDescriptor UnknownType = new DiagnosticDescriptor(
             "XAML0001", "Unknown XAML type", "The XAML type '{0}' is not defined in the compilation", "XamlBuild", DiagnosticSeverity.Error, true);
@@ -191,20 +183,7 @@ namespace XamlBuild
 
         private static INamedTypeSymbol Resolve(Compilation compilation, XElement element, XName name)
         {
-            string ns = name.NamespaceName;
-            if (ns == PresentationNs)
-            {
-                return PresentationNamespaces.Select(n => compilation.GetTypeByMetadataName(n + "." + name.LocalName)).FirstOrDefault(t => t != null);
-            }
-
-            if (ns.StartsWith("clr-namespace:", StringComparison.Ordinal))
-            {
-                string clr = ns.Substring("clr-namespace:".Length);
-                int semicolon = clr.IndexOf(';');
-                return compilation.GetTypeByMetadataName((semicolon >= 0 ? clr.Substring(0, semicolon) : clr) + "." + name.LocalName);
-            }
-
-            return null;
+            return XamlNames.ClrNamespaces(name.NamespaceName).Select(n => compilation.GetTypeByMetadataName(n + "." + name.LocalName)).FirstOrDefault(t => t != null);
         }
 
         private static bool Derives(INamedTypeSymbol type, string baseName)

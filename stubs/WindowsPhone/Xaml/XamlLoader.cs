@@ -12,19 +12,12 @@ namespace System.Windows
     using System.Windows.Media;
     using System.Windows.Media.Animation;
     using System.Xml.Linq;
+    using XamlBuild;
 
     internal static class XamlLoader
     {
-        private const string PresentationNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
+        private const string XamlNs = XamlNames.XamlNs;
         private const BindingFlags Instance = BindingFlags.Public | BindingFlags.Instance;
-
-        private static readonly string[] PresentationNamespaces =
-        {
-            "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Media",
-            "System.Windows.Media.Animation", "System.Windows.Media.Imaging", "System.Windows.Shapes", "System.Windows.Input",
-            "System.Windows.Data", "System.Windows.Navigation", "System.Windows.Documents",
-        };
 
         private static readonly object Unset = new object();
         private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
@@ -154,7 +147,7 @@ namespace System.Windows
             ApplyAttributes(context, target, element);
             foreach (XElement child in element.Elements())
             {
-                if (child.Name.NamespaceName != PresentationNs && !child.Name.NamespaceName.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                if (XamlNames.ClrNamespaces(child.Name.NamespaceName).Length == 0)
                 {
                     continue;
                 }
@@ -249,7 +242,7 @@ namespace System.Windows
                     continue;
                 }
 
-                if (ns.Length != 0 && ns != PresentationNs && !ns.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                if (ns.Length != 0 && XamlNames.ClrNamespaces(ns).Length == 0)
                 {
                     continue;
                 }
@@ -508,9 +501,7 @@ namespace System.Windows
         /// <summary>Finds the CLR type of a XAML name in the stand-in, the component's assembly and its references, then anywhere loaded.</summary>
         private static Type ResolveType(XName name, Assembly home)
         {
-            string ns = name.NamespaceName;
-            string[] namespaces = ns == PresentationNs ? PresentationNamespaces :
-                ns.StartsWith("clr-namespace:", StringComparison.Ordinal) ? new[] { ns.Substring("clr-namespace:".Length).Split(';')[0] } : new string[0];
+            string[] namespaces = XamlNames.ClrNamespaces(name.NamespaceName);
             lock (types)
             {
                 Type type;
