@@ -47,6 +47,19 @@ namespace System.Windows.Controls
         public System.Collections.IList AddedItems { get; private set; }
 
         public System.Collections.IList RemovedItems { get; private set; }
+
+        /// <summary>Moves a selection to the item; when it changes, hands the change to <paramref name="raise"/>.</summary>
+        internal static void Change(ref object selected, object item, Action<SelectionChangedEventArgs> raise)
+        {
+            object old = selected;
+            if (object.Equals(old, item))
+            {
+                return;
+            }
+
+            selected = item;
+            raise(new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, item == null ? new object[0] : new[] { item }));
+        }
     }
 
     /// <summary>Children of a panel: adding links the child to the panel (and loads it when the panel is live).</summary>

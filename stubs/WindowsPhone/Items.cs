@@ -433,7 +433,6 @@ namespace System.Windows.Controls
 
 namespace System.Windows.Controls.Primitives
 {
-    using System.Collections;
     using System.Collections.Specialized;
 
     public enum GeneratorDirection
@@ -469,7 +468,7 @@ namespace System.Windows.Controls.Primitives
         public int ItemUICount { get; private set; }
     }
 
-    /// <summary>Selection over the items: SelectedItem and SelectedIndex move together and raise SelectionChanged.</summary>
+    /// <summary>Selection over the items: SelectedItem (and with it SelectedIndex) raises SelectionChanged.</summary>
     public abstract partial class Selector : ItemsControl
     {
         private object selectedItem;
@@ -485,7 +484,6 @@ namespace System.Windows.Controls.Primitives
         public int SelectedIndex
         {
             get { return this.selectedItem == null ? -1 : this.Items.IndexOf(this.selectedItem); }
-            set { this.Select(value >= 0 && value < this.Items.Count ? this.Items[value] : null); }
         }
 
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
@@ -498,18 +496,9 @@ namespace System.Windows.Controls.Primitives
             base.OnItemsChanged(e);
         }
 
-        internal void Select(object item)
+        private void Select(object item)
         {
-            object old = this.selectedItem;
-            if (object.Equals(old, item))
-            {
-                return;
-            }
-
-            this.selectedItem = item;
-            IList removed = old == null ? new object[0] : new[] { old };
-            IList added = item == null ? new object[0] : new[] { item };
-            this.SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, added));
+            SelectionChangedEventArgs.Change(ref this.selectedItem, item, e => this.SelectionChanged?.Invoke(this, e));
         }
     }
 }

@@ -71,16 +71,7 @@ namespace Microsoft.Phone.Controls
 
         private void Select(object item)
         {
-            object old = this.selectedItem;
-            if (object.Equals(old, item))
-            {
-                return;
-            }
-
-            this.selectedItem = item;
-            IList removed = old == null ? new object[0] : new[] { old };
-            IList added = item == null ? new object[0] : new[] { item };
-            this.SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, added));
+            SelectionChangedEventArgs.Change(ref this.selectedItem, item, e => this.SelectionChanged?.Invoke(this, e));
         }
     }
 
@@ -109,16 +100,7 @@ namespace Microsoft.Phone.Controls
 
             set
             {
-                object old = this.selectedItem;
-                if (object.Equals(old, value))
-                {
-                    return;
-                }
-
-                this.selectedItem = value;
-                IList removed = old == null ? new object[0] : new[] { old };
-                IList added = value == null ? new object[0] : new[] { value };
-                this.SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(removed, added));
+                SelectionChangedEventArgs.Change(ref this.selectedItem, value, e => this.SelectionChanged?.Invoke(this, e));
             }
         }
     }
