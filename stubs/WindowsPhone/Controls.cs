@@ -104,26 +104,43 @@ namespace System.Windows.Controls
         }
     }
 
-    /// <summary>Shows content: an element as it is, other content through a DataTemplate (whose root gets the content as DataContext).</summary>
+    /// <summary>Holds and shows content: an element as it is, other content through a DataTemplate (whose root gets the content as DataContext).</summary>
     internal sealed class ContentSlot
     {
         private readonly UIElement owner;
-        private object shownContent;
-        private DataTemplate shownTemplate;
+        private object content;
+        private DataTemplate template;
 
         internal ContentSlot(UIElement owner)
         {
             this.owner = owner;
         }
 
+        internal object Content
+        {
+            get { return this.content; }
+            set { this.Show(value, this.template); }
+        }
+
+        internal DataTemplate Template
+        {
+            get { return this.template; }
+            set { this.Show(this.content, value); }
+        }
+
         internal UIElement Child { get; private set; }
 
-        internal void Update(object content, DataTemplate template)
+        internal IList<UIElement> AsList()
+        {
+            return this.Child == null ? new UIElement[0] : new[] { this.Child };
+        }
+
+        private void Show(object content, DataTemplate template)
         {
             UIElement wanted = content as UIElement;
             if (wanted == null && content != null && template != null)
             {
-                wanted = content == this.shownContent && template == this.shownTemplate && this.Child != null
+                wanted = content == this.content && template == this.template && this.Child != null
                     ? this.Child
                     : template.LoadContent() as UIElement;
                 FrameworkElement root = wanted as FrameworkElement;
@@ -133,19 +150,14 @@ namespace System.Windows.Controls
                 }
             }
 
-            this.shownContent = content;
-            this.shownTemplate = template;
+            this.content = content;
+            this.template = template;
             if (wanted != this.Child)
             {
                 this.owner.RemoveVisualChild(this.Child);
                 this.Child = wanted;
                 this.owner.AddVisualChild(wanted);
             }
-        }
-
-        internal IList<UIElement> AsList()
-        {
-            return this.Child == null ? new UIElement[0] : new[] { this.Child };
         }
     }
 
@@ -202,9 +214,6 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public partial class ContentControl : Control
     {
-        private object content;
-        private DataTemplate contentTemplate;
-
         public ContentControl()
         {
             this.Slot = new ContentSlot(this);
@@ -214,30 +223,21 @@ namespace System.Windows.Controls
         {
             get
             {
-                return this.content;
+                return this.Slot.Content;
             }
 
             set
             {
-                object old = this.content;
-                this.content = value;
-                this.Slot.Update(value, this.contentTemplate);
+                object old = this.Slot.Content;
+                this.Slot.Content = value;
                 this.OnContentChanged(old, value);
             }
         }
 
         public DataTemplate ContentTemplate
         {
-            get
-            {
-                return this.contentTemplate;
-            }
-
-            set
-            {
-                this.contentTemplate = value;
-                this.Slot.Update(this.content, value);
-            }
+            get { return this.Slot.Template; }
+            set { this.Slot.Template = value; }
         }
 
         internal ContentSlot Slot { get; private set; }
@@ -256,8 +256,6 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public partial class ContentPresenter : FrameworkElement
     {
-        private object content;
-        private DataTemplate contentTemplate;
         private readonly ContentSlot slot;
 
         public ContentPresenter()
@@ -267,37 +265,21 @@ namespace System.Windows.Controls
 
         public object Content
         {
-            get
-            {
-                return this.content;
-            }
-
-            set
-            {
-                this.content = value;
-                this.slot.Update(value, this.contentTemplate);
-            }
+            get { return this.slot.Content; }
+            set { this.slot.Content = value; }
         }
 
         public DataTemplate ContentTemplate
         {
-            get
-            {
-                return this.contentTemplate;
-            }
-
-            set
-            {
-                this.contentTemplate = value;
-                this.slot.Update(this.content, value);
-            }
+            get { return this.slot.Template; }
+            set { this.slot.Template = value; }
         }
 
         internal override IList<UIElement> VisualChildren
         {
             get
             {
-                if (this.content == null && this.contentTemplate == null)
+                if (this.slot.Content == null && this.slot.Template == null)
                 {
                     ContentControl owner = Control.FindTemplatedParent(this) as ContentControl;
                     if (owner != null)
