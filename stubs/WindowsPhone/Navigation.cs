@@ -116,30 +116,15 @@ namespace System.Windows.Controls
 
         public NavigationContext NavigationContext { get; internal set; }
 
-        internal void CallNavigatingFrom(NavigatingCancelEventArgs e)
-        {
-            this.OnNavigatingFrom(e);
-        }
-
-        internal void CallNavigatedFrom(NavigationEventArgs e)
-        {
-            this.OnNavigatedFrom(e);
-        }
-
-        internal void CallNavigatedTo(NavigationEventArgs e)
-        {
-            this.OnNavigatedTo(e);
-        }
-
-        protected virtual void OnNavigatedTo(NavigationEventArgs e)
+        protected internal virtual void OnNavigatedTo(NavigationEventArgs e)
         {
         }
 
-        protected virtual void OnNavigatingFrom(NavigatingCancelEventArgs e)
+        protected internal virtual void OnNavigatingFrom(NavigatingCancelEventArgs e)
         {
         }
 
-        protected virtual void OnNavigatedFrom(NavigationEventArgs e)
+        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e)
         {
         }
     }

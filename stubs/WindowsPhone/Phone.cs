@@ -58,12 +58,7 @@ namespace Microsoft.Phone.Controls
 
         public SupportedPageOrientation SupportedOrientations { get; set; } = SupportedPageOrientation.Portrait;
 
-        internal void CallBackKeyPress(CancelEventArgs e)
-        {
-            this.OnBackKeyPress(e);
-        }
-
-        protected virtual void OnBackKeyPress(CancelEventArgs e)
+        protected internal virtual void OnBackKeyPress(CancelEventArgs e)
         {
             this.BackKeyPress?.Invoke(this, e);
         }
@@ -127,7 +122,7 @@ namespace Microsoft.Phone.Controls
             CancelEventArgs args = new CancelEventArgs();
             if (page != null)
             {
-                page.CallBackKeyPress(args);
+                page.OnBackKeyPress(args);
             }
 
             if (args.Cancel || !this.CanGoBack)
@@ -145,7 +140,7 @@ namespace Microsoft.Phone.Controls
             NavigatingCancelEventArgs navigating = new NavigatingCancelEventArgs(source, mode);
             if (old != null)
             {
-                old.CallNavigatingFrom(navigating);
+                old.OnNavigatingFrom(navigating);
             }
 
             if (navigating.Cancel)
@@ -194,13 +189,13 @@ namespace Microsoft.Phone.Controls
             NavigationEventArgs args = new NavigationEventArgs(page, source, mode);
             if (old != null)
             {
-                old.CallNavigatedFrom(args);
+                old.OnNavigatedFrom(args);
             }
 
             this.CurrentSource = source;
             this.Content = page;
             this.Navigated?.Invoke(this, args);
-            page.CallNavigatedTo(args);
+            page.OnNavigatedTo(args);
         }
 
         private static PhoneApplicationPage CreatePage(Uri source)
