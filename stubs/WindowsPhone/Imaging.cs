@@ -6,15 +6,6 @@ namespace System.Windows.Media.Imaging
     using StbImageSharp;
     using StbImageWriteSharp;
 
-    [Flags]
-    public enum BitmapCreateOptions
-    {
-        None = 0,
-        DelayCreation = 2,
-        IgnoreImageCache = 8,
-        BackgroundCreation = 16,
-    }
-
     /// <summary>Holds the pixels as Silverlight does: one int per pixel, premultiplied ARGB.</summary>
     public abstract class BitmapSource : ImageSource
     {
@@ -24,26 +15,11 @@ namespace System.Windows.Media.Imaging
 
         public int PixelHeight { get; internal set; }
 
-        /// <summary>Decodes the stream; a stream that does not decode throws (and raises ImageFailed).</summary>
+        /// <summary>Decodes the stream; a stream that does not decode throws.</summary>
         public void SetSource(Stream streamSource)
         {
-            ImageResult image;
-            try
-            {
-                image = ImageResult.FromStream(streamSource, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-            }
-            catch (Exception e)
-            {
-                this.OnSourceSet(e);
-                throw;
-            }
-
+            ImageResult image = ImageResult.FromStream(streamSource, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
             this.SetPixels(image.Width, image.Height, ToArgb(image.Data));
-            this.OnSourceSet(null);
-        }
-
-        internal virtual void OnSourceSet(Exception error)
-        {
         }
 
         internal void SetPixels(int width, int height, int[] pixels)
@@ -85,7 +61,7 @@ namespace System.Windows.Media.Imaging
         }
     }
 
-    /// <summary>A UriSource is kept but not loaded; SetSource decodes the stream and raises ImageOpened or ImageFailed through the dispatcher.</summary>
+    /// <summary>A UriSource is kept but not loaded; SetSource decodes the stream.</summary>
     public sealed class BitmapImage : BitmapSource
     {
         public BitmapImage()
@@ -97,25 +73,7 @@ namespace System.Windows.Media.Imaging
             this.UriSource = uriSource;
         }
 
-        public event EventHandler<RoutedEventArgs> ImageOpened;
-
-        public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
-
         public Uri UriSource { get; set; }
-
-        public BitmapCreateOptions CreateOptions { get; set; } = BitmapCreateOptions.DelayCreation;
-
-        internal override void OnSourceSet(Exception error)
-        {
-            if (error == null)
-            {
-                this.Dispatcher.BeginInvoke(() => this.ImageOpened?.Invoke(this, new RoutedEventArgs { OriginalSource = this }));
-            }
-            else
-            {
-                this.Dispatcher.BeginInvoke(() => this.ImageFailed?.Invoke(this, new ExceptionRoutedEventArgs(error) { OriginalSource = this }));
-            }
-        }
     }
 
     public sealed class WriteableBitmap : BitmapSource
@@ -183,6 +141,11 @@ namespace System.Windows.Media.Imaging
     {
         /// <summary>Encodes the bitmap, scaled to the target size, as JPEG (the orientation is not applied).</summary>
         public static void SaveJpeg(this WriteableBitmap bitmap, Stream targetStream, int targetWidth, int targetHeight, int orientation, int quality)
+        {
+            WriteJpeg(bitmap, targetStream, targetWidth, targetHeight, quality);
+        }
+
+        internal static void WriteJpeg(BitmapSource bitmap, Stream targetStream, int targetWidth, int targetHeight, int quality)
         {
             int[] scaled = new int[targetWidth * targetHeight];
             for (int y = 0; y < targetHeight; y++)

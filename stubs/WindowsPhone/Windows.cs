@@ -212,16 +212,6 @@ namespace System.Windows
         public Size NewSize { get; private set; }
     }
 
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        internal ExceptionRoutedEventArgs(Exception error)
-        {
-            this.ErrorException = error;
-        }
-
-        public Exception ErrorException { get; private set; }
-    }
-
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
         public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)

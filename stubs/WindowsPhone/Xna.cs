@@ -17,7 +17,6 @@ namespace Microsoft.Xna.Framework.Media
     using System.IO;
     using System.Linq;
     using System.Windows.Media.Imaging;
-    using StbImageSharp;
 
     public sealed class MediaQueue
     {
@@ -47,28 +46,7 @@ namespace Microsoft.Xna.Framework.Media
 
         public PictureAlbum RootPictureAlbum
         {
-            get { return new PictureAlbum(this, this.RootFolder, null); }
-        }
-
-        public PictureCollection Pictures
-        {
-            get
-            {
-                List<Picture> all = new List<Picture>();
-                Stack<PictureAlbum> albums = new Stack<PictureAlbum>();
-                albums.Push(this.RootPictureAlbum);
-                while (albums.Count > 0)
-                {
-                    PictureAlbum album = albums.Pop();
-                    all.AddRange(album.Pictures);
-                    foreach (PictureAlbum child in album.Albums)
-                    {
-                        albums.Push(child);
-                    }
-                }
-
-                return new PictureCollection(all);
-            }
+            get { return new PictureAlbum(this, this.RootFolder); }
         }
 
         public Picture GetPictureFromToken(string token)
@@ -79,8 +57,7 @@ namespace Microsoft.Xna.Framework.Media
                 throw new InvalidOperationException("No picture for token " + token);
             }
 
-            string folder = Path.GetDirectoryName(path);
-            return new Picture(path, new PictureAlbum(this, folder, null));
+            return new Picture(path);
         }
 
         public Picture SavePicture(string name, Stream source)
@@ -99,15 +76,7 @@ namespace Microsoft.Xna.Framework.Media
                 source.CopyTo(file);
             }
 
-            return new Picture(path, new PictureAlbum(this, folder, this.RootPictureAlbum));
-        }
-
-        public Picture SavePicture(string name, byte[] imageBuffer)
-        {
-            using (MemoryStream stream = new MemoryStream(imageBuffer))
-            {
-                return this.SavePicture(name, stream);
-            }
+            return new Picture(path);
         }
 
         public void Dispose()
@@ -126,11 +95,10 @@ namespace Microsoft.Xna.Framework.Media
         private readonly MediaLibrary library;
         private readonly string folder;
 
-        internal PictureAlbum(MediaLibrary library, string folder, PictureAlbum parent)
+        internal PictureAlbum(MediaLibrary library, string folder)
         {
             this.library = library;
             this.folder = folder;
-            this.Parent = parent;
         }
 
         public string Name
@@ -138,14 +106,12 @@ namespace Microsoft.Xna.Framework.Media
             get { return this.folder == this.library.RootFolder ? string.Empty : Path.GetFileName(this.folder); }
         }
 
-        public PictureAlbum Parent { get; private set; }
-
         public PictureAlbumCollection Albums
         {
             get
             {
                 IEnumerable<string> folders = Directory.Exists(this.folder) ? Directory.GetDirectories(this.folder).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
-                return new PictureAlbumCollection(folders.Select(f => new PictureAlbum(this.library, f, this)).ToList());
+                return new PictureAlbumCollection(folders.Select(f => new PictureAlbum(this.library, f)).ToList());
             }
         }
 
@@ -154,7 +120,7 @@ namespace Microsoft.Xna.Framework.Media
             get
             {
                 IEnumerable<string> files = Directory.Exists(this.folder) ? Directory.GetFiles(this.folder).Where(MediaLibrary.IsPicture).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
-                return new PictureCollection(files.Select(f => new Picture(f, this)).ToList());
+                return new PictureCollection(files.Select(f => new Picture(f)).ToList());
             }
         }
 
@@ -167,50 +133,15 @@ namespace Microsoft.Xna.Framework.Media
     {
         private const int ThumbnailSize = 200;
         private readonly string path;
-        private ImageInfo? info;
 
-        internal Picture(string path, PictureAlbum album)
+        internal Picture(string path)
         {
             this.path = path;
-            this.Album = album;
         }
 
         public string Name
         {
             get { return Path.GetFileName(this.path); }
-        }
-
-        public PictureAlbum Album { get; private set; }
-
-        public DateTime Date
-        {
-            get { return File.GetLastWriteTime(this.path); }
-        }
-
-        public int Width
-        {
-            get { return this.Info.Width; }
-        }
-
-        public int Height
-        {
-            get { return this.Info.Height; }
-        }
-
-        private ImageInfo Info
-        {
-            get
-            {
-                if (this.info == null)
-                {
-                    using (Stream stream = File.OpenRead(this.path))
-                    {
-                        this.info = ImageInfo.FromStream(stream) ?? new ImageInfo();
-                    }
-                }
-
-                return this.info.Value;
-            }
         }
 
         public Stream GetImage()
@@ -229,7 +160,7 @@ namespace Microsoft.Xna.Framework.Media
 
             double scale = Math.Min(1.0, (double)ThumbnailSize / Math.Max(image.PixelWidth, image.PixelHeight));
             MemoryStream thumbnail = new MemoryStream();
-            new WriteableBitmap(image).SaveJpeg(thumbnail, Math.Max(1, (int)(image.PixelWidth * scale)), Math.Max(1, (int)(image.PixelHeight * scale)), 0, 85);
+            Extensions.WriteJpeg(image, thumbnail, Math.Max(1, (int)(image.PixelWidth * scale)), Math.Max(1, (int)(image.PixelHeight * scale)), 85);
             thumbnail.Position = 0;
             return thumbnail;
         }
