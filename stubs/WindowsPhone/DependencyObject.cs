@@ -135,11 +135,6 @@ namespace System.Windows
             get { return Deployment.Current.Dispatcher; }
         }
 
-        public bool CheckAccess()
-        {
-            return this.Dispatcher.CheckAccess();
-        }
-
         public object GetValue(DependencyProperty dp)
         {
             object value;
@@ -157,13 +152,6 @@ namespace System.Windows
             object oldValue = this.GetValue(dp);
             this.values[dp] = value;
             this.OnValueChanged(dp, oldValue, value);
-        }
-
-        public void ClearValue(DependencyProperty dp)
-        {
-            object oldValue = this.GetValue(dp);
-            this.values.Remove(dp);
-            this.OnValueChanged(dp, oldValue, dp.GetDefaultValue());
         }
 
         /// <summary>Calls <paramref name="changed"/> with the new value each time the property changes (bindings).</summary>

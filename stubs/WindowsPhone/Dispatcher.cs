@@ -11,16 +11,10 @@ namespace System.Windows.Threading
         private readonly Queue<Action> queue = new Queue<Action>();
         private readonly List<DispatcherTimer> timers = new List<DispatcherTimer>();
         private readonly Stopwatch clock = Stopwatch.StartNew();
-        private Thread thread;
 
         internal TimeSpan Now
         {
             get { return this.clock.Elapsed; }
-        }
-
-        public bool CheckAccess()
-        {
-            return this.thread == null || this.thread == Thread.CurrentThread;
         }
 
         public void BeginInvoke(Action action)
@@ -30,11 +24,6 @@ namespace System.Windows.Threading
                 this.queue.Enqueue(action);
                 Monitor.PulseAll(this.gate);
             }
-        }
-
-        public void BeginInvoke(Delegate method, params object[] args)
-        {
-            this.BeginInvoke(() => method.DynamicInvoke(args));
         }
 
         /// <summary>Runs queued work and due timers on the calling thread until nothing was queued for <paramref name="idle"/> (host side).</summary>
@@ -92,7 +81,6 @@ namespace System.Windows.Threading
         /// <summary>Runs one queued item or one due timer, waiting at most <paramref name="wait"/>; true when queued work ran.</summary>
         private bool RunOne(TimeSpan wait)
         {
-            this.thread = Thread.CurrentThread;
             Action action = null;
             DispatcherTimer due = null;
             lock (this.gate)

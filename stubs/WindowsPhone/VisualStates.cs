@@ -45,7 +45,7 @@ namespace System.Windows
                 {
                     if (state.Name == stateName)
                     {
-                        group.GoTo(control, state);
+                        group.GoTo(state);
                         return true;
                     }
                 }
@@ -66,8 +66,6 @@ namespace System.Windows
 
         public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanging;
 
-        public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanged;
-
         public string Name { get; set; }
 
         public IList States { get; private set; }
@@ -76,7 +74,7 @@ namespace System.Windows
 
         public VisualState CurrentState { get; private set; }
 
-        internal void GoTo(Control control, VisualState state)
+        internal void GoTo(VisualState state)
         {
             VisualState old = this.CurrentState;
             if (old == state)
@@ -84,8 +82,7 @@ namespace System.Windows
                 return;
             }
 
-            VisualStateChangedEventArgs args = new VisualStateChangedEventArgs(old, state, control);
-            this.CurrentStateChanging?.Invoke(this, args);
+            this.CurrentStateChanging?.Invoke(this, new VisualStateChangedEventArgs(state));
             if (old != null && old.Storyboard != null)
             {
                 old.Storyboard.Stop();
@@ -96,8 +93,6 @@ namespace System.Windows
             {
                 state.Storyboard.Begin();
             }
-
-            this.CurrentStateChanged?.Invoke(this, args);
         }
     }
 
@@ -121,18 +116,12 @@ namespace System.Windows
 
     public sealed class VisualStateChangedEventArgs : EventArgs
     {
-        internal VisualStateChangedEventArgs(VisualState oldState, VisualState newState, Control control)
+        internal VisualStateChangedEventArgs(VisualState newState)
         {
-            this.OldState = oldState;
             this.NewState = newState;
-            this.Control = control;
         }
 
-        public VisualState OldState { get; private set; }
-
         public VisualState NewState { get; private set; }
-
-        public Control Control { get; private set; }
     }
 }
 

@@ -56,21 +56,16 @@ namespace System.Windows
         }
     }
 
-    public class ResourceDictionary : DependencyObject, IEnumerable<KeyValuePair<object, object>>
+    public class ResourceDictionary : DependencyObject
     {
         private readonly Dictionary<object, object> items = new Dictionary<object, object>();
-
-        public int Count
-        {
-            get { return this.items.Count; }
-        }
 
         public object this[object key]
         {
             get
             {
                 object value;
-                return this.TryGetValue(key, out value) ? value : null;
+                return this.items.TryGetValue(key, out value) ? value : null;
             }
 
             set
@@ -79,36 +74,7 @@ namespace System.Windows
             }
         }
 
-        public void Add(object key, object value)
-        {
-            this.items.Add(key, value);
-        }
 
-        public bool Contains(object key)
-        {
-            object value;
-            return this.TryGetValue(key, out value);
-        }
-
-        public bool Remove(object key)
-        {
-            return this.items.Remove(key);
-        }
-
-        public IEnumerator<KeyValuePair<object, object>> GetEnumerator()
-        {
-            return this.items.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.GetEnumerator();
-        }
-
-        internal bool TryGetValue(object key, out object value)
-        {
-            return this.items.TryGetValue(key, out value);
-        }
     }
 
     public abstract class SetterBase : DependencyObject
@@ -117,16 +83,6 @@ namespace System.Windows
 
     public sealed class Setter : SetterBase
     {
-        public Setter()
-        {
-        }
-
-        public Setter(string property, object value)
-        {
-            this.Property = property;
-            this.Value = value;
-        }
-
         /// <summary>The name of the property the setter sets (the stand-in keeps no property objects for styles).</summary>
         public string Property { get; set; }
 
@@ -139,11 +95,6 @@ namespace System.Windows
         public Style()
         {
             this.Setters = new List<SetterBase>();
-        }
-
-        public Style(Type targetType) : this()
-        {
-            this.TargetType = targetType;
         }
 
         public Type TargetType { get; set; }
