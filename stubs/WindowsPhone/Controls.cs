@@ -531,27 +531,24 @@ namespace System.Windows.Controls
             get { return (double)this.GetValue(HorizontalOffsetProperty); }
         }
 
-        /// <summary>No layout measures the content here, so extent and viewport stay 0 unless the host sets them.</summary>
-        public double ViewportWidth { get; internal set; }
+        /// <summary>No layout measures the content here, so the viewport stays 0.</summary>
+        public double ViewportWidth { get; private set; }
 
-        public double ViewportHeight { get; internal set; }
-
-        public double ExtentWidth { get; internal set; }
-
-        public double ExtentHeight { get; internal set; }
+        public double ViewportHeight { get; private set; }
 
         public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; } = ScrollBarVisibility.Disabled;
 
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; } = ScrollBarVisibility.Visible;
 
+        /// <summary>Without an extent to clamp to, the offset is held as asked (not below 0).</summary>
         public void ScrollToVerticalOffset(double offset)
         {
-            this.SetValue(VerticalOffsetProperty, Math.Max(0, Math.Min(offset, this.ExtentHeight - this.ViewportHeight)));
+            this.SetValue(VerticalOffsetProperty, Math.Max(0, offset));
         }
 
         public void ScrollToHorizontalOffset(double offset)
         {
-            this.SetValue(HorizontalOffsetProperty, Math.Max(0, Math.Min(offset, this.ExtentWidth - this.ViewportWidth)));
+            this.SetValue(HorizontalOffsetProperty, Math.Max(0, offset));
         }
     }
 }
