@@ -181,14 +181,7 @@ namespace System.Windows
                 PropertyInfo property = Property(target.GetType(), propertyName);
                 if (property != null && (owner == null || owner.IsInstanceOfType(target)))
                 {
-                    if (!child.HasElements && property.CanWrite && child.Value.Length > 0)
-                    {
-                        SetProperty(target, property, child.Value, child);
-                    }
-                    else
-                    {
-                        Assign(target, property, values, elements);
-                    }
+                    Assign(target, property, values, elements);
                 }
                 else if (owner != null)
                 {
@@ -202,16 +195,6 @@ namespace System.Windows
                     {
                         AttachedSetter(owner, propertyName, target).Invoke(null, new[] { target, values[0] });
                     }
-                }
-            }
-
-            string text = string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
-            if (text.Length > 0)
-            {
-                PropertyInfo content = ContentProperty(target.GetType());
-                if (content != null && content.CanWrite && content.PropertyType.IsAssignableFrom(typeof(string)))
-                {
-                    content.SetValue(target, text);
                 }
             }
         }
@@ -252,12 +235,7 @@ namespace System.Windows
                 {
                     XNamespace ownerNs = ns.Length == 0 ? element.GetDefaultNamespace() : attribute.Name.Namespace;
                     Type owner = ResolveType(ownerNs + name.Substring(0, dot), context.Assembly);
-                    PropertyInfo own = owner != null && owner.IsInstanceOfType(target) ? Property(target.GetType(), name.Substring(dot + 1)) : null;
-                    if (own != null)
-                    {
-                        SetProperty(target, own, attribute.Value, element);
-                    }
-                    else if (owner != null)
+                    if (owner != null)
                     {
                         MethodInfo setter = AttachedSetter(owner, name.Substring(dot + 1), target);
                         object value = setter == null ? Unset : Value(attribute.Value, setter.GetParameters()[1].ParameterType, element);
@@ -303,11 +281,6 @@ namespace System.Windows
         /// <summary>Converts an attribute's text; markup extensions ({Binding}, {StaticResource}...) are not evaluated.</summary>
         private static object Value(string text, Type type, XElement element)
         {
-            if (text.StartsWith("{}", StringComparison.Ordinal))
-            {
-                return Convert(text.Substring(2), type, element);
-            }
-
             return text.StartsWith("{", StringComparison.Ordinal) ? Unset : Convert(text, type, element);
         }
 
