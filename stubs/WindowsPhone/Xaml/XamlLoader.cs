@@ -9,20 +9,15 @@ namespace System.Windows
     using System.Reflection;
     using System.Windows.Controls;
     using System.Windows.Markup;
+    using System.Windows.Media;
+    using System.Windows.Media.Animation;
     using System.Xml.Linq;
+    using XamlBuild;
 
     internal static class XamlLoader
     {
-        private const string PresentationNs = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
-        private const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
+        private const string XamlNs = XamlNames.XamlNs;
         private const BindingFlags Instance = BindingFlags.Public | BindingFlags.Instance;
-
-        private static readonly string[] PresentationNamespaces =
-        {
-            "System.Windows", "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Media",
-            "System.Windows.Media.Animation", "System.Windows.Media.Imaging", "System.Windows.Shapes", "System.Windows.Input",
-            "System.Windows.Data", "System.Windows.Navigation", "System.Windows.Documents",
-        };
 
         private static readonly object Unset = new object();
         private static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
@@ -46,14 +41,14 @@ namespace System.Windows
                 throw new IOException("XAML resource not found: " + resourceLocator.OriginalString);
             }
 
-            var context = new Context(component, assembly, new List<ResourceDictionary>());
+            var context = new Context(component, assembly);
             Scope(component, context.Names);
             Apply(context, component, root);
         }
 
         internal static DependencyObject LoadTemplate(FrameworkTemplate template)
         {
-            var context = new Context(template.Component, template.Assembly, template.ResourceScope);
+            var context = new Context(template.Component, template.Assembly);
             object root = Create(context, template.Content);
             Scope(root, context.Names);
             return root as DependencyObject;
@@ -67,12 +62,6 @@ namespace System.Windows
                 return null;
             }
 
-            Style style = Application.Current == null ? null : Application.Current.Resources[type] as Style;
-            if (style != null)
-            {
-                return style;
-            }
-
             ResourceDictionary theme;
             lock (themes)
             {
@@ -82,7 +71,7 @@ namespace System.Windows
                     if (root != null)
                     {
                         theme = new ResourceDictionary();
-                        Apply(new Context(null, type.Assembly, new List<ResourceDictionary>()), theme, root);
+                        Apply(new Context(null, type.Assembly), theme, root);
                     }
 
                     themes[type.Assembly] = theme;
@@ -90,47 +79,6 @@ namespace System.Windows
             }
 
             return theme == null ? null : theme[type] as Style;
-        }
-
-        internal static object FindSetter(Style style, string property)
-        {
-            for (Style s = style; s != null; s = s.BasedOn)
-            {
-                Setter setter = s.Setters.OfType<Setter>().FirstOrDefault(x => x.Property == property);
-                if (setter != null)
-                {
-                    return setter.Value;
-                }
-            }
-
-            return null;
-        }
-
-        /// <summary>Sets the style's simple setters on the control, except where the control holds a local value.</summary>
-        internal static void ApplyStyle(Control control, Style style)
-        {
-            if (style == null)
-            {
-                return;
-            }
-
-            ApplyStyle(control, style.BasedOn);
-            foreach (Setter setter in style.Setters.OfType<Setter>())
-            {
-                PropertyInfo property = setter.Property == null ? null : Property(control.GetType(), setter.Property);
-                if (property == null || !property.CanWrite || setter.Property == "Template")
-                {
-                    continue;
-                }
-
-                DependencyProperty dp = DependencyProperty.Find(control.GetType(), setter.Property);
-                object value = setter.Value is string ? Convert((string)setter.Value, property.PropertyType, null) : setter.Value;
-                if (value != Unset && (value == null || property.PropertyType.IsInstanceOfType(value)) &&
-                    (dp == null || control.ReadLocalValue(dp) == DependencyProperty.UnsetValue))
-                {
-                    property.SetValue(control, value);
-                }
-            }
         }
 
         private static void Scope(object root, Dictionary<string, object> names)
@@ -173,7 +121,6 @@ namespace System.Windows
                 template.Content = element.Elements().FirstOrDefault(e => e.Name.LocalName.IndexOf('.') < 0);
                 template.Component = context.Component;
                 template.Assembly = context.Assembly;
-                template.ResourceScope = new List<ResourceDictionary>(context.Resources);
                 ApplyAttributes(context, template, element);
                 return template;
             }
@@ -197,17 +144,10 @@ namespace System.Windows
 
         private static void Apply(Context context, object target, XElement element)
         {
-            PropertyInfo resourcesProperty = Property(target.GetType(), "Resources");
-            var resources = resourcesProperty == null ? null : resourcesProperty.GetValue(target) as ResourceDictionary;
-            if (resources != null)
-            {
-                context.Resources.Add(resources);
-            }
-
             ApplyAttributes(context, target, element);
             foreach (XElement child in element.Elements())
             {
-                if (child.Name.NamespaceName != PresentationNs && !child.Name.NamespaceName.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                if (XamlNames.ClrNamespaces(child.Name.NamespaceName).Length == 0)
                 {
                     continue;
                 }
@@ -241,14 +181,7 @@ namespace System.Windows
                 PropertyInfo property = Property(target.GetType(), propertyName);
                 if (property != null && (owner == null || owner.IsInstanceOfType(target)))
                 {
-                    if (!child.HasElements && property.CanWrite && child.Value.Length > 0)
-                    {
-                        SetProperty(context, target, property, child.Value, child);
-                    }
-                    else
-                    {
-                        Assign(target, property, values, elements);
-                    }
+                    Assign(target, property, values, elements);
                 }
                 else if (owner != null)
                 {
@@ -263,21 +196,6 @@ namespace System.Windows
                         AttachedSetter(owner, propertyName, target).Invoke(null, new[] { target, values[0] });
                     }
                 }
-            }
-
-            string text = string.Concat(element.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
-            if (text.Length > 0)
-            {
-                PropertyInfo content = ContentProperty(target.GetType());
-                if (content != null && content.CanWrite && content.PropertyType.IsAssignableFrom(typeof(string)))
-                {
-                    content.SetValue(target, text);
-                }
-            }
-
-            if (resources != null)
-            {
-                context.Resources.RemoveAt(context.Resources.Count - 1);
             }
         }
 
@@ -307,7 +225,7 @@ namespace System.Windows
                     continue;
                 }
 
-                if (ns.Length != 0 && ns != PresentationNs && !ns.StartsWith("clr-namespace:", StringComparison.Ordinal))
+                if (ns.Length != 0 && XamlNames.ClrNamespaces(ns).Length == 0)
                 {
                     continue;
                 }
@@ -317,15 +235,10 @@ namespace System.Windows
                 {
                     XNamespace ownerNs = ns.Length == 0 ? element.GetDefaultNamespace() : attribute.Name.Namespace;
                     Type owner = ResolveType(ownerNs + name.Substring(0, dot), context.Assembly);
-                    PropertyInfo own = owner != null && owner.IsInstanceOfType(target) ? Property(target.GetType(), name.Substring(dot + 1)) : null;
-                    if (own != null)
-                    {
-                        SetProperty(context, target, own, attribute.Value, element);
-                    }
-                    else if (owner != null)
+                    if (owner != null)
                     {
                         MethodInfo setter = AttachedSetter(owner, name.Substring(dot + 1), target);
-                        object value = setter == null ? Unset : Value(context, attribute.Value, setter.GetParameters()[1].ParameterType, element);
+                        object value = setter == null ? Unset : Value(attribute.Value, setter.GetParameters()[1].ParameterType, element);
                         if (value != Unset)
                         {
                             setter.Invoke(null, new[] { target, value });
@@ -345,14 +258,14 @@ namespace System.Windows
                 PropertyInfo property = Property(target.GetType(), name);
                 if (property != null && property.CanWrite)
                 {
-                    SetProperty(context, target, property, attribute.Value, element);
+                    SetProperty(target, property, attribute.Value, element);
                 }
             }
         }
 
-        private static void SetProperty(Context context, object target, PropertyInfo property, string text, XElement element)
+        private static void SetProperty(object target, PropertyInfo property, string text, XElement element)
         {
-            object value = Value(context, text, property.PropertyType, element);
+            object value = Value(text, property.PropertyType, element);
             if (value != Unset)
             {
                 property.SetValue(target, value);
@@ -365,48 +278,18 @@ namespace System.Windows
                 m.Name == "Set" + name && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType.IsInstanceOfType(target));
         }
 
-        /// <summary>Converts an attribute's text; markup extensions are not evaluated, except a {StaticResource} already in scope.</summary>
-        private static object Value(Context context, string text, Type type, XElement element)
+        /// <summary>Converts an attribute's text; markup extensions ({Binding}, {StaticResource}...) are not evaluated.</summary>
+        private static object Value(string text, Type type, XElement element)
         {
-            if (text.StartsWith("{}", StringComparison.Ordinal))
-            {
-                return Convert(text.Substring(2), type, element);
-            }
-
-            if (!text.StartsWith("{", StringComparison.Ordinal))
-            {
-                return Convert(text, type, element);
-            }
-
-            string[] parts = text.Trim('{', '}', ' ').Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 2 && parts[0] == "StaticResource")
-            {
-                object found;
-                string key = parts[1].Trim();
-                for (int i = context.Resources.Count - 1; i >= 0; i--)
-                {
-                    if (context.Resources[i].TryGetValue(key, out found))
-                    {
-                        return type.IsInstanceOfType(found) ? found : Unset;
-                    }
-                }
-
-                if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out found) && type.IsInstanceOfType(found))
-                {
-                    return found;
-                }
-            }
-
-            return Unset;
+            return text.StartsWith("{", StringComparison.Ordinal) ? Unset : Convert(text, type, element);
         }
 
-        /// <summary>Converts text to the type, or answers Unset when it cannot.</summary>
-        private static object Convert(string text, Type type, XElement element, int depth = 0)
+        /// <summary>Converts text to one of the types the views set from text, or answers Unset when it cannot.</summary>
+        private static object Convert(string text, Type type, XElement element)
         {
             try
             {
-                Type nullable = Nullable.GetUnderlyingType(type);
-                type = nullable ?? type;
+                type = Nullable.GetUnderlyingType(type) ?? type;
                 if (type == typeof(string) || type == typeof(object))
                 {
                     return text;
@@ -422,7 +305,7 @@ namespace System.Windows
                     return double.NaN;
                 }
 
-                if (type.IsPrimitive || type == typeof(decimal))
+                if (type.IsPrimitive)
                 {
                     return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
                 }
@@ -437,113 +320,63 @@ namespace System.Windows
                     return TimeSpan.Parse(text, CultureInfo.InvariantCulture);
                 }
 
-                if (type == typeof(Type) && element != null)
+                if (type == typeof(KeyTime))
+                {
+                    return KeyTime.FromTimeSpan(TimeSpan.Parse(text, CultureInfo.InvariantCulture));
+                }
+
+                if (type == typeof(PropertyPath))
+                {
+                    return new PropertyPath(text);
+                }
+
+                if (type == typeof(Type))
                 {
                     int colon = text.IndexOf(':');
                     XNamespace ns = colon < 0 ? element.GetDefaultNamespace() : element.GetNamespaceOfPrefix(text.Substring(0, colon));
                     return ns == null ? Unset : (object)ResolveType(ns + text.Substring(colon + 1), null) ?? Unset;
                 }
 
-                return depth > 2 ? Unset : ConvertByMembers(text.Trim(), type, element, depth);
+                if (type == typeof(Thickness))
+                {
+                    double[] n = Numbers(text);
+                    return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
+                }
+
+                if (type == typeof(Point))
+                {
+                    double[] n = Numbers(text);
+                    return new Point(n[0], n[1]);
+                }
+
+                if (type == typeof(GridLength))
+                {
+                    return text == "Auto" ? GridLength.Auto :
+                        text.EndsWith("*", StringComparison.Ordinal) ? new GridLength(text.Length == 1 ? 1 : Numbers(text.TrimEnd('*'))[0], GridUnitType.Star) :
+                        new GridLength(Numbers(text)[0]);
+                }
+
+                if (type == typeof(Brush) && text == "Transparent")
+                {
+                    return new SolidColorBrush(Color.FromArgb(0, 255, 255, 255));
+                }
+
+                if (type == typeof(Brush) && text == "Black")
+                {
+                    return new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
+                }
+
+                return Unset;
             }
-            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException || e is MissingMemberException)
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException || e is InvalidCastException || e is IndexOutOfRangeException)
             {
                 return Unset;
             }
         }
 
-        /// <summary>Stand-in types: named static values, colours, number lists to constructors, one-argument constructors and factories.</summary>
-        private static object ConvertByMembers(string text, Type type, XElement element, int depth)
+        private static double[] Numbers(string text)
         {
-            PropertyInfo named = type.GetProperty(text, BindingFlags.Public | BindingFlags.Static);
-            if (named != null && type.IsAssignableFrom(named.PropertyType))
-            {
-                return named.GetValue(null);
-            }
-
-            if (type.FullName == "System.Windows.Media.Color")
-            {
-                return ParseColor(text, type);
-            }
-
-            if (type.FullName == "System.Windows.GridLength" && text.EndsWith("*", StringComparison.Ordinal))
-            {
-                Type unit = type.Assembly.GetType("System.Windows.GridUnitType");
-                double stars = text.Length == 1 ? 1 : double.Parse(text.TrimEnd('*'), CultureInfo.InvariantCulture);
-                return Activator.CreateInstance(type, stars, Enum.Parse(unit, "Star"));
-            }
-
-            if (type.IsAbstract)
-            {
-                Type concrete = new[] { "System.Windows.Media.SolidColorBrush", "System.Windows.Media.Imaging.BitmapImage" }
-                    .Select(n => typeof(XamlLoader).Assembly.GetType(n)).FirstOrDefault(t => t != null && type.IsAssignableFrom(t));
-                return concrete == null ? Unset : Convert(text, concrete, element, depth + 1);
-            }
-
-            string[] numbers = text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (numbers.Length > 1 && numbers.All(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out double _)))
-            {
-                object[] args = numbers.Select(n => (object)double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
-                ConstructorInfo ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), args.Length).ToArray());
-                if (ctor == null && args.Length == 2)
-                {
-                    args = new[] { args[0], args[1], args[0], args[1] };
-                    ctor = type.GetConstructor(Enumerable.Repeat(typeof(double), 4).ToArray());
-                }
-
-                if (ctor != null)
-                {
-                    return ctor.Invoke(args);
-                }
-            }
-
-            foreach (MethodBase method in type.GetConstructors().Cast<MethodBase>().Concat(type.GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .Where(m => m.ReturnType == type && (m.Name == "op_Implicit" || m.Name == "Parse" || m.Name.StartsWith("From", StringComparison.Ordinal)))))
-            {
-                ParameterInfo[] parameters = method.GetParameters();
-                if (parameters.Length == 0 || parameters[0].ParameterType == type || parameters[0].ParameterType == typeof(object) ||
-                    parameters.Skip(1).Any(p => !p.IsDefined(typeof(ParamArrayAttribute)) && !p.IsOptional))
-                {
-                    continue;
-                }
-
-                object first = Convert(text, parameters[0].ParameterType, element, depth + 1);
-                if (first != Unset)
-                {
-                    object[] args = parameters.Select((p, i) => i == 0 ? first : p.IsOptional ? p.DefaultValue : Array.CreateInstance(p.ParameterType.GetElementType(), 0)).ToArray();
-                    return method is ConstructorInfo ? ((ConstructorInfo)method).Invoke(args) : method.Invoke(null, args);
-                }
-            }
-
-            PropertyInfo uriSource = Property(type, "UriSource");
-            if (uriSource != null && type.GetConstructor(Type.EmptyTypes) != null)
-            {
-                object image = Activator.CreateInstance(type);
-                uriSource.SetValue(image, new Uri(text, UriKind.RelativeOrAbsolute));
-                return image;
-            }
-
-            return Unset;
-        }
-
-        private static object ParseColor(string text, Type type)
-        {
-            if (!text.StartsWith("#", StringComparison.Ordinal))
-            {
-                Type colors = type.Assembly.GetType("System.Windows.Media.Colors");
-                PropertyInfo named = colors == null ? null : colors.GetProperty(text, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
-                return named == null ? Unset : named.GetValue(null);
-            }
-
-            string hex = text.Substring(1);
-            if (hex.Length == 3 || hex.Length == 4)
-            {
-                hex = string.Concat(hex.Select(c => new string(c, 2)));
-            }
-
-            uint argb = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture) | (hex.Length == 6 ? 0xFF000000 : 0);
-            MethodInfo fromArgb = type.GetMethod("FromArgb", new[] { typeof(byte), typeof(byte), typeof(byte), typeof(byte) });
-            return fromArgb == null ? Unset : fromArgb.Invoke(null, new object[] { (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb });
+            return text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
         }
 
         private static void Wire(object component, object target, EventInfo e, string handler)
@@ -641,9 +474,7 @@ namespace System.Windows
         /// <summary>Finds the CLR type of a XAML name in the stand-in, the component's assembly and its references, then anywhere loaded.</summary>
         private static Type ResolveType(XName name, Assembly home)
         {
-            string ns = name.NamespaceName;
-            string[] namespaces = ns == PresentationNs ? PresentationNamespaces :
-                ns.StartsWith("clr-namespace:", StringComparison.Ordinal) ? new[] { ns.Substring("clr-namespace:".Length).Split(';')[0] } : new string[0];
+            string[] namespaces = XamlNames.ClrNamespaces(name.NamespaceName);
             lock (types)
             {
                 Type type;
@@ -665,20 +496,16 @@ namespace System.Windows
 
         private sealed class Context
         {
-            public Context(object component, Assembly assembly, List<ResourceDictionary> resources)
+            public Context(object component, Assembly assembly)
             {
                 this.Component = component;
                 this.Assembly = assembly;
-                this.Resources = resources;
                 this.Names = new Dictionary<string, object>();
             }
 
             public object Component { get; private set; }
 
             public Assembly Assembly { get; private set; }
-
-            /// <summary>The resource dictionaries in scope, innermost last.</summary>
-            public List<ResourceDictionary> Resources { get; private set; }
 
             public Dictionary<string, object> Names { get; private set; }
         }

@@ -56,28 +56,16 @@ namespace System.Windows
         }
     }
 
-    public class ResourceDictionary : DependencyObject, IEnumerable<KeyValuePair<object, object>>
+    public class ResourceDictionary : DependencyObject
     {
         private readonly Dictionary<object, object> items = new Dictionary<object, object>();
-
-        public ResourceDictionary()
-        {
-            this.MergedDictionaries = new List<ResourceDictionary>();
-        }
-
-        public IList<ResourceDictionary> MergedDictionaries { get; private set; }
-
-        public int Count
-        {
-            get { return this.items.Count; }
-        }
 
         public object this[object key]
         {
             get
             {
                 object value;
-                return this.TryGetValue(key, out value) ? value : null;
+                return this.items.TryGetValue(key, out value) ? value : null;
             }
 
             set
@@ -86,49 +74,7 @@ namespace System.Windows
             }
         }
 
-        public void Add(object key, object value)
-        {
-            this.items.Add(key, value);
-        }
 
-        public bool Contains(object key)
-        {
-            object value;
-            return this.TryGetValue(key, out value);
-        }
-
-        public bool Remove(object key)
-        {
-            return this.items.Remove(key);
-        }
-
-        public IEnumerator<KeyValuePair<object, object>> GetEnumerator()
-        {
-            return this.items.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.GetEnumerator();
-        }
-
-        internal bool TryGetValue(object key, out object value)
-        {
-            if (this.items.TryGetValue(key, out value))
-            {
-                return true;
-            }
-
-            for (int i = this.MergedDictionaries.Count - 1; i >= 0; i--)
-            {
-                if (this.MergedDictionaries[i].TryGetValue(key, out value))
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
     }
 
     public abstract class SetterBase : DependencyObject
@@ -137,16 +83,6 @@ namespace System.Windows
 
     public sealed class Setter : SetterBase
     {
-        public Setter()
-        {
-        }
-
-        public Setter(string property, object value)
-        {
-            this.Property = property;
-            this.Value = value;
-        }
-
         /// <summary>The name of the property the setter sets (the stand-in keeps no property objects for styles).</summary>
         public string Property { get; set; }
 
@@ -161,16 +97,9 @@ namespace System.Windows
             this.Setters = new List<SetterBase>();
         }
 
-        public Style(Type targetType) : this()
-        {
-            this.TargetType = targetType;
-        }
-
         public Type TargetType { get; set; }
 
         public IList<SetterBase> Setters { get; private set; }
-
-        public Style BasedOn { get; set; }
     }
 
     /// <summary>Keeps the template's XAML and instantiates it on demand.</summary>
@@ -182,8 +111,6 @@ namespace System.Windows
         internal object Component { get; set; }
 
         internal Assembly Assembly { get; set; }
-
-        internal List<ResourceDictionary> ResourceScope { get; set; }
 
         internal DependencyObject Instantiate()
         {
@@ -227,6 +154,8 @@ namespace System.Windows
 
 namespace System.Windows.Controls
 {
+    using System.Linq;
+
     public partial class Control
     {
         private ControlTemplate appliedTemplate;
@@ -240,15 +169,12 @@ namespace System.Windows.Controls
         /// <summary>Instantiates the template (own, else the style's, else the default style's) once, then calls OnApplyTemplate.</summary>
         public bool ApplyTemplate()
         {
-            Style defaultStyle = XamlLoader.FindDefaultStyle(this.DefaultStyleKey);
-            var template = this.Template ?? (XamlLoader.FindSetter(this.Style, "Template") ?? XamlLoader.FindSetter(defaultStyle, "Template")) as ControlTemplate;
+            ControlTemplate template = this.Template ?? TemplateOf(this.Style) ?? TemplateOf(XamlLoader.FindDefaultStyle(this.DefaultStyleKey));
             if (template == null || template == this.appliedTemplate)
             {
                 return false;
             }
 
-            XamlLoader.ApplyStyle(this, defaultStyle);
-            XamlLoader.ApplyStyle(this, this.Style);
             this.appliedTemplate = template;
             this.TemplateRoot = template.Instantiate() as FrameworkElement;
             if (this.TemplateRoot != null)
@@ -267,6 +193,13 @@ namespace System.Windows.Controls
         protected DependencyObject GetTemplateChild(string childName)
         {
             return this.TemplateRoot == null ? null : this.TemplateRoot.FindName(childName) as DependencyObject;
+        }
+
+        /// <summary>A style's Template setter: the one setter applied here (no other property is styled).</summary>
+        private static ControlTemplate TemplateOf(Style style)
+        {
+            Setter setter = style == null ? null : style.Setters.OfType<Setter>().FirstOrDefault(s => s.Property == "Template");
+            return setter == null ? null : setter.Value as ControlTemplate;
         }
     }
 }
