@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CommonLibrary;
-using CommonLibrary.ApplicationBar;
 using Microsoft.Phone.Marketplace;
 using PicasaPhone.ViewModels;
 using Xunit;

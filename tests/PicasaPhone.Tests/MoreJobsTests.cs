@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 using CommonLibrary;
 using Google.DataAPI;
 using Google.DataAPI.Photo;
