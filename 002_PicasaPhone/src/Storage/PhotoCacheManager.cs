@@ -238,9 +238,15 @@ namespace PicasaPhone.Storage
         #region Helpers
         private static string GetDirectory(CacheEntry entry)
         {
-            // Math.Abs(int.MinValue) throws OverflowException. Otherwise, for example, a hash of
-            // -1234 gives folder "34".
-            string dir = (Math.Abs(entry.Path.GetHashCode()) % 100).ToString();
+            // A hash of the path's characters, the same in every run (string.GetHashCode is not).
+            // It is unsigned, so it never reaches Math.Abs(int.MinValue), which throws
+            // OverflowException; for example, a hash of 1234 gives folder "34".
+            uint hash = 0;
+            foreach (char c in entry.Path)
+            {
+                hash = hash * 31 + c;
+            }
+            string dir = (hash % 100).ToString();
             return Path.Combine(StorageDirectory, dir);
         }
 
