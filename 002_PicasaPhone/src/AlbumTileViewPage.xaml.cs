@@ -31,6 +31,7 @@ namespace PicasaPhone
         // ApplicationBar menu items
         private const string ApplicationBarNamedMenuItem_EditAlbum = "editAlbum";
         private const string ApplicationBarNamedMenuItem_DeleteAlbum = "deleteAlbum";
+        private const string ApplicationBarNamedMenuItem_ShareAlbum = "shareAlbum";
 
         private bool navigatedAway;
         private bool backButtonPressed;
@@ -112,6 +113,7 @@ namespace PicasaPhone
             ((ApplicationBarIconButton)this.ApplicationBar.Buttons[0]).IsEnabled = ownAlbum;
             this.ApplicationBar.FindMenuItem(ApplicationBarNamedMenuItem_EditAlbum).IsEnabled = ownAlbum;
             this.ApplicationBar.FindMenuItem(ApplicationBarNamedMenuItem_DeleteAlbum).IsEnabled = ownAlbum;
+            this.ApplicationBar.FindMenuItem(ApplicationBarNamedMenuItem_ShareAlbum).IsEnabled = ownAlbum;
 
             base.OnNavigatedTo(e);
         }

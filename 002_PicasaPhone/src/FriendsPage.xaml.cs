@@ -117,8 +117,11 @@ namespace PicasaPhone {
     }
 
     private void FriendsLongListSelector_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-      if(TrialHelper.IsTrial()) {
+      // In trial a picked contact gets the buy prompt; the cleared selection's event, with no item,
+      // goes on to the null check below and asks nothing.
+      if(TrialHelper.IsTrial() && FriendsLongListSelector.SelectedItem != null) {
         TrialHelper.Buy("View people album is only available in the paid version. Would you like to buy it?");
+        FriendsLongListSelector.SelectedItem = null;
         return;
       }
 

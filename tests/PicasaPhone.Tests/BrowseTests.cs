@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -144,15 +145,25 @@ namespace PicasaPhone.Tests
 
             AppHost.Start();
             AppHost.SignIn("alice@gmail.com", "secret");
+
+            // offline the first load fails; back, online, People again
+            string online = Environment.GetEnvironmentVariable("PHOTO_SERVICE_URL");
+            Environment.SetEnvironmentVariable("PHOTO_SERVICE_URL", new UriBuilder(online) { Port = 9 }.Uri.AbsoluteUri);
+            AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click");
+            var people = App.MainViewModel.ContactsViewModel;
+            AppHost.Run(() => people.IsContactsLoaded && !people.IsProgressActive);
+            Assert.Null(people.ContactGroups);
+            AppHost.App.RootFrame.PressBackKey();
+            Environment.SetEnvironmentVariable("PHOTO_SERVICE_URL", online);
             AppHost.Tap(AppHost.Page<MainPage>(), "FriendsAlbumsButton_Click");
             var page = AppHost.Page<FriendsPage>();
-            var people = App.MainViewModel.ContactsViewModel;
             AppHost.Run(() => people.ContactGroups != null && people.ContactGroups.SelectMany(g => g).All(c => c.Thumbnail.Source != null));
             Assert.Equal(new[] { "b:bob", "c:carol" }, people.ContactGroups.SelectMany(g => g.Select(c => g.Key + ":" + c.Nickname)));
 
             page.FriendsLongListSelector.ItemsSource = people.ContactGroups;
             page.FriendsLongListSelector.SelectedItem = people.ContactGroups[3][0];
-            Assert.Contains("View people album is only available in the paid version", AppHost.Output.ToString());
+            page.FriendsLongListSelector.SelectedItem = people.ContactGroups[3][0];
+            Assert.Equal(2, Regex.Matches(AppHost.Output.ToString(), "View people album is only available in the paid version").Count);
             AppHost.Pump();
             Assert.Same(page, AppHost.App.RootFrame.Content);
 
@@ -166,11 +177,12 @@ namespace PicasaPhone.Tests
             Assert.DoesNotContain(albums, a => a.Id == hidden);
             Assert.All(albums, a => Assert.Equal("bob", a.UserId));
 
-            // a friend's album offers no upload, edit or delete
+            // a friend's album offers no upload, edit, delete or share
             AlbumTileViewPage tiles = AlbumTests.OpenAlbum("Open " + tag, catalogPage);
             Assert.False(((Microsoft.Phone.Shell.ApplicationBarIconButton)tiles.ApplicationBar.Buttons[0]).IsEnabled);
             Assert.False(tiles.ApplicationBar.FindMenuItem("editAlbum").IsEnabled);
             Assert.False(tiles.ApplicationBar.FindMenuItem("deleteAlbum").IsEnabled);
+            Assert.False(tiles.ApplicationBar.FindMenuItem("shareAlbum").IsEnabled);
         }
 
         private static Button ItemButton(ItemsControl control, object item)

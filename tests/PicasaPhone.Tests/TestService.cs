@@ -48,10 +48,10 @@ namespace PicasaPhone.Tests
             }
         }
 
-        /// <summary>What a host does: sends the service's hosts to PHOTO_SERVICE_URL, same path and query.</summary>
+        /// <summary>What a host does: sends the service's hosts to PHOTO_SERVICE_URL (read at each request), same path and query.</summary>
         public static void RegisterPrefixes()
         {
-            var creator = new Redirect { Target = new Uri(Environment.GetEnvironmentVariable("PHOTO_SERVICE_URL")) };
+            var creator = new Redirect();
             WebRequest.RegisterPrefix("https://www.google.com/", creator);
             WebRequest.RegisterPrefix("https://picasaweb.google.com/", creator);
         }
@@ -70,11 +70,10 @@ namespace PicasaPhone.Tests
 
         private class Redirect : IWebRequestCreate
         {
-            public Uri Target;
-
             public WebRequest Create(Uri uri)
             {
-                return WebRequest.Create(new UriBuilder(uri) { Scheme = this.Target.Scheme, Host = this.Target.Host, Port = this.Target.Port }.Uri);
+                var target = new Uri(Environment.GetEnvironmentVariable("PHOTO_SERVICE_URL"));
+                return WebRequest.Create(new UriBuilder(uri) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri);
             }
         }
     }

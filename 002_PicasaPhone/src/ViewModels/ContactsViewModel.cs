@@ -148,11 +148,12 @@ namespace PicasaPhone.ViewModels
 
                             AddPeopleByName(groupsDictionary, newContactCatalog.Contacts);
 
-                            bool catalogUpdated = false;
+                            // With no groups loaded yet (the first load failed), the new groups
+                            // are taken as an update.
+                            bool catalogUpdated = this.ContactGroups == null;
                             // Both lists come from GetGroups, so index i refers to the same letter
-                            // in old and new lists; ContactGroups must already be loaded or this
-                            // loop throws.
-                            for (int i = 0; i < this.ContactGroups.Count; i++)
+                            // in old and new lists.
+                            for (int i = 0; this.ContactGroups != null && i < this.ContactGroups.Count; i++)
                             {
                                 ContactViewModelGroup origContacts = this.ContactGroups[i];
                                 ContactViewModelGroup newContacts = newGroups[i];
