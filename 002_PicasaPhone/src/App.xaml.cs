@@ -86,6 +86,10 @@ namespace PicasaPhone
       // This code will not execute when the application is first launched
       private void Application_Activated(object sender, ActivatedEventArgs e)
       {
+         // Deactivation paused the uploads; an app brought back with its view model still in
+         // memory resumes them, as loading the data does.
+         if (mainViewModel != null && MainViewModel.PhotoUploadScheduler.HasUploads)
+            MainViewModel.PhotoUploadScheduler.Start();
       }
 
       // Code to execute when the application is deactivated (sent to background)

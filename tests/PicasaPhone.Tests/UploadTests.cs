@@ -1,8 +1,10 @@
 // Uploads from the phone's library (JOBS 11) and the upload status page and banner (JOBS 12).
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
+using System.Windows.Data;
 using CommonLibrary;
 using Google.DataAPI;
 using Microsoft.Phone.Marketplace;
@@ -33,7 +35,7 @@ namespace PicasaPhone.Tests
         public void InterruptedUploadSurvivesRestartAndIsNotSentTwice()
         {
             var (alice, albumId, title) = Setup("Interrupted");
-            Pictures("Roll", "a.jpg");
+            Pictures("Roll", "a.jpg", "b.jpg");
             AlbumTileViewPage page = AlbumTests.OpenAlbum(title);
             Pick(page, "Roll", "a.jpg");
             AppHost.Run(() => App.MainViewModel.PhotoUploadScheduler.IsUploading);
@@ -41,20 +43,29 @@ namespace PicasaPhone.Tests
             Assert.Equal(PhotoUploadState.PendingCheckExist, App.MainViewModel.PhotoUploadScheduler.PhotoUploads.Single().UploadState);
             AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 1);
 
-            // The next run resumes the queue: the service already has the file, so it is skipped.
+            // Brought back in the same process, the queue resumes: the service already has the file, so it is skipped.
+            PhoneApplicationService.Current.RaiseActivated();
+            AppHost.Run(() => !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(new[] { "a.jpg" }, Seed.ServerPhotos(alice, albumId));
+
+            // Put aside again while b is uploading; the next run resumes the queue and skips b too.
+            Pick(page, "Roll", "b.jpg");
+            AppHost.Run(() => App.MainViewModel.PhotoUploadScheduler.IsUploading);
+            PhoneApplicationService.Current.RaiseDeactivated();
+            AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 2);
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("alice", "secret");
             AppHost.Run(() => !App.MainViewModel.PhotoUploadScheduler.HasUploads);
             PhoneApplicationService.Current.RaiseClosing();
-            Assert.Equal(new[] { "a.jpg" }, Seed.ServerPhotos(alice, albumId));
+            Assert.Equal(new[] { "a.jpg", "b.jpg" }, Seed.ServerPhotos(alice, albumId));
 
-            // The history survives too: the library shows the picture as uploaded.
+            // The history survives too: the library shows the pictures as uploaded.
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("alice", "secret");
-            var picture = new MediaAlbumListingViewModel("Roll", new Microsoft.Xna.Framework.Media.MediaLibrary().RootPictureAlbum.Albums.Single(a => a.Name == "Roll"));
-            picture.LoadData();
-            AppHost.Run(() => ((MediaBrowserPhotoItem)picture.Items.Single()).UploadedVisibility == System.Windows.Visibility.Visible && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
-            Assert.Equal(new[] { "a.jpg" }, Seed.ServerPhotos(alice, albumId));
+            var pictures = new MediaAlbumListingViewModel("Roll", new Microsoft.Xna.Framework.Media.MediaLibrary().RootPictureAlbum.Albums.Single(a => a.Name == "Roll"));
+            pictures.LoadData();
+            AppHost.Run(() => pictures.Items.Count == 2 && pictures.Items.All(i => ((MediaBrowserPhotoItem)i).UploadedVisibility == System.Windows.Visibility.Visible) && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(new[] { "a.jpg", "b.jpg" }, Seed.ServerPhotos(alice, albumId));
         }
 
         [Fact]
@@ -67,6 +78,8 @@ namespace PicasaPhone.Tests
             Pick(page, "Status", () => Array.ForEach(gone, n => File.Delete(Path.Combine(dir, n))), "x.jpg", "y.jpg", "z.jpg", "w.jpg", "v.jpg");
             PhotoUploadScheduler scheduler = App.MainViewModel.PhotoUploadScheduler;
             AppHost.Run(() => scheduler.UploadsCount == 4 && !scheduler.IsUploading);
+            var header = (IValueConverter)AppHost.App.Resources["UploadCountToStringConverter"]; // as the status page's header binds it
+            Assert.Equal("4 items left to upload", header.Convert(scheduler.UploadsCount, typeof(string), null, CultureInfo.CurrentCulture));
 
             AppHost.App.RootFrame.GoBack();
             AppHost.Page<CatalogPage>();
@@ -87,6 +100,7 @@ namespace PicasaPhone.Tests
             Assert.Equal(new[] { "v.jpg", "z.jpg" }, scheduler.PhotoUploads.Select(u => Path.GetFileName(u.PhotoUploadData.Path)).OrderBy(n => n));
             AppHost.Tap(status, "ApplicationBarReuploadAllFailedMenuItem_Click");
             AppHost.Run(() => scheduler.UploadsCount == 1 && !scheduler.IsUploading);
+            Assert.Equal("1 item left to upload", header.Convert(scheduler.UploadsCount, typeof(string), null, CultureInfo.CurrentCulture));
             Assert.Equal(PhotoUploadState.Failed, scheduler.PhotoUploads.Single().UploadState);
             AppHost.Tap(status, "ApplicationBarCancelAllMenuItem_Click");
             Assert.Empty(scheduler.PhotoUploads);
