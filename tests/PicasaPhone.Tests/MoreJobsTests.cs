@@ -1,5 +1,6 @@
 // JOBS 8 (map view), 10 (upload a shared photo), 13 (about), 14 (photo and thumbnail caches), each from the start.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -33,6 +34,8 @@ namespace PicasaPhone.Tests
             var listing = new AlbumListing(session);
             Seed.Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[0], null, new Point(12.5, 41.9)));
             Seed.Await(h => listing.EditPhotoCompleted += h, () => listing.EditPhoto(albumId, ids[1], null, new Point(12.6, 41.8)));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a phone whose language writes decimal commas
             Start();
             AppHost.SignIn("alice@gmail.com", "secret");
             AppHost.Run(() => App.MainViewModel.CatalogViewModel.Albums.Any(x => x.Id == albumId));
@@ -92,6 +95,7 @@ namespace PicasaPhone.Tests
             var center = map.Mode.Center;
             AppHost.Tap(page, "OnEditMapDoneButtonClick");
             AppHost.Run(() => page.UpdateProgressText.Text == "Done...");
+            CultureInfo.CurrentCulture = culture;
 
             var server = new AlbumListing(session);
             Seed.Await(h => server.RefreshCompleted += h, () => server.Refresh("alice", albumId));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -610,7 +611,7 @@ namespace Google.DataAPI.Photo
                     // GeoRSS order is latitude then longitude, so Y is written first. Point(12.5,
                     // 41.9) becomes "41.9 12.5".
                     entry.Add(new XElement(XNames.Georss.where, new XElement(XNames.Gml.Point, new XElement(XNames.Gml.pos,
-                        string.Format("{0} {1}", pos.Value.Y, pos.Value.X)))));
+                        string.Format(CultureInfo.InvariantCulture, "{0} {1}", pos.Value.Y, pos.Value.X)))));
                 }
             }
 

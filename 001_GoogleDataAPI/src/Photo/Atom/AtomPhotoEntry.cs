@@ -1,5 +1,6 @@
 namespace Google.DataAPI.Photo.Atom {
     using System;
+    using System.Globalization;
     using System.Xml;
     using System.Xml.Linq;
     using System.Windows;
@@ -117,11 +118,11 @@ namespace Google.DataAPI.Photo.Atom {
                             string[] cords = pos.Value.Split(' ');
                             double latitude, longatude;
 
-                            // TryParse uses the current culture, so a decimal point that differs
-                            // from the culture's separator fails and the result is null.
+                            // The feed always writes a decimal point, so the invariant culture
+                            // reads it whatever the phone's language.
                             if (cords.Length == 2 &&
-                                double.TryParse(cords[0], out latitude) &&
-                                double.TryParse(cords[1], out longatude)) {
+                                double.TryParse(cords[0], CultureInfo.InvariantCulture, out latitude) &&
+                                double.TryParse(cords[1], CultureInfo.InvariantCulture, out longatude)) {
 
                                 // X is longitude and Y is latitude, the reverse of the order in
                                 // the XML.
