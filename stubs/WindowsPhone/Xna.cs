@@ -234,13 +234,18 @@ namespace Microsoft.Xna.Framework.GamerServices
         Alert,
     }
 
-    /// <summary>Message boxes are printed and answered with the focused button, through the dispatcher.</summary>
+    /// <summary>Message boxes are printed and answered, through the dispatcher, with the focused button unless a test has set the next answer.</summary>
     public static class Guide
     {
+        /// <summary>The button the next message box answers, taken once; only a test's own call sets it.</summary>
+        internal static int? NextAnswer { get; set; }
+
         public static IAsyncResult BeginShowMessageBox(string title, string text, IEnumerable<string> buttons, int focusButton, MessageBoxIcon icon, AsyncCallback callback, object state)
         {
-            Console.WriteLine("[Guide] {0}: {1} [{2}] -> {3}", title, text, string.Join(", ", buttons), focusButton);
-            MessageBoxResult result = new MessageBoxResult(state, focusButton);
+            int answer = NextAnswer ?? focusButton;
+            NextAnswer = null;
+            Console.WriteLine("[Guide] {0}: {1} [{2}] -> {3}", title, text, string.Join(", ", buttons), answer);
+            MessageBoxResult result = new MessageBoxResult(state, answer);
             if (callback != null)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() => callback(result));

@@ -10,6 +10,7 @@ using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Marketplace;
 using Microsoft.Phone.Shell;
+using Microsoft.Xna.Framework.GamerServices;
 using PicasaPhone.Storage;
 using PicasaPhone.ViewModels;
 using Xunit;
@@ -52,8 +53,10 @@ namespace PicasaPhone.Tests
             Assert.True(string.IsNullOrEmpty(ServerPhoto(albumId, ids[1]).Media.Description));
 
             string saved = Path.Combine(Environment.GetEnvironmentVariable("PHONE_PICTURES"), "Saved Pictures");
+            Guide.NextAnswer = 0; // "buy"
             AppHost.Tap(page, "OnSaveToPhoneMenuItemClick");
-            Assert.Contains("only available in the paid version", AppHost.Output.ToString());
+            Assert.Contains("only available in the paid version. Would you like to buy it? [buy, not now] -> 0", AppHost.Output.ToString());
+            AppHost.Run(() => AppHost.Output.ToString().Contains("[MarketplaceDetailTask]"));
             Assert.False(Directory.Exists(saved));
             LicenseInformation.Trial = false;
             AppHost.Tap(page, "OnSaveToPhoneMenuItemClick");
@@ -70,12 +73,10 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => BackgroundPhotoManager.Instance.TryGetBackground(out background));
             using (background) { Assert.Equal(new[] { 1066, 800 }, Size(background)); }
 
+            Guide.NextAnswer = 0; // "ok"
             AppHost.Tap(page, "OnDeleteMenuItemClick");
-            Assert.Contains("Are you sure you want to delete this photo?", AppHost.Output.ToString());
-            // the "ok" answer of that prompt
-            Exception error = new Exception();
-            ((AlbumViewModelBase)page.DataContext).DeleteImage(ids[1], e => error = e);
-            AppHost.Run(() => error == null && ((PhotoSlideViewModel)page.panorama.SelectedItem).Id != ids[1]);
+            Assert.Contains("Are you sure you want to delete this photo? [ok, cancel] -> 0", AppHost.Output.ToString());
+            AppHost.Run(() => ((PhotoSlideViewModel)page.panorama.SelectedItem).Id != ids[1]);
             Assert.Equal(new[] { ids[0], ids[2] }, Photos(albumId).Select(p => p.Id).OrderBy(i => i));
         }
 
@@ -105,18 +106,16 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => ((PhotoSlideViewModel)slide.panorama.SelectedItem).Width == 36);
             Assert.Equal(new[] { 36, 64 }, new[] { ((PhotoSlideViewModel)slide.panorama.SelectedItem).Source.PixelWidth, ((PhotoSlideViewModel)slide.panorama.SelectedItem).Height });
 
-            // "save new copy": what the prompt's second answer does with the edited photo
             page = OpenEdit(slide);
             AppHost.Tap(page, "OnRotateCounterClockwiseMenuItemClick");
-            var edit = (PhotoEditViewModel)page.DataContext;
-            edit.Commit(page.cropSelectionControl.GetCropRegion());
-            var album = App.MainViewModel.CatalogViewModel.Albums.Single(a => a.Id == albumId);
-            string newId = null;
-            album.AddPhoto("copy.jpg", edit.PhotoStream, (e, id) => newId = id);
-            AppHost.Run(() => newId != null);
-            var copy = ServerPhoto(albumId, newId);
+            Guide.NextAnswer = 1; // "save new copy"
+            AppHost.Tap(page, "OnDoneMenuItemClick");
+            Assert.Same(slide, AppHost.Page<AlbumSlideViewPage>());
+            AppHost.Run(() => Photos(albumId).Length == 3);
+            var copy = Photos(albumId).Single(p => p.Id != ids[0] && p.Id != ids[1]);
             Assert.Equal(new[] { 64UL, 36UL }, new[] { copy.Width, copy.Height });
-            Assert.Equal(3, Photos(albumId).Length);
+            Assert.Equal(replaced.ImageVersion, ServerPhoto(albumId, ids[0]).ImageVersion);
+            AppHost.Run(() => ((PhotoSlideViewModel)slide.panorama.SelectedItem)?.Id == copy.Id);
         }
 
         [Fact]
