@@ -260,8 +260,9 @@ namespace PicasaPhone
 
         private void VerifyInputs()
         {
-            // Only the title is required; description may be empty.
-            applicationBarDoneButton.IsEnabled = !String.IsNullOrEmpty(arguments.Title);
+            // Only the title is required; description may be empty. Without arguments there is
+            // nothing to save.
+            applicationBarDoneButton.IsEnabled = arguments != null && !String.IsNullOrEmpty(arguments.Title);
         }
     }
 }

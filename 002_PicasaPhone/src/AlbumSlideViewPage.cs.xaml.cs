@@ -766,7 +766,10 @@ namespace PicasaPhone
             foreach (PhotoSlideViewModel item in panorama.Items)
             {
                 PanoramaItem container = (PanoramaItem)panorama.ItemContainerGenerator.ContainerFromItem(item);
-                this.UpdateImageContainer(container, item);
+                if (container != null)
+                {
+                    this.UpdateImageContainer(container, item);
+                }
             }
         }
 
@@ -858,7 +861,7 @@ namespace PicasaPhone
                 var editCaptionDialog = new EditCaptionDialog();
                 editCaptionDialog.Title = "Edit Caption";
                 editCaptionDialog.Text = photoSlideViewModel.Caption;
-                editCaptionDialog.Buttons = EditCaptionButton.Delete | EditCaptionButton.Cancel;
+                editCaptionDialog.Buttons = EditCaptionButton.Save | EditCaptionButton.Delete | EditCaptionButton.Cancel;
                 editCaptionDialog.Closed += OnCaptionDialogClosed;
                 ((App)Application.Current).RootFrame.ShowDialog(editCaptionDialog);
             }

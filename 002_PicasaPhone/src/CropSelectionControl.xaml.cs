@@ -43,9 +43,8 @@ namespace PicasaPhone
 
         internal void ResetCropRegion()
         {
-            // Uses Width and Height, not the actual size, so an unset (NaN) Width or Height makes
-            // UpdateGrid return and only the rectangle is reset.
-            ResetCropRegion(Width, Height);
+            // The actual size, so an unset (NaN) Width or Height still resets to the control area.
+            ResetCropRegion(ActualWidth, ActualHeight);
         }
 
         private void ResetCropRegion(double width, double height)

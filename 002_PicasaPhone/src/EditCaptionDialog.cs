@@ -16,13 +16,14 @@ namespace PicasaPhone
     }
 
     /// <summary>
-    /// Dialog with a caption text box. Save is always offered; Buttons adds Delete and Cancel.
+    /// Dialog with a caption text box and the buttons that Buttons names.
     /// Closing it any other way (back key) leaves DialogResult at Cancel.
     /// </summary>
     public class EditCaptionDialog : DialogControl
     {
         private TextBlock titleTextBlock;
         private TextBox captionTextBox;
+        private Button saveButton;
         private Button deleteButton;
         private Button cancelButton;
         private EditCaptionButton buttons;
@@ -32,15 +33,15 @@ namespace PicasaPhone
             this.titleTextBlock = new TextBlock();
             this.captionTextBox = new TextBox();
 
-            Button saveButton = new Button() { Content = "save" };
-            saveButton.Click += OnSaveButtonClick;
+            this.saveButton = new Button() { Content = "save" };
+            this.saveButton.Click += OnSaveButtonClick;
             this.deleteButton = new Button() { Content = "delete" };
             this.deleteButton.Click += OnDeleteButtonClick;
             this.cancelButton = new Button() { Content = "cancel" };
             this.cancelButton.Click += OnCancelButtonClick;
 
             StackPanel buttonPanel = new StackPanel() { Orientation = Orientation.Horizontal };
-            buttonPanel.Children.Add(saveButton);
+            buttonPanel.Children.Add(this.saveButton);
             buttonPanel.Children.Add(this.deleteButton);
             buttonPanel.Children.Add(this.cancelButton);
 
@@ -72,6 +73,7 @@ namespace PicasaPhone
             set
             {
                 this.buttons = value;
+                this.saveButton.Visibility = (value & EditCaptionButton.Save) != 0 ? Visibility.Visible : Visibility.Collapsed;
                 this.deleteButton.Visibility = (value & EditCaptionButton.Delete) != 0 ? Visibility.Visible : Visibility.Collapsed;
                 this.cancelButton.Visibility = (value & EditCaptionButton.Cancel) != 0 ? Visibility.Visible : Visibility.Collapsed;
             }

@@ -257,6 +257,8 @@ namespace PicasaPhone
             // also counts as done.
             if (visibleItemsComputed) return;
             if (DesignerProperties.IsInDesignTool) return;
+            // While scrolling the pass waits; the end of scrolling queues it again.
+            if (IsScrolling) return;
 
             if (panel != null && null != LoadedItemTemplate)
             {

@@ -85,9 +85,9 @@ namespace PicasaPhone
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
-            // Enter starts login even while the button is disabled, so the view model receives the
-            // login call with incomplete data.
-            if (e.Key == Key.Enter)
+            // Enter starts login only when the login button is enabled, so incomplete data is not
+            // sent.
+            if (e.Key == Key.Enter && this.LoginButton.IsEnabled)
             {
                 LoginViewModel viewModel = (LoginViewModel)this.DataContext;
                 if (viewModel != null)

@@ -28,6 +28,9 @@ namespace PicasaPhone
 
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
+            // Back on the same page (fast app switching) the loading callbacks must run again.
+            this.navigatedAway = false;
+
             // Without arguments the page stays empty and no loading starts.
             this.arguments = PhoneApplicationService.Current.GetPageArgument<Arguments>();
             if (this.arguments != null)

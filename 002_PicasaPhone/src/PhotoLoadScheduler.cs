@@ -24,6 +24,8 @@ namespace PicasaPhone
         private int simultaniousDownloads;
         private int? viewStartPos;
         private int? viewEndPos;
+        // Jobs queued and not yet finished: waiting, downloading or with a response to read.
+        private int unfinishedJobs;
         public event EventHandler Completed;
 
         private readonly Queue<PendingRequest> pendingRequests = new Queue<PendingRequest>();
@@ -47,6 +49,7 @@ namespace PicasaPhone
             {
                 // add one load job
                 pendingRequests.Enqueue(new PendingRequest(photo, viewVerticalPosition));
+                Interlocked.Increment(ref unfinishedJobs);
 
                 // notify the loading thread
                 Monitor.Pulse(this.syncBlock);
@@ -157,11 +160,13 @@ namespace PicasaPhone
                             // A request that failed to start never gets a callback, so its slot
                             // must be returned here or download capacity shrinks for good.
                             downloadSemaphore.Release();
+                            Interlocked.Decrement(ref unfinishedJobs);
                         }
                     }
                     else
                     {
                         localPendingRequests.Dequeue();
+                        Interlocked.Decrement(ref unfinishedJobs);
 
                         // found it in photo cache
                         PendingCompletion completion = new PendingCompletion(request.Photo, stream, false);
@@ -176,6 +181,7 @@ namespace PicasaPhone
                 for (int i = 0; i < localPendingResponses.Count && i < WorkItemQuantum; i++)
                 {
                     IAsyncResult result = localPendingResponses.Dequeue();
+                    Interlocked.Decrement(ref unfinishedJobs);
 
                     try
                     {
@@ -195,8 +201,9 @@ namespace PicasaPhone
                     Thread.Sleep(1);
                 }
 
-                // dispatch completed bitmaps to UI thread
-                if (0 < pendingCompletions.Count)
+                // dispatch completed bitmaps to UI thread; with none, a pass that finished the last
+                // jobs (all downloads failed) still dispatches so Completed is raised.
+                if (0 < pendingCompletions.Count || unfinishedJobs == 0)
                 {
                     var dispatcher = Deployment.Current.Dispatcher;
                     // pendingCompletions is a new queue on every pass, so each dispatched delegate
@@ -243,9 +250,8 @@ namespace PicasaPhone
                             lock (syncBlock)
                             {
                                 // Completed fires only when the worker has nothing queued, pending
-                                // or in flight. The worker's local queues are read here from the
-                                // UI thread.
-                                if (pendingRequests.Count == 0 && pendingResponses.Count == 0 && localPendingRequests.Count == 0 && localPendingResponses.Count == 0)
+                                // or in flight.
+                                if (unfinishedJobs == 0)
                                 {
                                     Completed(this, EventArgs.Empty);
                                 }

@@ -11,6 +11,7 @@ using CommonLibrary.ApplicationBar;
 using Google.DataAPI.Photo;
 using Google.DataAPI.Photo.Atom;
 using Microsoft.Phone.Marketplace;
+using Microsoft.Phone.Shell;
 using PicasaPhone.Storage;
 using PicasaPhone.ViewModels;
 using Xunit;
@@ -84,7 +85,7 @@ namespace PicasaPhone.Tests
             var dave = Seed.Session("dave@gmail.com", "pw4");
             var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
             var coverId = Seed.NewAlbum(dave, "Cover " + tag, AccessType.Private);
-            Seed.AddPhoto(dave, coverId, "c.jpg", Seed.Jpeg(33, 22));
+            string coverPhoto = Seed.AddPhoto(dave, coverId, "c.jpg", Seed.Jpeg(33, 22));
 
             AppHost.Start();
             AppHost.SignIn("dave@gmail.com", "pw4");
@@ -95,8 +96,11 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => catalog.Albums.Any(a => a.Id == coverId && a.CoverThumbnail.Source != null));
             Assert.Equal(33, catalog.Albums.Single(a => a.Id == coverId).CoverThumbnail.Source.PixelWidth);
 
-            // Added elsewhere: the next start shows the cached list first, then the synced one.
+            // Added elsewhere, the cover deleted: the next start shows the cached list first, then,
+            // once the cover has failed to load, the synced one.
             var laterId = Seed.NewAlbum(dave, "Later " + tag, AccessType.Public);
+            var photos = new AlbumListing(dave);
+            Assert.Null(Seed.Await(h => photos.DeletePhotoCompleted += h, () => photos.DeletePhoto(coverPhoto)).Error);
             AppHost.Start(cleanStore: false);
             AppHost.SignIn("dave@gmail.com", "pw4");
             catalog = App.MainViewModel.CatalogViewModel;
@@ -109,6 +113,15 @@ namespace PicasaPhone.Tests
             // Back from the form drops the new album.
             AppHost.Tap(page, "AddAlbumAppbarButton_Click");
             ((AlbumPropertiesPage.AlbumPropertiesViewModel)AppHost.Page<AlbumPropertiesPage>().DataContext).Title = "Nope " + tag;
+            AppHost.App.RootFrame.PressBackKey();
+            page = AppHost.Page<CatalogPage>();
+            AppHost.Pump();
+
+            // Opened with no stored form, typing leaves done disabled.
+            AppHost.App.RootFrame.Navigate(AlbumPropertiesPage.PageUri);
+            var empty = AppHost.Page<AlbumPropertiesPage>();
+            AppHost.Tap(empty, "OnTextBoxTextChanged", WpfHelpers.FindVisualChild<TextBox>(empty));
+            Assert.False(((ApplicationBarIconButton)empty.ApplicationBar.Buttons[0]).IsEnabled);
             AppHost.App.RootFrame.PressBackKey();
             page = AppHost.Page<CatalogPage>();
             AppHost.Pump();
@@ -159,6 +172,8 @@ namespace PicasaPhone.Tests
             var page = AppHost.Page<FriendsPage>();
             AppHost.Run(() => people.ContactGroups != null && people.ContactGroups.SelectMany(g => g).All(c => c.Thumbnail.Source != null));
             Assert.Equal(new[] { "b:bob", "c:carol" }, people.ContactGroups.SelectMany(g => g.Select(c => g.Key + ":" + c.Nickname)));
+            var noNickname = new PicasaPhone.Data.Contact();
+            Assert.Equal(0, PicasaPhone.Data.Contact.CompareByNickname(noNickname, noNickname));
 
             page.FriendsLongListSelector.ItemsSource = people.ContactGroups;
             page.FriendsLongListSelector.SelectedItem = people.ContactGroups[3][0];

@@ -119,7 +119,7 @@ namespace PicasaPhone.Tests
             LoginSession session = App.MainViewModel.LoginSession;
             var main = AppHost.Page<MainPage>();
             PhotoUploadSelectAlbumControl picker = null;
-            AppHost.Run(() => (picker = main.photoUploadSelectAlbumContainer.Children.OfType<PhotoUploadSelectAlbumControl>().FirstOrDefault()) != null && picker.DataContext != null);
+            AppHost.Run(() => (picker = main.photoUploadSelectAlbumContainer.Children.OfType<PhotoUploadSelectAlbumControl>().FirstOrDefault()) != null && picker.DataContext is CatalogViewModel);
             picker.albumListBox.ItemsSource = App.MainViewModel.CatalogViewModel.Albums; // as {Binding Albums}
 
             // a new album made from the picker comes back selected

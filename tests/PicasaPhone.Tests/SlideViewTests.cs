@@ -2,8 +2,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using System.Windows.Navigation;
 using CommonLibrary;
 using CommonLibrary.ApplicationBar;
 using Google.DataAPI.Photo;
@@ -45,7 +48,7 @@ namespace PicasaPhone.Tests
             AppHost.Run(() => selected.Caption == "At the sea");
             Assert.Equal("At the sea", ServerPhoto(albumId, ids[1]).Media.Description);
             AppHost.Tap(page, "OnEditCaptionButtonClick");
-            CaptionDialog(d => { Assert.Equal("At the sea", d.Text); d.Text = "Sea"; AppHost.Tap(d, "OnSaveButtonClick"); });
+            CaptionDialog(d => { Assert.Equal("At the sea", d.Text); Assert.Equal(new[] { "save", "delete", "cancel" }, WpfHelpers.GetVisualDescendents<System.Windows.Controls.Button>(d, true).Where(b => b.Visibility == Visibility.Visible).Select(b => b.Content)); d.Text = "Sea"; AppHost.Tap(d, "OnSaveButtonClick"); });
             AppHost.Run(() => selected.Caption == "Sea");
             AppHost.Tap(page, "OnEditCaptionButtonClick");
             CaptionDialog(d => AppHost.Tap(d, "OnDeleteButtonClick"));
@@ -88,6 +91,11 @@ namespace PicasaPhone.Tests
             long version = ServerPhoto(albumId, ids[0]).ImageVersion;
 
             PhotoEditPage page = OpenEdit(slide);
+            // switched away and back to the same page: the photo loads again
+            object before = page.DataContext;
+            typeof(PhotoEditPage).GetMethod("OnNavigatedFrom", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { new NavigationEventArgs(null, PhotoEditPage.PageUri, NavigationMode.New) });
+            typeof(PhotoEditPage).GetMethod("OnNavigatedTo", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { new NavigationEventArgs(page, PhotoEditPage.PageUri, NavigationMode.Back) });
+            AppHost.Run(() => page.DataContext != before && page.updateProgressGrid.Visibility == Visibility.Collapsed);
             AppHost.Tap(page, "OnRotateClockwiseMenuItemClick");
             AppHost.Tap(page, "OnAspectRatio1_1MenuItemClick");
             AppHost.Tap(page, "OnDoneMenuItemClick");
@@ -116,6 +124,11 @@ namespace PicasaPhone.Tests
             Assert.Equal(new[] { 64UL, 36UL }, new[] { copy.Width, copy.Height });
             Assert.Equal(replaced.ImageVersion, ServerPhoto(albumId, ids[0]).ImageVersion);
             AppHost.Run(() => ((PhotoSlideViewModel)slide.panorama.SelectedItem)?.Id == copy.Id);
+
+            // a frame reset before its size was set takes the control's area, and a ratio then applies
+            var frame = new CropSelectionControl();
+            frame.ResetCropRegion();
+            Assert.True(Task.Run(() => frame.AspectRatio = 1).Wait(TimeSpan.FromSeconds(5)), "the frame never settles");
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Controls;
 using System.Windows.Data;
 using CommonLibrary;
@@ -24,9 +25,11 @@ namespace PicasaPhone.Tests
             Pictures("Trip", "a.jpg", "b.jpg", "c.jpg");
             AlbumTileViewPage page = AlbumTests.OpenAlbum(title);
 
+            int listeners = Listeners(App.MainViewModel.PhotoUploadScheduler);
             Pick(page, "Trip", "a.jpg", "c.jpg");
             Assert.Same(page, AppHost.Page<AlbumTileViewPage>());
             AppHost.Run(() => Seed.ServerPhotos(alice, albumId).Count == 2 && !App.MainViewModel.PhotoUploadScheduler.HasUploads);
+            Assert.Equal(listeners, Listeners(App.MainViewModel.PhotoUploadScheduler));
             Assert.Equal(new[] { "a.jpg", "c.jpg" }, Seed.ServerPhotos(alice, albumId));
             Assert.Equal("Uploading 2 of 2", WpfHelpers.FindVisualChild<TextBlock>(AppHost.App.RootFrame, "UploadingText").Text);
         }
@@ -116,6 +119,13 @@ namespace PicasaPhone.Tests
             AppHost.SignIn("alice", "secret");
             LicenseInformation.Trial = false;
             return (alice, albumId, title);
+        }
+
+        /// <summary>How many handlers the scheduler's upload list notifies of a change.</summary>
+        private static int Listeners(PhotoUploadScheduler scheduler)
+        {
+            object uploads = typeof(PhotoUploadScheduler).GetField("photoUploads", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scheduler);
+            return ((Delegate)uploads.GetType().GetField("CollectionChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(uploads)).GetInvocationList().Length;
         }
 
         private static string Pictures(string folder, params string[] names)

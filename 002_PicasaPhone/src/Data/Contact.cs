@@ -23,8 +23,7 @@ namespace PicasaPhone.Data
         }
 
         /// <summary>
-        /// Empty nicknames sort first, but two empty ones compare as -1 both ways, so the order
-        /// among them is not consistent.
+        /// Empty nicknames sort first, and two empty ones compare as equal.
         /// </summary>
         public static int CompareByNickname(Object obj1, Object obj2)
         {
@@ -32,7 +31,7 @@ namespace PicasaPhone.Data
             Contact contact2 = (Contact)obj2;
             if (String.IsNullOrEmpty(contact1.Nickname))
             {
-                return -1;
+                return String.IsNullOrEmpty(contact2.Nickname) ? 0 : -1;
             }
             if (String.IsNullOrEmpty(contact2.Nickname))
             {

@@ -292,9 +292,9 @@ namespace PicasaPhone.Storage
             {
                 CacheEntry photo = node.Value;
 
-                // Matching is by prefix, for example all keys starting with one album's id;
-                // matching entries are recycled to the tail.
-                if (photo.Key.StartsWith(keyPart))
+                // Matching is by prefix up to a folder separator, for example all keys under one
+                // album's id; matching entries are recycled to the tail.
+                if (photo.Key.StartsWith(keyPart + Path.DirectorySeparatorChar))
                 {
                     LinkedListNode<CacheEntry> nextNode = node;
                     // The next node is taken before the current one moves, since moving it to the

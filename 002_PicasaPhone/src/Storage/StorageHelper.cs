@@ -69,13 +69,18 @@ namespace PicasaPhone.Storage
       {
          using (IsolatedStorageFile set = IsolatedStorageFile.GetUserStoreForApplication())
          {
+            IsolatedStorageFileStream file = null;
             try
             {
-               stream = new PhotoCacheStream(set.OpenFile(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+               file = set.OpenFile(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+               stream = new PhotoCacheStream(file);
                return true;
             }
             catch (Exception)
             {
+               // A file whose key cannot be read is closed again.
+               if (file != null)
+                  file.Dispose();
             }
          }
          stream = null;
@@ -155,6 +160,8 @@ namespace PicasaPhone.Storage
             }
             catch (Exception)
             {
+               // A partly written file would later be read as a whole photo.
+               Delete(path);
             }
          }
       }

@@ -199,6 +199,8 @@ namespace PicasaPhone.ViewModels
                     else
                     {
                         this.Message = null;
+                        // An answered captcha is not sent again on a later sign-in.
+                        this.CaptchaRequired = false;
                         // Signing in as another account (ignoring case) drops the previous user's
                         // cached albums, contacts, news and background.
                         if (!string.Equals(this.UserName, this.originalUserName, StringComparison.OrdinalIgnoreCase))

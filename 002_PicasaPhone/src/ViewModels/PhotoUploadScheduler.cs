@@ -37,6 +37,7 @@ namespace PicasaPhone.ViewModels
         /// Gets a list of PhotoUploadViewModels, ObservableCollection&lt;PhotoUploadViewModel&gt;
         /// </summary>
         private ObservableCollection<PhotoUploadViewModel> photoUploads = new ObservableCollection<PhotoUploadViewModel>();
+        private ReadOnlyObservableCollection<PhotoUploadViewModel> readOnlyPhotoUploads;
         /// <summary>
         /// Current upload running
         /// </summary>
@@ -67,6 +68,7 @@ namespace PicasaPhone.ViewModels
             this.ContainsErrors = false;
             this.HasUploads = false;
             this.photoUploads.CollectionChanged += PhotoUploads_CollectionChanged;
+            this.readOnlyPhotoUploads = new ReadOnlyObservableCollection<PhotoUploadViewModel>(photoUploads);
         }
         /// <summary>
         /// Gets a list of PhotoUploadViewModels
@@ -75,9 +77,9 @@ namespace PicasaPhone.ViewModels
         {
             get
             {
-                // A new read-only wrapper is returned on each call, but all of them reflect the
-                // same live collection.
-                return new ReadOnlyObservableCollection<PhotoUploadViewModel>(photoUploads);
+                // One read-only wrapper of the live collection; each new wrapper would subscribe to
+                // the collection's changes for good.
+                return readOnlyPhotoUploads;
             }
         }
         /// <summary>
@@ -174,6 +176,8 @@ namespace PicasaPhone.ViewModels
             FailedUploadCount = 0;
             // Clearing raises CollectionChanged, which resets UploadsCount and HasUploads.
             photoUploads.Clear();
+            // A user with no saved session starts an empty one, not the previous user's.
+            this.session = new PhotoUploadSession();
             Dictionary<string, AlbumViewModel> albumCache = new Dictionary<string, AlbumViewModel>();
             PhotoUploadSession session;
             if (UploadManager.Instance.TryGetUploadSession(userId, out session))
