@@ -149,6 +149,8 @@ namespace PicasaPhone.Tests
             var recent = new CommentListing(Seed.Session());
             Assert.Null(Seed.Await(h => recent.GetRecentCommentsCompleted += h, () => recent.GetRecentComments(1)).Error);
             Assert.Equal("Woof", recent.Comments.Single().Content);
+            Assert.Null(Seed.Await(h => recent.GetRecentCommentsCompleted += h, () => recent.GetRecentComments(1)).Error);
+            Assert.Equal("Woof", recent.Comments.Single().Content);
         }
 
         [Fact]

@@ -175,14 +175,13 @@ namespace Google.DataAPI.Photo
 
             /// <summary>
             /// Looks a photo up by title inside the album's feed, because a file name is not an id.
-            /// The name is placed in the filter unescaped, so a quote in it would end the title
-            /// literal early.
+            /// The name is escaped for the query, so an ampersand or hash in it stays in the filter.
             /// </summary>
             public Uri GetPhotoUriByFileName(string albumId, string fileName)
             {
                 string u = string.Format(FeedAlbumUriBaseString, "default", albumId);
                 u += "&prettyprint=" + PrettyPrint.ToString().ToLowerInvariant();
-                u += GetFieldsFilter("entry[title='" + fileName + "']");
+                u += GetFieldsFilter("entry[title='" + Uri.EscapeDataString(fileName) + "']");
                 if (ThumbSize > 0)
                 {
                     u += "&thumbsize=" + ThumbSize;

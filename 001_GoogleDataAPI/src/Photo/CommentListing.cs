@@ -207,8 +207,9 @@ namespace Google.DataAPI.Photo
                         return;
                     }
 
-                    // Unlike Refresh, the list is not cleared, so repeated calls append and can
-                    // list the same comment twice.
+                    // As in Refresh, the list is replaced, so repeated calls do not append.
+                    Comments.Clear();
+
                     foreach (var comment in GetComments(result.WebResponse.GetResponseStream()))
                     {
                         Comments.Add(comment);
