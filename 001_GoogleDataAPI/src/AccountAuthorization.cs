@@ -21,7 +21,7 @@ namespace Google.DataAPI
         /// </summary>
         public static AccountAuthorization GetPicassaAccountAuthorization(string source)
         {
-            return new AccountAuthorization("lh2", source);
+            return new AccountAuthorization(Constant.ServiceNames.PicassaServiceName, source);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Google.DataAPI
 
             var loginConnection = new ServiceConnection(Constant.Uris.ClientLoginUri);
             loginConnection.SendPost(
-                "application/x-www-form-urlencoded",
+                Constant.WebContentTypes.UrlEncoded,
                 urlEncodedArguments,
                 sendResult =>
                 {

@@ -57,9 +57,9 @@ namespace Google.DataAPI {
             PrepareRequest(request);
 
             request.BeginGetResponse(
-                (IAsyncResult s2) => {
+                (IAsyncResult responseResult) => {
                     try {
-                        WebResponse response = request.EndGetResponse(s2);
+                        WebResponse response = request.EndGetResponse(responseResult);
                         if(completed!=null)
                             completed(new SendResult(response, null));
                     }
@@ -124,21 +124,21 @@ namespace Google.DataAPI {
 
             PrepareRequest(request);
 
-            request.BeginGetRequestStream(delegate(IAsyncResult s1) {
+            request.BeginGetRequestStream(delegate(IAsyncResult requestStreamResult) {
                 try {
                     if (writeAction != null) {
                         // request stream contains data which 
                         // needed to be posted to service
-                        using (Stream outStream = request.EndGetRequestStream(s1)) {
+                        using (Stream outStream = request.EndGetRequestStream(requestStreamResult)) {
                             writeAction(outStream);
                         }
                     }
 
                     // Code bellow receives response from service
                     request.BeginGetResponse(
-                        (IAsyncResult s2) => {
+                        (IAsyncResult responseResult) => {
                             try {
-                                WebResponse response = request.EndGetResponse(s2);
+                                WebResponse response = request.EndGetResponse(responseResult);
                                 if (completed != null)
                                     completed(new SendResult(response, null));
                             }

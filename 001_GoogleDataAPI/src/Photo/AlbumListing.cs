@@ -286,8 +286,7 @@ namespace Google.DataAPI.Photo
 
         private UriGenerator GetNewUriGenerator()
         {
-            UriGenerator ug = new UriGenerator();
-            return ug;
+            return new UriGenerator();
         }
 
         public ObservableCollection<AtomPhotoEntry> Photos { get; private set; }
@@ -360,7 +359,7 @@ namespace Google.DataAPI.Photo
             // The Slug header gives the uploaded photo its file name, and that becomes its title,
             // which the by-file-name lookup later matches on.
             service.Headers["Slug"] = fileName;
-            service.Send("POST", "image/jpeg", photoStream, delegate(ServiceConnection.SendResult result)
+            service.Send("POST", Constant.WebContentTypes.ImageJpeg, photoStream, delegate(ServiceConnection.SendResult result)
             {
                 if (result.Error != null)
                 {
@@ -455,7 +454,7 @@ namespace Google.DataAPI.Photo
             // "*" matches any version of the entry, so the delete goes ahead even if someone else
             // changed the photo in the meantime.
             service.IfMatchHeader = "*";
-            service.SendDelete("application/atom+xml", null, delegate(ServiceConnection.SendResult result)
+            service.SendDelete(Constant.WebContentTypes.ApplicationAtomXml, null, delegate(ServiceConnection.SendResult result)
             {
                 if (result.Error != null)
                 {
@@ -531,8 +530,8 @@ namespace Google.DataAPI.Photo
             XElement entry = GetPhotoEntry(null, caption, pos);
             // Sent unformatted, so no extra whitespace is added to element values such as the
             // caption.
-            string e = entry.ToString(SaveOptions.DisableFormatting);
-            service.Send("PUT", "application/atom+xml", e, delegate(ServiceConnection.SendResult result)
+            string body = entry.ToString(SaveOptions.DisableFormatting);
+            service.Send("PUT", Constant.WebContentTypes.ApplicationAtomXml, body, delegate(ServiceConnection.SendResult result)
             {
                 if (result.Error != null)
                 {
@@ -563,7 +562,7 @@ namespace Google.DataAPI.Photo
             PicassaServiceConnection service = new PicassaServiceConnection(ug.GetMediaPhotoUri(albumId, photoId), session);
 
             service.IfMatchHeader = "*";
-            service.Send("PUT", "image/jpeg", photoStream, delegate(ServiceConnection.SendResult result)
+            service.Send("PUT", Constant.WebContentTypes.ImageJpeg, photoStream, delegate(ServiceConnection.SendResult result)
             {
                 if (result.Error != null)
                 {

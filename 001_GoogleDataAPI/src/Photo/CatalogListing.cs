@@ -43,9 +43,7 @@ namespace Google.DataAPI.Photo
 
         private UriGenerator GetNewUriGenerator()
         {
-            var generator = new UriGenerator();
-
-            return generator;
+            return new UriGenerator();
         }
 
         /// <summary>
@@ -124,7 +122,7 @@ namespace Google.DataAPI.Photo
             var element = GetAlbumEntry(null, title, date, description, accessType);
             var body = element.ToString(SaveOptions.DisableFormatting);
             serviceConnection.SendPost(
-                "application/atom+xml",
+                Constant.WebContentTypes.ApplicationAtomXml,
                 body,
                 result =>
                 {
@@ -161,7 +159,7 @@ namespace Google.DataAPI.Photo
             var body = element.ToString(SaveOptions.DisableFormatting);
             
             serviceConnection.SendPut(
-                "application/atom+xml",
+                Constant.WebContentTypes.ApplicationAtomXml,
                 body,
                 result =>
                 {
@@ -191,7 +189,7 @@ namespace Google.DataAPI.Photo
             serviceConnection.IfMatchHeader = "*";
 
             serviceConnection.SendDelete(
-                "application/atom+xml",
+                Constant.WebContentTypes.ApplicationAtomXml,
                 null,
                 result =>
                 {
@@ -257,8 +255,8 @@ namespace Google.DataAPI.Photo
 
         private IEnumerable<AtomAlbumEntry> GetAlbums(Stream feedStream)
         {
-            var element = XDocument.Load(feedStream);
-            var atomFeed = new AtomCatalogFeed(element.Root);
+            var document = XDocument.Load(feedStream);
+            var atomFeed = new AtomCatalogFeed(document.Root);
             return atomFeed.Entries;
         }
 

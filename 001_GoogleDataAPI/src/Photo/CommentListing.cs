@@ -92,8 +92,7 @@ namespace Google.DataAPI.Photo
 
         private UriGenerator GetNewUriGenerator()
         {
-            var uriGenerator = new UriGenerator();
-            return uriGenerator;
+            return new UriGenerator();
         }
 
         /// <summary>
@@ -163,7 +162,7 @@ namespace Google.DataAPI.Photo
             string newEntryText = entry.ToString(SaveOptions.DisableFormatting);
 
             serviceConnection.SendPost(
-                "application/atom+xml",
+                Constant.WebContentTypes.ApplicationAtomXml,
                 newEntryText,
                 (ServiceConnection.SendResult result) =>
                 {

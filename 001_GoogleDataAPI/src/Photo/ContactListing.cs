@@ -26,8 +26,7 @@ namespace Google.DataAPI.Photo {
         #endregion
 
         private UriGenerator GetNewUriGenerator() {
-            var generator = new UriGenerator();
-            return generator;
+            return new UriGenerator();
         }
 
         /// <summary>

@@ -107,11 +107,11 @@ namespace Google.DataAPI.Photo.Atom {
         /// </summary>
         public Point? GeoLocation {
             get {
-                XElement Where = entry.Element(XNames.Georss.where);
-                if (Where != null) {
-                    XElement Point = Where.Element(XNames.Gml.Point);
-                    if (Point != null) {
-                        XElement pos = Point.Element(XNames.Gml.pos);
+                XElement where = entry.Element(XNames.Georss.where);
+                if (where != null) {
+                    XElement point = where.Element(XNames.Gml.Point);
+                    if (point != null) {
+                        XElement pos = point.Element(XNames.Gml.pos);
                         if (pos != null) {
                             // Split on single spaces, so a doubled space or trailing space gives
                             // more than two parts and a null result.

@@ -5,8 +5,8 @@ namespace Google.DataAPI.Photo.Atom
     internal static class XElementExtensions
     {
         /// <summary>
-        /// Lets a missing element or attribute read as a default, since XAttribute converts to
-        /// XElement implicitly.
+        /// Lets a missing element read as a default; attributes have their own overload in
+        /// XAttributeExtensions.
         /// </summary>
         internal static string GetValueOrDefault(this XElement element, string defaultValue)
         {
