@@ -9,7 +9,7 @@ namespace PicasaPhone
 {
     public partial class AddCommentControl : UserControl
     {
-        public const string WaterMaterText = "add a comment";
+        public const string WatermarkText = "add a comment";
 
         public event RoutedEventHandler SendClicked;
         public event RoutedEventHandler TextChanged;
@@ -32,7 +32,7 @@ namespace PicasaPhone
         {
             get
             {
-                return (string)TextBox.Tag == WaterMaterText;
+                return (string)TextBox.Tag == WatermarkText;
             }
             set
             {
@@ -42,8 +42,8 @@ namespace PicasaPhone
                     // text or brush.
                     if (!IsShowingWatermark)
                     {
-                        TextBox.Tag = WaterMaterText;
-                        TextBox.Text = WaterMaterText;
+                        TextBox.Tag = WatermarkText;
+                        TextBox.Text = WatermarkText;
                         TextBox.Foreground = (Brush)Resources["PhoneDisabledBrush"];
                     }
                 }

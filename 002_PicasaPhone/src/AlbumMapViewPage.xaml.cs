@@ -83,9 +83,9 @@ namespace PicasaPhone
                     // remove variants and skips the animation so the change is instant.
                     if (value)
                     {
-                        PhotoViewModel enabledPinSelection = (PhotoViewModel)photoStripListBox.SelectedItem;
-                        if (enabledPinSelection != null)
-                            SelectPhotoPin(enabledPinSelection, false, false);
+                        PhotoViewModel selectedPhoto = (PhotoViewModel)photoStripListBox.SelectedItem;
+                        if (selectedPhoto != null)
+                            SelectPhotoPin(selectedPhoto, false, false);
 
                         editMapMenuItem.IsEnabled = false;
 
@@ -93,9 +93,9 @@ namespace PicasaPhone
                     }
                     else
                     {
-                        PhotoViewModel enabledPinSelection = (PhotoViewModel)photoStripListBox.SelectedItem;
-                        if (enabledPinSelection != null)
-                            SelectPhotoPin(enabledPinSelection, false, false);
+                        PhotoViewModel selectedPhoto = (PhotoViewModel)photoStripListBox.SelectedItem;
+                        if (selectedPhoto != null)
+                            SelectPhotoPin(selectedPhoto, false, false);
 
                         editMapMenuItem.IsEnabled = true;
 
@@ -582,7 +582,7 @@ namespace PicasaPhone
             ApplicationBarMenuItem aerialViewMenuItem = base.ApplicationBar.FindMenuItem(ApplicationBarNamedMenuItem_AerialViewMap);
             // The menu text doubles as the mode state: "on" means road view is showing and the
             // click switches to aerial.
-            switch ((string)aerialViewMenuItem.Text)
+            switch (aerialViewMenuItem.Text)
             {
                 case AerialViewMapText_AerialViewOn:
                     {
@@ -970,11 +970,11 @@ namespace PicasaPhone
                 GeneralTransform gt = OverlayCanvas.TransformToVisual(locationMap);
                 // The pin is anchored at BottomLeft, so the bottom-left corner of the floating
                 // element (top plus its height) gives the drop location in map coordinates.
-                Point newPosorigional = gt.Transform(new Point(stripPhotoCT.TranslateX, stripPhotoCT.TranslateY + stripPhoto.ActualHeight)); // aligns top left corner
+                Point dropPosition = gt.Transform(new Point(stripPhotoCT.TranslateX, stripPhotoCT.TranslateY + stripPhoto.ActualHeight));
                 stripPhotoCT.TranslateX = stripPhotoCT.TranslateY = 0d;
                 OverlayCanvas.Children.Clear();
 
-                GeoCoordinate newPinGeoCoord = locationMap.Mode.ViewportPointToLocation(newPosorigional);
+                GeoCoordinate newPinGeoCoord = locationMap.Mode.ViewportPointToLocation(dropPosition);
                 photoPinsLayer.AddChild(stripPhoto, newPinGeoCoord, PositionOrigin.BottomLeft);
 
                 // triggers update button to become enabled

@@ -388,8 +388,8 @@ namespace PicasaPhone
                 // The window is one photo either side of the selection. These bounds may fall
                 // outside 0..count-1 on purpose: RelativeIndexToImageIndex wraps them, so the
                 // album loops. Selecting photo 0 of 10 gives -1..1, showing photos 9, 0, 1.
-                startIndex = selectedImageIndex - 1;
-                endIndex = selectedImageIndex + 1;
+                startIndex = selectedImageIndex - WindowSideSize;
+                endIndex = selectedImageIndex + WindowSideSize;
             }
             else
             {

@@ -11,8 +11,8 @@ namespace PicasaPhone
         /// The property is registered under the name "AspectRatio", which is the name XAML and
         /// bindings must use. 0 means free-form; any other value is width divided by height.
         /// </summary>
-        public static DependencyProperty RespectRatioProperty =
-            DependencyProperty.Register("AspectRatio", typeof(double), typeof(CropSelectionControl), new PropertyMetadata(0.0, RespectRatioPropertyChanged));
+        public static DependencyProperty AspectRatioProperty =
+            DependencyProperty.Register("AspectRatio", typeof(double), typeof(CropSelectionControl), new PropertyMetadata(0.0, AspectRatioPropertyChanged));
 
         private Rect cropRect;
 
@@ -25,15 +25,15 @@ namespace PicasaPhone
             cropRect = new Rect(40, 40, 320, 320);
         }
 
-        private static void RespectRatioPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
+        private static void AspectRatioPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
-            ((CropSelectionControl)sender).RespectRatioPropertyChanged(args);
+            ((CropSelectionControl)sender).AspectRatioPropertyChanged(args);
         }
 
         public double AspectRatio
         {
-            get { return (double)GetValue(RespectRatioProperty); }
-            set { SetValue(RespectRatioProperty, value); }
+            get { return (double)GetValue(AspectRatioProperty); }
+            set { SetValue(AspectRatioProperty, value); }
         }
 
         public CropRegion GetCropRegion()
@@ -110,7 +110,7 @@ namespace PicasaPhone
             UpdateGrid(args.NewSize.Width, args.NewSize.Height);
         }
 
-        private void RespectRatioPropertyChanged(DependencyPropertyChangedEventArgs args)
+        private void AspectRatioPropertyChanged(DependencyPropertyChangedEventArgs args)
         {
             UpdateGrid(ActualWidth, ActualHeight);
         }

@@ -48,7 +48,7 @@ namespace PicasaPhone
         {
             // Both lookups rely on the template naming these parts; the storyboards below target
             // them directly.
-            Border dialogTransform = WpfHelpers.FindVisualChild<Border>(this, "_dialogBorder");
+            Border dialogBorder = WpfHelpers.FindVisualChild<Border>(this, "_dialogBorder");
             Grid dialogBackground = WpfHelpers.FindVisualChild<Grid>(this, "_dialogRootGrid");
 
             // Create an animation that rotates the border from horizontal edge-on to
@@ -58,7 +58,7 @@ namespace PicasaPhone
             // Ease-in keeps the flip slow at first and snaps face-on at 0.4 s, after the
             // background fade has ended at 0.15 s.
             rotationAnimation.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.4), Value = 0, EasingFunction = new ExponentialEase() { EasingMode = EasingMode.EaseIn } });
-            Storyboard.SetTarget(rotationAnimation, dialogTransform);
+            Storyboard.SetTarget(rotationAnimation, dialogBorder);
             // The border needs a PlaneProjection set as its Projection, otherwise this property
             // path cannot resolve when the storyboard begins.
             Storyboard.SetTargetProperty(rotationAnimation, new PropertyPath("(UIElement.Projection).(PlaneProjection.RotationX)"));
@@ -80,26 +80,26 @@ namespace PicasaPhone
 
             // Create an animation that rotates the border from fully face-on to
             // horizontal edge-on.
-            DoubleAnimationUsingKeyFrames rotationAnimation2 = new DoubleAnimationUsingKeyFrames();
-            rotationAnimation2.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0), Value = 0 });
-            rotationAnimation2.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.25), Value = 90, EasingFunction = new ExponentialEase() { EasingMode = EasingMode.EaseOut } });
-            Storyboard.SetTarget(rotationAnimation2, dialogTransform);
-            Storyboard.SetTargetProperty(rotationAnimation2, new PropertyPath("(UIElement.Projection).(PlaneProjection.RotationX)"));
+            DoubleAnimationUsingKeyFrames closeRotationAnimation = new DoubleAnimationUsingKeyFrames();
+            closeRotationAnimation.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0), Value = 0 });
+            closeRotationAnimation.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.25), Value = 90, EasingFunction = new ExponentialEase() { EasingMode = EasingMode.EaseOut } });
+            Storyboard.SetTarget(closeRotationAnimation, dialogBorder);
+            Storyboard.SetTargetProperty(closeRotationAnimation, new PropertyPath("(UIElement.Projection).(PlaneProjection.RotationX)"));
 
             // Create an animation that fades the dialog out.
-            DoubleAnimationUsingKeyFrames opacityAnimation3 = new DoubleAnimationUsingKeyFrames();
+            DoubleAnimationUsingKeyFrames closeOpacityAnimation = new DoubleAnimationUsingKeyFrames();
             // Holding opacity at 1 until 0.1 s keeps the background visible while the border
             // starts folding away; both close animations end at 0.25 s.
-            opacityAnimation3.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.1), Value = 1 });
-            opacityAnimation3.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.25), Value = 0, EasingFunction = new ExponentialEase() { EasingMode = EasingMode.EaseOut } });
-            Storyboard.SetTarget(opacityAnimation3, dialogBackground);
-            Storyboard.SetTargetProperty(opacityAnimation3, new PropertyPath("(UIElement.Opacity)"));
+            closeOpacityAnimation.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.1), Value = 1 });
+            closeOpacityAnimation.KeyFrames.Add(new EasingDoubleKeyFrame() { KeyTime = TimeSpan.FromSeconds(0.25), Value = 0, EasingFunction = new ExponentialEase() { EasingMode = EasingMode.EaseOut } });
+            Storyboard.SetTarget(closeOpacityAnimation, dialogBackground);
+            Storyboard.SetTargetProperty(closeOpacityAnimation, new PropertyPath("(UIElement.Opacity)"));
 
             // Store the closing animation sequence away to run later
             closeStoryboard = new Storyboard();
             closeStoryboard.Completed += new EventHandler(CloseStateStoryboard_Completed);
-            closeStoryboard.Children.Add(rotationAnimation2);
-            closeStoryboard.Children.Add(opacityAnimation3);
+            closeStoryboard.Children.Add(closeRotationAnimation);
+            closeStoryboard.Children.Add(closeOpacityAnimation);
 
             // Make the control visible and start the animation
             Opacity = 1;

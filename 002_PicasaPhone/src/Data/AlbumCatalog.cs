@@ -26,13 +26,13 @@ namespace PicasaPhone.Data
         /// </summary>
         string ISerializeBinary.FileVersion
         {
-            get { return "1.5"; }
+            get { return Versions.Version15; }
         }
 
         void ISerializeBinary.Load(string version, BinaryReader reader)
         {
             // no backward compatibility to 1.4
-            if (Versions.Compare(version, "1.5") < 0)
+            if (Versions.Compare(version, Versions.Version15) < 0)
                 throw new NotSupportedException();
 
             // A zero or negative count leaves Albums empty rather than failing.

@@ -20,7 +20,7 @@ namespace PicasaPhone.Data
 
 		string ISerializeBinary.FileVersion
 		{
-            get { return "1.0"; }
+            get { return Versions.Version10; }
 		}
 
         /// <summary>

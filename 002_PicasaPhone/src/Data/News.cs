@@ -19,7 +19,7 @@ namespace PicasaPhone.Data {
 
     string ISerializeBinary.FileVersion {
       get {
-        return "1.0";
+        return Versions.Version10;
       }
     }
 
@@ -33,8 +33,8 @@ namespace PicasaPhone.Data {
         // Items are appended, so loading into a catalog that already has news keeps the existing
         // entries.
         for(int i = 0; i < count; ++i) {
-          var serviceDoc = ReadNews(reader);
-          NewsList.Add(serviceDoc);
+          var news = ReadNews(reader);
+          NewsList.Add(news);
         }
       }
     }

@@ -35,7 +35,7 @@ namespace PicasaPhone.Data
 
         public string FileVersion
         {
-            get { return "1.5"; }
+            get { return Versions.Version15; }
         }
 
         public void Load(string version, System.IO.BinaryReader reader)

@@ -20,7 +20,7 @@ namespace PicasaPhone.Data
         /// </summary>
         string ISerializeBinary.FileVersion
         {
-            get { return "1.5"; }
+            get { return Versions.Version15; }
         }
 
         void ISerializeBinary.Load(string version, BinaryReader reader)

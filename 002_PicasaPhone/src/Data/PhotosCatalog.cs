@@ -14,13 +14,13 @@ namespace PicasaPhone.Data
 
         string ISerializeBinary.FileVersion
         {
-            get { return "1.6"; }
+            get { return Versions.Version16; }
         }
 
         void ISerializeBinary.Load(string version, BinaryReader reader)
         {
             // Caches older than 1.6 are rejected; the caller has to discard them and fetch again.
-            if (Versions.Compare(version, "1.6") < 0)
+            if (Versions.Compare(version, Versions.Version16) < 0)
             {
                 throw new NotSupportedException();
             }

@@ -14,7 +14,7 @@ namespace PicasaPhone.Storage
 
         string ISerializeBinary.FileVersion
         {
-            get { return "1.0"; }
+            get { return Versions.Version10; }
         }
 
         /// <summary>

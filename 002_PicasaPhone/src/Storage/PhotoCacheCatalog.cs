@@ -84,7 +84,7 @@ namespace PicasaPhone.Storage
                         // The "1.0" prefix marks the file as an old-layout file; AddEntry deletes
                         // it and renames the entry when the slot is reused. An empty Key leaves
                         // the entry unindexed, so it can only be recycled.
-                        cacheEntry.Path = "1.0" + reader.ReadString();
+                        cacheEntry.Path = FileVersion_1_0 + reader.ReadString();
                         cacheEntry.Version = reader.ReadInt64();
                         cacheEntry.Key = string.Empty;
 
@@ -296,15 +296,15 @@ namespace PicasaPhone.Storage
                 // album's id; matching entries are recycled to the tail.
                 if (photo.Key.StartsWith(keyPart + Path.DirectorySeparatorChar))
                 {
-                    LinkedListNode<CacheEntry> nextNode = node;
+                    LinkedListNode<CacheEntry> matchedNode = node;
                     // The next node is taken before the current one moves, since moving it to the
                     // tail would otherwise make the walk visit it again.
                     node = node.Next;
                     this.cacheNodes.Remove(photo.Key);
 
-                    this.entries.Remove(nextNode);
+                    this.entries.Remove(matchedNode);
                     ResetEntry(photo);
-                    this.entries.AddLast(nextNode);
+                    this.entries.AddLast(matchedNode);
 
                     this.dirty = true;
                 }

@@ -208,7 +208,7 @@ namespace PicasaPhone.Storage
         {
             // Keys begin with the user key and then the album key, so removing by prefix clears a
             // whole user or album.
-            var userKey = GetUserChacheKey(userId);
+            var userKey = GetUserCacheKey(userId);
             // The photo catalog lock is always taken before the thumbnail catalog lock, in both
             // RemoveAll overloads, so the two cannot deadlock each other.
             lock (photoCacheCatalog)
@@ -278,7 +278,7 @@ namespace PicasaPhone.Storage
             return photoPath;
         }
 
-        private static string GetUserChacheKey(string userId)
+        private static string GetUserCacheKey(string userId)
         {
             var userKey = Path.Combine(StorageDirectory, userId);
             return userKey;
@@ -286,7 +286,7 @@ namespace PicasaPhone.Storage
 
         private static string GetAlbumCacheKey(string userId, string albumId)
         {
-            var userKey = GetUserChacheKey(userId);
+            var userKey = GetUserCacheKey(userId);
             var albumKey = Path.Combine(userKey, albumId);
             return albumKey;
         }

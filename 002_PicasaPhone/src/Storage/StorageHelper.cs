@@ -102,7 +102,7 @@ namespace PicasaPhone.Storage
                   set.CreateDirectory(folderPath);
                using (IsolatedStorageFileStream fileStream = set.CreateFile(path))
                {
-                  ISerializeBinary bin = (ISerializeBinary)@object;
+                  ISerializeBinary bin = @object;
                   using (BinaryWriter w = new BinaryWriter(fileStream))
                   {
                      w.Write(bin.FileVersion);
