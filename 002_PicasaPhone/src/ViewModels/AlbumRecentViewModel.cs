@@ -70,16 +70,16 @@ namespace PicasaPhone.ViewModels
             photosCatalog = new PhotosCatalog();
 
 
-            AlbumListing albumsListing = new AlbumListing(this.LoginSession);
+            AlbumListing albumListing = new AlbumListing(this.LoginSession);
 
             var dispatcher = Application.Current.RootVisual.Dispatcher;
-            albumsListing.GetRecentPhotosCompleted += delegate(object sender, OperationCompletedEventArgs args)
+            albumListing.GetRecentPhotosCompleted += delegate(object sender, OperationCompletedEventArgs args)
             {
                 // The results are added on the UI thread because photosCatalog is handed to
                 // completed there. On error, the catalog may be partly filled or empty.
                 dispatcher.BeginInvoke(delegate
                 {
-                    foreach (var atomPhoto in albumsListing.Photos)
+                    foreach (var atomPhoto in albumListing.Photos)
                     {
                         // parse album data
                         var photo = Photo.FromGooglePhoto(atomPhoto);
@@ -94,7 +94,7 @@ namespace PicasaPhone.ViewModels
 
             }; 
 
-            albumsListing.GetRecentPhotos(RecentPhotosCount);
+            albumListing.GetRecentPhotos(RecentPhotosCount);
         }
     }
 }

@@ -140,15 +140,15 @@ namespace PicasaPhone.ViewModels
             {
                 photosCatalog = new PhotosCatalog();
 
-                AlbumListing albumsListing = new AlbumListing(LoginSession);
+                AlbumListing albumListing = new AlbumListing(LoginSession);
 
                 Dispatcher dispatcher =
                     Application.Current.RootVisual.Dispatcher;
-                albumsListing.RefreshCompleted += new EventHandler<OperationCompletedEventArgs>((sender, args) =>
+                albumListing.RefreshCompleted += new EventHandler<OperationCompletedEventArgs>((sender, args) =>
                 {
                     dispatcher.BeginInvoke(() =>
                     {
-                        foreach (var photoEntry in albumsListing.Photos)
+                        foreach (var photoEntry in albumListing.Photos)
                         {
                             var photoMetadata = Data.Photo.FromGooglePhoto(photoEntry);
 
@@ -159,7 +159,7 @@ namespace PicasaPhone.ViewModels
                     });
                 });
 
-                albumsListing.Refresh(UserId, Id);
+                albumListing.Refresh(UserId, Id);
             }
         }
 
@@ -271,7 +271,7 @@ namespace PicasaPhone.ViewModels
 
             // Rewinds the stream because it may have been read already, such as for a preview or a
             // hash.
-            stream.Seek(0, 0);
+            stream.Seek(0, SeekOrigin.Begin);
             albumListing.AddPhoto(this.Id, fileName, stream);
         }
 

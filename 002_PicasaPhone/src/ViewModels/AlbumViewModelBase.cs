@@ -248,7 +248,7 @@ namespace PicasaPhone.ViewModels
                                 Images.Insert(insertIndex, insertItem);
                                 catalogUpdated = true;
                             },
-                            assign: (replaceIndex, originalItem, newItem) =>
+                            replace: (replaceIndex, originalItem, newItem) =>
                             {
                                 if (originalItem.Updated != newItem.Updated)
                                 {

@@ -265,7 +265,7 @@ namespace PicasaPhone.ViewModels
                 CatalogListing albumsListing = new CatalogListing(loginSession);
                 // Listing events are raised off the UI thread, so results are handled through the
                 // dispatcher.
-                var rootDispatcher = ((FrameworkElement) App.Current.RootVisual).Dispatcher;
+                var rootDispatcher = App.Current.RootVisual.Dispatcher;
                 albumsListing.RefreshCompleted += (sender, args)
                       => rootDispatcher.BeginInvoke(() =>
                               {
@@ -299,7 +299,7 @@ namespace PicasaPhone.ViewModels
         /// </summary>
         internal void AddAlbum(string title, DateTime date, string description, AccessType accessType, Action<AlbumViewModel> added)
         {
-            var rootDispatcher = ((FrameworkElement) App.Current.RootVisual).Dispatcher;
+            var rootDispatcher = App.Current.RootVisual.Dispatcher;
 
             CatalogListing albumsListing = new CatalogListing(this.LoginSession);
             albumsListing.AddAlbumCompleted += (sender, args)
@@ -358,7 +358,7 @@ namespace PicasaPhone.ViewModels
         /// </summary>
         internal void DeleteAlbum(AlbumViewModel albumViewModel)
         {
-            var rootDispatcher = ((FrameworkElement)App.Current.RootVisual).Dispatcher;
+            var rootDispatcher = App.Current.RootVisual.Dispatcher;
 
             CatalogListing albumsListing = new CatalogListing(this.LoginSession);
             albumsListing.DeleteAlbumCompleted += (sender, args) 

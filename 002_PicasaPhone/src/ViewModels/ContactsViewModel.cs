@@ -155,14 +155,11 @@ namespace PicasaPhone.ViewModels
                             // in old and new lists.
                             for (int i = 0; this.ContactGroups != null && i < this.ContactGroups.Count; i++)
                             {
-                                ContactViewModelGroup origContacts = this.ContactGroups[i];
-                                ContactViewModelGroup newContacts = newGroups[i];
+                                ContactViewModelGroup origGroup = this.ContactGroups[i];
+                                ContactViewModelGroup newGroup = newGroups[i];
                                 // Letters that are empty in both lists have nothing to compare.
-                                if (origContacts.Count > 0 || newContacts.Count > 0)
+                                if (origGroup.Count > 0 || newGroup.Count > 0)
                                 {
-                                    ContactViewModelGroup origGroup = origContacts;
-                                    ContactViewModelGroup newGroup = newContacts;
-
                                     CompareHelper.Compare(origGroup,
                                         newGroup,
                                         new ContactEqualityComparer(),

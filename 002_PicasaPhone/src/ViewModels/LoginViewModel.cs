@@ -164,7 +164,7 @@ namespace PicasaPhone.ViewModels
         {
             // The login callback arrives off the UI thread, so every property change is marshalled
             // back through the root dispatcher.
-            Dispatcher rootDispatcher = ((FrameworkElement) Application.Current.RootVisual).Dispatcher;
+            Dispatcher rootDispatcher = Application.Current.RootVisual.Dispatcher;
 
             this.mainViewModel.IsShowingLogin = false;
             this.mainViewModel.IsDataLoading = true;

@@ -360,8 +360,8 @@ namespace PicasaPhone.ViewModels
       private void SetAsBackgroundImage(BitmapImage image, CropRegion region)
       {
          Rect crop = region.GetCropRect(image.PixelWidth, image.PixelHeight);
-         int newWidth = 800,
-             newHeight = (int)(crop.Width * (crop.Height == 0 ? 0.0 : (double)newWidth / crop.Height));
+         int targetHeight = 800,
+             targetWidth = (int)(crop.Width * (crop.Height == 0 ? 0.0 : (double)targetHeight / crop.Height));
          Image img = new Image
          {
             Source = image,
@@ -369,9 +369,7 @@ namespace PicasaPhone.ViewModels
             Height = image.PixelHeight,
             RenderTransformOrigin = new Point(0, 0)
          };
-         // WriteableBitmap takes width then height, so newHeight here is the output width and
-         // newWidth the 800-pixel height.
-         WriteableBitmap bitmap = new WriteableBitmap(newHeight, newWidth);
+         WriteableBitmap bitmap = new WriteableBitmap(targetWidth, targetHeight);
          CompositeTransform tran = new CompositeTransform();
          // The translation moves the crop's top-left corner to the origin, and the scales stretch
          // the crop to fill the output; zero-sized crops fall back to a scale of 1.
@@ -379,15 +377,15 @@ namespace PicasaPhone.ViewModels
          tran.TranslateY = -crop.Y;
          tran.CenterX = crop.X;
          tran.CenterY = crop.Y;
-         tran.ScaleX = crop.Width == 0 ? 1 : (double)newHeight / crop.Width;
-         tran.ScaleY = crop.Height == 0 ? 1 : (double)newWidth / crop.Height;
+         tran.ScaleX = crop.Width == 0 ? 1 : (double)targetWidth / crop.Width;
+         tran.ScaleY = crop.Height == 0 ? 1 : (double)targetHeight / crop.Height;
          bitmap.Render(img, tran);
          bitmap.Invalidate();
          Stream stream = new MemoryStream();
          try
          {
             // Quality 80 JPEG; the stream is rewound so the storage copy reads from the start.
-            bitmap.SaveJpeg(stream, newHeight, newWidth, 0, 80);
+            bitmap.SaveJpeg(stream, targetWidth, targetHeight, 0, 80);
             stream.Seek(0, SeekOrigin.Begin);
             BackgroundPhotoManager.Instance.UpdateBackground(stream);
          }
@@ -453,28 +451,28 @@ namespace PicasaPhone.ViewModels
       {
          get
          {
-            return ((IPhotoProvider)LinkedPhotoViewModel).PhotoUrl;
+            return LinkedPhotoViewModel.PhotoUrl;
          }
       }
 
       Stream IPhotoProvider.GetFromCache()
       {
-         return ((IPhotoProvider)LinkedPhotoViewModel).GetFromCache();
+         return LinkedPhotoViewModel.GetFromCache();
       }
 
       void IPhotoProvider.AddToCache(Stream stream)
       {
-         ((IPhotoProvider)LinkedPhotoViewModel).AddToCache(stream);
+         LinkedPhotoViewModel.AddToCache(stream);
       }
 
       bool IPhotoProvider.CanUpdatePhotoSource()
       {
-         return ((IPhotoProvider)LinkedPhotoViewModel).CanUpdatePhotoSource();
+         return LinkedPhotoViewModel.CanUpdatePhotoSource();
       }
 
       void IPhotoProvider.UpdatePhotoSource(BitmapImage image)
       {
-         ((IPhotoProvider)LinkedPhotoViewModel).UpdatePhotoSource(image);
+         LinkedPhotoViewModel.UpdatePhotoSource(image);
       }
 
       #endregion

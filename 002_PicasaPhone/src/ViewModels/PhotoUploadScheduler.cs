@@ -238,7 +238,7 @@ namespace PicasaPhone.ViewModels
         public void QueueUploadToken(string targetAlbumId, string photoTokenId)
         {
             // The "token:" prefix marks the path as a shared-photo token rather than a file path.
-            QueueUpload(targetAlbumId, "token:" + photoTokenId);
+            QueueUpload(targetAlbumId, PhotoUploadViewModel.PhotoTokenIdPrefix + photoTokenId);
         }
         /// <summary>
         /// Add an upload to the queue

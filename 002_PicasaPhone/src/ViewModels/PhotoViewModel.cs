@@ -400,25 +400,24 @@ namespace PicasaPhone.ViewModels
 			request.AllowReadStreamBuffering = true;
 			request.Method = "GET";
 
-			IAsyncResult asyncResult = null;
 			try
 			{
-				asyncResult = request.BeginGetResponse (delegate (IAsyncResult s2)
+				request.BeginGetResponse (delegate (IAsyncResult result)
 				{
 					try
 					{
-						var response = request.EndGetResponse (s2);
-						var stream2 = response.GetResponseStream ();
+						var response = request.EndGetResponse (result);
+						var responseStream = response.GetResponseStream ();
 
-						PhotoCacheManager.Instance.AddPhoto (this.albumViewModel.UserId, albumId, photoId + (original ? "o" : ""), imageVersion, stream2);
+						PhotoCacheManager.Instance.AddPhoto (this.albumViewModel.UserId, albumId, photoId + (original ? "o" : ""), imageVersion, responseStream);
 						// AddPhoto reads the stream to its end, so it must be rewound before the
 						// caller reads it.
-						stream2.Seek (0, SeekOrigin.Begin);
+						responseStream.Seek (0, SeekOrigin.Begin);
 
 						dispatcher.BeginInvoke (delegate ()
 						{
 							if (completed != null)
-								completed (null, stream2);
+								completed (null, responseStream);
 						});
 					}
 					catch (System.Net.WebException getResponseErr)

@@ -9,7 +9,7 @@ namespace PicasaPhone.ViewModels
 {
     /// <summary>
     /// Provides all the properties required to display a photo thumbnail in the GridView.
-    /// Wraps the <see cref="ThumbnailData"/> class to add additional UI and data support.
+    /// Wraps the <see cref="Thumbnail"/> class to add additional UI and data support.
     /// </summary>
     /// <remarks>
     /// Does some simple tracking to attempt to avoid redownloading thumbnails that have already been downloaded.

@@ -16,15 +16,14 @@ namespace PicasaPhone.ViewModels.Helpers
             IList<T> from, IList<T> to,
             IEqualityComparer<T> comparer,
             Action<int, T> insert,
-            Action<int, T, T> assign, 
+            Action<int, T, T> replace, 
             Action<int> remove)
         {
-            // The exception for a null assign reports the parameter name "replace".
             if (from == null) throw new ArgumentNullException("from");
             if (to == null) throw new ArgumentNullException("to");
             if (comparer == null) throw new ArgumentNullException("comparer");
             if (insert == null) throw new ArgumentNullException("insert");
-            if (assign == null) throw new ArgumentNullException("replace");
+            if (replace == null) throw new ArgumentNullException("replace");
             if (remove == null) throw new ArgumentNullException("remove");
             // Both dictionaries use the given comparer, so items count as the same whenever the
             // comparer says they are equal.
@@ -53,9 +52,9 @@ namespace PicasaPhone.ViewModels.Helpers
                 T moveFrom;
                 if (moveToValues.TryGetValue(item, out moveFrom))
                 {
-                    // assign receives the surviving from item and the matching to item, so the
+                    // replace receives the surviving from item and the matching to item, so the
                     // caller can keep the old instance at the new index.
-                    assign(toIdx, moveFrom, item);
+                    replace(toIdx, moveFrom, item);
                 }
                 else
                 {
